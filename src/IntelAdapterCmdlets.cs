@@ -2,7 +2,6 @@ using System.IO;
 using System.Management;
 using System.Management.Automation;
 using System.Collections.Generic;
-using Intel.PowerShell.Network.Drivers;
 using Microsoft.Management.Infrastructure;
 
 // Adapter Commandlets File

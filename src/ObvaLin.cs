@@ -4,7 +4,6 @@ using System.Management;
 using System.Management.Automation;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Intel.PowerShell.Network.Drivers;
 using Microsoft.Management.Infrastructure;
 
 namespace Intel.PowerShell.Network.Adapter {

@@ -10,6 +10,11 @@ namespace Intel.PowerShell.Network
 {
     public class CommonCode
     {
+        public enum IntelNetAdapterCapability
+        {
+            FCoE = 66                   // SUPPORTS_FCOE
+        }
+
         #region Filtering_Methods
         // this methos applies a filter to a CimInstance based on its properties
         public static CimInstance[] GetObjectsByPropertyNameAndValue(CimInstance[] Source, string Name, string Value)
@@ -620,5 +625,45 @@ namespace Intel.PowerShell.Network
             catch { } // if there is no driver installed it shouldn't really have a problem here
         }
         #endregion
+    }
+
+    // Values the provider returns, as Common/Constants.cs names them
+    public enum ActionMessageType
+    {
+        Stop = 1                        // DMIX_MESSAGE_STOP
+    }
+
+    public enum InstanCodes
+    {
+        RebootRequired = 0x34000008,    // DMIX_MESSAGE_REBOOT_GENERIC
+        PortsRestarting = 0x310000E0,   // message text ends in a "Do you ..." question
+        ChangesPreserved = 0x340000DE,  // message text ends in a "Do you ..." question
+        SettingUnchanged = 0x340000B1   // DMIX_MESSAGE_SETTING_UNCHANGED
+    }
+
+    public enum IaDeviceStatus
+    {
+        Disabled = 0
+    }
+
+    public enum IaAdapterStateValue
+    {
+        Recovery = 3                    // NCS_ADAPTER_STATE_RECOVERY_MODE
+    }
+
+    public enum IANet_Capability
+    {
+        DCB = 65,                       // SUPPORTS_DCB
+        FCoE = 66                       // SUPPORTS_FCOE
+    }
+
+    public enum IaCaps2
+    {
+        FIP = 66                        // FCoE Initialization Protocol: SUPPORTS_FCOE
+    }
+
+    public enum ISExposureLevel
+    {
+        Minimal = 3                     // HIDDEN_SETTING
     }
 }

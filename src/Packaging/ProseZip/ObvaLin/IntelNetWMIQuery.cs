@@ -6,7 +6,6 @@ using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using Microsoft.Management.Infrastructure;
 using Microsoft.Management.Infrastructure.Options;
-using Microsoft.Management.Infrastructure.Serialization;
 using System.Runtime.InteropServices;
 
 
@@ -245,7 +244,7 @@ namespace Intel.PowerShell.Network
             return query.ToString();
         }
 
-        public string WQLWhereFormat(String[] WhereProp,String[] WhereValue, String[] WhereOp, String[] WhereCombOp )
+        public string WQLWhereFormat(String[] WhereProp,String[] WhereValue, String[] WhereOp, String[] WhereCombOp = null )
         {
             StringBuilder query = new StringBuilder();
 
