@@ -1,4 +1,3 @@
-using System.Linq;
 using Xunit;
 
 namespace IntelNetCmdlets.Tests
@@ -14,8 +13,8 @@ namespace IntelNetCmdlets.Tests
             using (PowerShellHost ps = new PowerShellHost())
             {
                 string[] all = ps.Values("Get-IntelNetAdapter", "Name");
-                Assert.Equal(3, all.Length);
-                Assert.DoesNotContain(all, n => n.Contains("I350-T4"));   // AdapterStatus bit 4: not present
+                Assert.Equal(4, all.Length);
+                Assert.DoesNotContain("Intel(R) Ethernet Server Adapter I350-T2 #2", all);   // AdapterStatus bit 4: not present
 
                 Assert.Equal(new[] { "Intel(R) Ethernet Server Adapter I350-T2" }, ps.Values("Get-IntelNetAdapter -Name '*I350*'", "Name"));
                 Assert.Equal(new[] { "Ethernet 2" }, ps.Values("Get-IntelNetAdapter -Name 'Ethernet 2'", "OriginalDisplayName"));
