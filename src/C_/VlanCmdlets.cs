@@ -4,7 +4,6 @@ namespace Intel.Network.VLAN
     using System.Collections.Generic;
     using System.Management.Automation;
     using Microsoft.Management.Infrastructure;
-    using Microsoft.Management.Infrastructure.Serialization;
 
     [Cmdlet(VerbsCommon.Get, "IntelNetVLAN",
 		SupportsShouldProcess = false,

@@ -178,5 +178,94 @@ namespace Intel.Network
             return Out;
         }
         #endregion
+
+        #region VLAN
+        public CimInstance GetCreateVLANObject(CimInstance Parent)
+        {
+            CimInstance VlanParent = Parent;
+
+            if (CommonCode.ValidateClass(Parent, "IANet_TeamOfAdapters"))
+            {
+                string where = WQLWhereFormat(new string[] { "DeviceID" }, new string[] { Parent.CimInstanceProperties["Name"].Value.ToString() }, new string[] { "=" }, null);
+                VlanParent = CommonCode.First(WQLSelectQuery("IANet_LogicalEthernetAdapter", where));
+            }
+            return CommonCode.First(AssociationQuery(VlanParent, "IANet_802dot1QVLANService"));
+        }
+
+        public CimMethodResult ValidateCreateVLAN(CimInstance VlanService, CimInstance Parent, string VLANNumbers, string VLANName)
+        {
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("VLANNumbers", VLANNumbers, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("Name", VLANName, CimFlags.In));
+
+            /* A team's VLANs are validated by its VLAN service, an adapter's by the adapter itself. */
+            CimInstance Target = CommonCode.ValidateClass(Parent, "IANet_TeamOfAdapters") ? VlanService : Parent;
+            return InvokeMethod(Target, "ValidateCreateVLAN", Params);
+        }
+
+        /* CreateMultipleVLANs takes only the numbers; the VLANs are named as ValidateCreateVLAN was told. */
+        public CimInstance[] CreateVLANs(CimInstance VlanService, string VLANNumbers, string VLANName)
+        {
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("VLANNumbers", VLANNumbers, CimFlags.In));
+
+            CimMethodResult Result = InvokeMethod(VlanService, "CreateMultipleVLANs", Params);
+
+            List<CimInstance> Out = new List<CimInstance>();
+            foreach (CimInstance Vlan in (CimInstance[])Result.OutParameters["VLANpath"].Value)
+            {
+                Out.Add(GetUpdatedObject(Vlan));
+            }
+            return Out.ToArray();
+        }
+
+        public CimInstance[] GetVlanSettings(CimInstance Vlan)
+        {
+            string where = WQLWhereFormat(new string[] { "ParentId", "Caption", "ExposeLevel" },
+                                          new string[] { Vlan.CimInstanceProperties["Name"].Value.ToString(), "*JumboPacket", "3" },
+                                          new string[] { "=", "=", "!=" },
+                                          new string[] { "AND", "AND" });
+            return WQLSelectQuery("IANet_VLANSettingEnum", where);
+        }
+
+        public CimMethodResult ValidateVlanSetting(CimInstance Setting, bool bCurrentValue)
+        {
+            string where = WQLWhereFormat(new string[] { "Name" }, new string[] { Setting.CimInstanceProperties["ParentID"].Value.ToString() }, new string[] { "=" }, null);
+            CimInstance Vlan = CommonCode.First(WQLSelectQuery("IANet_VLAN", where));
+
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("SettingName", Setting.CimInstanceProperties["Caption"].Value.ToString(), CimFlags.In));
+
+            if (bCurrentValue)
+            {
+                long Value = Convert.ToInt64(Setting.CimInstanceProperties["CurrentValue"].Value);
+                Setting.CimInstanceProperties["CurrentValue"].Value = Value;
+                Params.Add(CimMethodParameter.Create("Value", Value, CimFlags.In));
+                return InvokeMethod(Vlan, "ValidateSetting", Params);
+            }
+            Params.Add(CimMethodParameter.Create("DisplayValue", Setting.CimInstanceProperties["DisplayValue"].Value, CimFlags.In));
+            return InvokeMethod(Vlan, "ValidateSettingEx", Params);
+        }
+
+        /* The VLANs are removed through the VLAN service of the first one's parent. */
+        public CimMethodResult ValidateRemoveVLANs(CimInstance Vlan, string[] VLANIDs)
+        {
+            string where = WQLWhereFormat(new string[] { "ParentId" }, new string[] { Vlan.CimInstanceProperties["ParentId"].Value.ToString() }, new string[] { "=" }, null);
+            CimInstance VlanService = CommonCode.First(WQLSelectQuery("IANet_802dot1QVLANService", where));
+
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("VLANNumbers", string.Join(",", VLANIDs), CimFlags.In));
+            return InvokeMethod(VlanService, "ValidateRemoveVLANs", Params);
+        }
+
+        /* -1 and null mean unchanged: the current values are sent. */
+        public CimMethodResult ValidateModifyVLAN(CimInstance Vlan, long NewVLANID, string NewVLANName)
+        {
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("VLANName", NewVLANName ?? Vlan.CimInstanceProperties["VLANName"].Value, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("VLANNumber", NewVLANID != -1 ? NewVLANID : Convert.ToInt64(Vlan.CimInstanceProperties["VLANNumber"].Value), CimFlags.In));
+            return InvokeMethod(Vlan, "ValidateUpdate", Params);
+        }
+        #endregion
     }
 }

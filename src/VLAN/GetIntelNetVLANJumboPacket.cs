@@ -6,7 +6,7 @@ using Microsoft.Management.Infrastructure;
 namespace Intel.PowerShell.Network.VLAN
 {
     [Cmdlet(VerbsCommon.Get, "IntelNetVLANJumboPacket", DefaultParameterSetName = "NameAndPass")]
-    public class GetIntelNetVLANJumboPacket : PSCmdlet
+    internal class GetIntelNetVLANJumboPacket : PSCmdlet
     {
         #region cmdlet Parameters
 

@@ -6,7 +6,7 @@ using Microsoft.Management.Infrastructure;
 namespace Intel.PowerShell.Network.VLAN
 {
     [Cmdlet(VerbsCommon.Set, "IntelNetVLANJumboPacket", DefaultParameterSetName = "NameAndPass")]
-    public class SetIntelNetVLANJumboPacket : PSCmdlet
+    internal class SetIntelNetVLANJumboPacket : PSCmdlet
     {
         #region cmdlet Parameters
         [Parameter(

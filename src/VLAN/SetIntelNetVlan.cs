@@ -6,7 +6,7 @@ using Microsoft.Management.Infrastructure;
 namespace Intel.PowerShell.Network.VLAN
 {
     [Cmdlet(VerbsCommon.Set, "IntelNetVLAN", DefaultParameterSetName = "NameAndPass")]
-    public class SetIntelNetVlan : PSCmdlet
+    internal class SetIntelNetVlan : PSCmdlet
     {
         #region cmdlet Parameters
         [Parameter(

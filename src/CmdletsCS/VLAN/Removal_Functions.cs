@@ -82,7 +82,8 @@ namespace Intel.Network.VLAN
             SetCommonVariables();
             if ((moInput_Parent != null) || (szInput_ParentName != null))
             {
-                RemoveVlanArray = IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs);
+                if (ParentList.Count != 0)
+                    RemoveVlanArray = IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs);
             }
 
             else

@@ -220,7 +220,8 @@ namespace Intel.Network.VLAN
             {
                 List<CimInstance>VlanList = new List<CimInstance>();
 
-                VlanList = IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs);
+                if (ParentList.Count != 0)
+                    VlanList = IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs);
 
                 foreach(CimInstance Vlan in VlanList)
                 {

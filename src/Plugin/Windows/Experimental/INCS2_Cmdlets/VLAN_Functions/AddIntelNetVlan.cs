@@ -12,7 +12,7 @@ namespace Intel.PowerShell.Network.VLAN
             DefaultParameterSetName = "ParentName", 
             SupportsShouldProcess = false, 
             ConfirmImpact = ConfirmImpact.None)]
-    public class AddIntelNetVlan : PSCmdlet
+    internal class AddIntelNetVlan : PSCmdlet
     {
         #region CMDLET Parameters
         #region NON-PIPED PARAMETER

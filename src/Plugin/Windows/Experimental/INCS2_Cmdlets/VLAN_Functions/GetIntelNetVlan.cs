@@ -12,7 +12,7 @@ namespace Intel.PowerShell.Network.VLAN
             DefaultParameterSetName = "NameAndPass", 
             SupportsShouldProcess = false, 
             ConfirmImpact = ConfirmImpact.None)]
-    public class GetIntelNetVlan : PSCmdlet
+    internal class GetIntelNetVlan : PSCmdlet
     {
         #region CMDLET Parameters
         #region NON-PIPED PARAMETER

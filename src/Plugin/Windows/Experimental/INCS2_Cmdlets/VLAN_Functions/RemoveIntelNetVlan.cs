@@ -12,7 +12,7 @@ namespace Intel.PowerShell.Network.VLAN
             DefaultParameterSetName = "ParentName", 
             SupportsShouldProcess = false, 
             ConfirmImpact = ConfirmImpact.None)]
-    public class RemoveIntelNetVlan : PSCmdlet
+    internal class RemoveIntelNetVlan : PSCmdlet
     {
         #region CMDLET Parameters
         #region PIPED PARAMETER
