@@ -136,7 +136,7 @@ namespace Intel.PowerShell.Network.DCB
                 // ##################################################
                 // # Capability Check
                 // ##################################################
-                if (!CommonCode.IsCapabilityPresent(Adapter, (UInt32)CommonCode.IntelNetAdapterCapability.FCoE))
+                if (!CommonCode.IsCapabilityPresent(Adapter, (Int32)CommonCode.IntelNetAdapterCapability.FCoE))
                 {
                     WriteError(new ErrorRecord(new Exception(OutputMessages.FCoERequired), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, Adapter));
                     continue;

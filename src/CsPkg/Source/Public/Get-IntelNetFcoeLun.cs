@@ -137,7 +137,7 @@ namespace Intel.PowerShell.Network.DCB
                 // ##################################################
                 // # Capability Check
                 // ##################################################
-                if (!CommonCode.IsCapabilityPresent(Adapter, (UInt32)CommonCode.IntelNetAdapterCapability.FCoE))
+                if (!CommonCode.IsCapabilityPresent(Adapter, (Int32)CommonCode.IntelNetAdapterCapability.FCoE))
                 {
                     if (szInput_Name != null || Input_Adapter != null)
                         WriteError(new ErrorRecord(new Exception(OutputMessages.FCoERequired), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, Adapter));
