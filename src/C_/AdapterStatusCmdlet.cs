@@ -12,6 +12,7 @@ namespace Intel.Network.Adapter
     public class GetIntelNetAdapterStatus : PSCmdlet
     {
         private List<CimInstance> AdapterList = new List<CimInstance>();
+        private List<CimInstance> ThirdPartyAdapterList = new List<CimInstance>();
         private IntelNetWMIQuery IntelNetQueryObject = null;
 
 
@@ -70,10 +71,8 @@ namespace Intel.Network.Adapter
         {
             SetCommonVariablesAndCheckForConflicts();
 
-            if (szInput_Status.ToUpper() == "FCOE")
+            if (szInput_Status.ToUpper() == "FCOE" && !CommonCode.FCoEInstallCheck())
             {
-                CommonCode.FCoEInstallCheck();
-
                 WriteWarning(OutputMessages.FCoEWarning);
             }
 
@@ -102,6 +101,8 @@ namespace Intel.Network.Adapter
             {
                 WriteWarning(OutputMessages.DCBNotInstalled);
             }
+
+            PowerShellCommonCode.DisplayThirdPartyMessage(ThirdPartyAdapterList, this, true);
         }
 
         protected void AdapterStatus(CimInstance Adapter)
@@ -273,6 +274,8 @@ namespace Intel.Network.Adapter
             List<Object> SafeModeAdapterList = new List<Object>();
 
             AdapterList = IntelNetQueryObject.GetAdapterObjects(true, InvalidAdapterList, szInput_Name, Input_Adapter);
+            ThirdPartyAdapterList.Clear();
+            AdapterList = PowerShellCommonCode.RemoveAndGetThirdPartyAdapters(AdapterList, ThirdPartyAdapterList);
 
             foreach (Object o in InvalidAdapterList)
             {

@@ -84,6 +84,129 @@ namespace Intel.Network
             }
             return Return;
         }
+
+        /// <summary>
+        /// The adapter's warning-state bits (Constants ADAPTER_WARN_*), only those of the given filter
+        /// (Constants NCS_WMI_FILTER_*), from the service's GetAdapterWarnings method.
+        /// </summary>
+        public ulong GetAdapterWarnings(CimInstance Adapter, int Filter)
+        {
+            CimInstance NetService = CommonCode.First(WQLSelectQuery("IANet_NetService"));
+
+            CimMethodParametersCollection MethodParams = new CimMethodParametersCollection();
+            MethodParams.Add(CimMethodParameter.Create("Adapter", Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), CimFlags.In));
+            MethodParams.Add(CimMethodParameter.Create("Filter", (uint)Filter, CimFlags.In));
+
+            CimMethodResult Result = InvokeMethod(NetService, "GetAdapterWarnings", MethodParams);
+            return Convert.ToUInt64(Result.OutParameters["Warnings"].Value);
+        }
+
+        /// <summary>
+        /// One row per VMQ virtual port, from the VMQ_* statistics among the adapter's settings.
+        /// </summary>
+        public List<VirtualizationStats> GetVMQvPorts(CimInstance[] AdapterSettings)
+        {
+            return GetvPorts(AdapterSettings, "VMQ", "VMQ", 0, GetSettingValues(AdapterSettings, "VMQ_CPUID"));
+        }
+
+        /// <summary>
+        /// One row per SR-IOV virtual port (the first entry, the physical function, left out), from the SRIOV_*
+        /// statistics among the adapter's settings.
+        /// </summary>
+        public List<VirtualizationStats> GetSRIOVvPorts(CimInstance[] AdapterSettings)
+        {
+            return GetvPorts(AdapterSettings, "SRIOV", "SR-IOV", 1, null);
+        }
+
+        /// <summary>
+        /// Rows from the settings Prefix_QueueID, Prefix_RxPackets and Prefix_TxPackets (parallel arrays, one entry per
+        /// virtual port) from index FirstPort on; CPUIDs null means virtual CPUs. The settings' Name is the adapter's.
+        /// </summary>
+        private static List<VirtualizationStats> GetvPorts(CimInstance[] AdapterSettings, string Prefix, string Type, int FirstPort, string[] CPUIDs)
+        {
+            List<VirtualizationStats> Out = new List<VirtualizationStats>();
+
+            string[] QueueIDs = GetSettingValues(AdapterSettings, Prefix + "_QueueID");
+            string[] RxPackets = GetSettingValues(AdapterSettings, Prefix + "_RxPackets");
+            string[] TxPackets = GetSettingValues(AdapterSettings, Prefix + "_TxPackets");
+            CimInstance AnySetting = CommonCode.First(AdapterSettings);
+
+            for (int i = FirstPort; i < QueueIDs.Length; i++)
+            {
+                VirtualizationStats Stats = new VirtualizationStats();
+
+                Stats.AdapterName = AnySetting.CimInstanceProperties["Name"].Value;
+                Stats.VportID = QueueIDs[i];
+                Stats.Type = QueueIDs[i].Equals("0") ? OutputMessages.Default : Type;
+                Stats.CPUID = CPUIDs == null ? "VCPU" : CPUIDs[i];
+                Stats.RxPackets = RxPackets[i];
+                Stats.TxPackets = TxPackets[i];
+
+                Out.Add(Stats);
+            }
+            return Out;
+        }
+
+        /// <summary>CurrentValues of the setting with this Caption (empty when there is none).</summary>
+        private static string[] GetSettingValues(CimInstance[] AdapterSettings, string Caption)
+        {
+            CimInstance Setting = CommonCode.First(CommonCode.GetObjectsByPropertyNameAndValue(AdapterSettings, "Caption", Caption));
+            return (Setting == null ? null : (string[])Setting.CimInstanceProperties["CurrentValues"].Value) ?? new string[0];
+        }
+
+        /// <summary>
+        /// The diagnostic tests associated with the adapter, those of the category given (TestCategoryId), or all of
+        /// them for 10 (All).
+        /// </summary>
+        public List<CimInstance> GetDiagnosticTests(CimInstance Adapter, int TestCategory)
+        {
+            List<CimInstance> Tests = new List<CimInstance>();
+
+            foreach (CimInstance Test in AssociationQuery(Adapter, "IANET_DIAGTEST"))
+            {
+                if (TestCategory == 10 || Test.CimInstanceProperties["TestCategoryId"].Value.ToString().Equals(TestCategory.ToString()))
+                {
+                    Tests.Add(Test);
+                }
+            }
+            return Tests;
+        }
+
+        /// <summary>
+        /// Runs the test on the adapter and returns its results.
+        /// </summary>
+        public CimInstance[] RunDiagnosticTest(CimInstance Adapter, CimInstance DiagTest)
+        {
+            CimMethodParametersCollection MethodParams = new CimMethodParametersCollection();
+            MethodParams.Add(CimMethodParameter.Create("SystemElement", Adapter, CimType.Reference, CimFlags.In));
+
+            InvokeMethod(DiagTest, "RunTest", MethodParams);
+
+            string where = WQLWhereFormat(new string[] { "DiagnosticName" }, new string[] { DiagTest.CimInstanceProperties["Name"].Value.ToString() }, new string[] { "=" });
+            CimInstance[] Results = WQLSelectQuery("IANET_DIAGRESULT", where);
+
+            foreach (CimInstance Result in Results)
+            {
+                // Remove carriage returns, not just new lines
+                string ExtendedResult = (string)Result.CimInstanceProperties["ExtendedResult"].Value;
+                if (ExtendedResult != null)
+                {
+                    Result.CimInstanceProperties["ExtendedResult"].Value = ExtendedResult.Replace("\\n", "");
+                }
+            }
+            return Results;
+        }
+
+        /// <summary>
+        /// Makes the adapter identify itself (LED blinking) for Seconds seconds; 0 stops it.
+        /// </summary>
+        public void BlinkLED(CimInstance Adapter, ushort Seconds)
+        {
+            CimMethodParametersCollection MethodParams = new CimMethodParametersCollection();
+            MethodParams.Add(CimMethodParameter.Create("nSeconds", Seconds, CimFlags.In));
+
+            InvokeMethod(Adapter, "IdentifyAdapter", MethodParams);
+        }
         #endregion
 
         #region Teams

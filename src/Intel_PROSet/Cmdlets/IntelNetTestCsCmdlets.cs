@@ -12,7 +12,7 @@ namespace Intel.PowerShell.Network.Adapter
     //This cmdlet uses CimInstance directly because Tests aren't specific to software features.
     #region CmdletTest
         [Cmdlet(VerbsDiagnostic.Test, "IntelNetIdentifyAdapter", DefaultParameterSetName = "NameAndPass", SupportsShouldProcess = false, ConfirmImpact = ConfirmImpact.None)]
-        public class TestIntelNetIdentifyAdapter : PSCmdlet
+        internal class TestIntelNetIdentifyAdapter : PSCmdlet
         {
             private CimInstance ciAdapter = null;
             private IntelNetWMIQuery IntelNetQueryObject = null;
@@ -122,7 +122,7 @@ namespace Intel.PowerShell.Network.Adapter
 
     #region CmdletTest
     [Cmdlet(VerbsCommon.Get, "IntelNetAdapterBandwidthPercentages", DefaultParameterSetName = "NameAndPass", SupportsShouldProcess = false, ConfirmImpact = ConfirmImpact.None)]
-    public class GetIntelNetAdapterBandwidthPercentages : PSCmdlet
+    internal class GetIntelNetAdapterBandwidthPercentages : PSCmdlet
     {
         private List<CimInstance> AdapterList = new List<CimInstance>();
         private List<Int16> PortDisplayList = new List<Int16>();
@@ -245,7 +245,7 @@ namespace Intel.PowerShell.Network.Adapter
 
     #region CmdletTest
     [Cmdlet(VerbsCommon.Set, "IntelNetAdapterMaximumBandwidthPercentage", DefaultParameterSetName = "NameAndPass", SupportsShouldProcess = false, ConfirmImpact = ConfirmImpact.None)]
-    public class SetIntelNetAdapterMaximumBandwidthPercentage : PSCmdlet
+    internal class SetIntelNetAdapterMaximumBandwidthPercentage : PSCmdlet
     {
         private List<CimInstance> AdapterList = new List<CimInstance>();
         private IntelNetWMIQuery IntelNetQueryObject = null;

@@ -21,7 +21,7 @@ namespace Intel.PowerShell.Network.Adapter
         DefaultParameterSetName = "NameAndPass",
         SupportsShouldProcess = false,
         ConfirmImpact = ConfirmImpact.None)]
-    public class GetIntelNetAdapterStatus : PSCmdlet
+    internal class GetIntelNetAdapterStatus : PSCmdlet
     {
         private List<CimInstance> AdapterList = new List<CimInstance>();
         private IntelNetWMIQuery IntelNetQueryObject = null;

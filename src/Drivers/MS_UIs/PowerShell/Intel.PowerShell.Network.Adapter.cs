@@ -10,7 +10,7 @@ namespace Intel.PowerShell.Network.Adapter
 {
 	#region Set-IntelNetAdapterMinimumBandwidthPercentage Implementation
 	[Cmdlet("Set", "IntelNetAdapterMinimumBandwidthPercentage", DefaultParameterSetName = "NameAndPass", SupportsShouldProcess = false, ConfirmImpact = ConfirmImpact.None)]
-	public class SetIntelNetAdapterMinimumBandwidthPercentage : PSCmdlet
+	internal class SetIntelNetAdapterMinimumBandwidthPercentage : PSCmdlet
 	{
 		#region Member Variables
 		CimInstance ciAdapter = null;
@@ -219,7 +219,7 @@ namespace Intel.PowerShell.Network.Adapter
 
 	#region Test-IntelNetDiagnostics Implementation
 	[Cmdlet("Test", "IntelNetDiagnostics", DefaultParameterSetName = "NameAndPass", SupportsShouldProcess = false, ConfirmImpact = ConfirmImpact.None)]
-	public class TestIntelNetDiagnostics : PSCmdlet
+	internal class TestIntelNetDiagnostics : PSCmdlet
 	{
 		private enum diagTests { Hardware = 1, Connection = 4, Cable = 2, All = 10 };
 
@@ -340,7 +340,7 @@ namespace Intel.PowerShell.Network.Adapter
 
 	#region Get-IntelNetIscsiBootCrashDump Implementation
 	[Cmdlet("Get", "IntelNetIscsiBootCrashDump", DefaultParameterSetName = "NameAndPass", SupportsShouldProcess = false, ConfirmImpact = ConfirmImpact.None)]
-	public class GetIntelNetIscsiBootCrashDump : PSCmdlet
+	internal class GetIntelNetIscsiBootCrashDump : PSCmdlet
 	{
 		protected override void BeginProcessing()
 		{
@@ -394,7 +394,7 @@ namespace Intel.PowerShell.Network.Adapter
 
 	#region Set-IntelNetIscsiBootCrashDump Implementation
 	[Cmdlet("Set", "IntelNetIscsiBootCrashDump", DefaultParameterSetName = "NameAndPass", SupportsShouldProcess = false, ConfirmImpact = ConfirmImpact.None)]
-	public class SetIntelNetIscsiBootCrashDump : PSCmdlet
+	internal class SetIntelNetIscsiBootCrashDump : PSCmdlet
 	{
 		#region Input Parameters
 		private bool bInput_Enable = false;
