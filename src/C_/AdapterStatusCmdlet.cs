@@ -12,7 +12,6 @@ namespace Intel.Network.Adapter
     public class GetIntelNetAdapterStatus : PSCmdlet
     {
         private List<CimInstance> AdapterList = new List<CimInstance>();
-        private List<CimInstance> ThirdPartyAdapterList = new List<CimInstance>();
         private IntelNetWMIQuery IntelNetQueryObject = null;
 
 
@@ -71,8 +70,10 @@ namespace Intel.Network.Adapter
         {
             SetCommonVariablesAndCheckForConflicts();
 
-            if (szInput_Status.ToUpper() == "FCOE" && !CommonCode.FCoEInstallCheck())
+            if (szInput_Status.ToUpper() == "FCOE")
             {
+                CommonCode.FCoEInstallCheck();
+
                 WriteWarning(OutputMessages.FCoEWarning);
             }
 
@@ -101,8 +102,6 @@ namespace Intel.Network.Adapter
             {
                 WriteWarning(OutputMessages.DCBNotInstalled);
             }
-
-            PowerShellCommonCode.DisplayThirdPartyMessage(ThirdPartyAdapterList, this, true);
         }
 
         protected void AdapterStatus(CimInstance Adapter)
@@ -274,8 +273,6 @@ namespace Intel.Network.Adapter
             List<Object> SafeModeAdapterList = new List<Object>();
 
             AdapterList = IntelNetQueryObject.GetAdapterObjects(true, InvalidAdapterList, szInput_Name, Input_Adapter);
-            ThirdPartyAdapterList.Clear();
-            AdapterList = PowerShellCommonCode.RemoveAndGetThirdPartyAdapters(AdapterList, ThirdPartyAdapterList);
 
             foreach (Object o in InvalidAdapterList)
             {

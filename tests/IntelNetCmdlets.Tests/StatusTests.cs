@@ -29,9 +29,9 @@ namespace IntelNetCmdlets.Tests
             {
                 Assert.Equal(new[] { "Intel(R) Ethernet Converged Network Adapter X710|10 Gb/s|Not supported",
                                      "Intel(R) Ethernet Converged Network Adapter X710 #2|10 Gb/s|Not supported",
-                                     "Intel(R) Ethernet Server Adapter I350-T2|1 Gb/s|Enabled" },
+                                     "Intel(R) Ethernet Server Adapter I350-T2|1 Gb/s|Enabled",
+                                     "Realtek PCIe GbE Family Controller|1 Gb/s|Not supported" },
                              Rows(ps, "Get-IntelNetAdapterStatus -Status General", "Name", "LinkStatus", "EEEString"));
-                Assert.Equal(new[] { NotIntel }, ps.Warnings);
 
                 Assert.Equal(new[] { "Intel(R) Ethernet Server Adapter I350-T2|The device is working properly" },
                              Rows(ps, "Get-IntelNetAdapterStatus -Status General -Name 'Ethernet 3'", "Name", "DeviceStatusString"));
@@ -46,7 +46,7 @@ namespace IntelNetCmdlets.Tests
             {
                 Assert.Equal(new[] { "Quality of Service|Enabled", "LLDP Agent|Enabled", "Quality of Service|Enabled", "LLDP Agent|Disabled" },
                              Rows(ps, "Get-IntelNetAdapterStatus -Status DCB", "DisplayName", "DisplayValue"));
-                Assert.Equal(new[] { "Ethernet 2: the LLDP agent is disabled, so DCB cannot exchange settings with the link partner.", NotIntel }, ps.Warnings);
+                Assert.Equal(new[] { "Ethernet 2: the LLDP agent is disabled, so DCB cannot exchange settings with the link partner." }, ps.Warnings);
                 Assert.Empty(ps.Errors);
 
                 Assert.Empty(ps.Run("Get-IntelNetAdapterStatus -Status DCB -Name 'Ethernet 3'"));
@@ -227,8 +227,6 @@ namespace IntelNetCmdlets.Tests
             using (PowerShellHost ps = new PowerShellHost())
             {
                 Assert.Empty(ps.Run("Get-IntelNetAdapterBandwidthPercentages -Name " + Realtek));
-                Assert.Equal(new[] { NotIntel }, ps.Warnings);
-                Assert.Empty(ps.Run("Get-IntelNetAdapterStatus -Status General -Name " + Realtek));
                 Assert.Equal(new[] { NotIntel }, ps.Warnings);
 
                 foreach (string script in new[] { "Set-IntelNetAdapterMaximumBandwidthPercentage -MaxBwPercent 50 -Name ",
