@@ -137,6 +137,166 @@ namespace Intel.Network
             }
             return Out;
         }
+
+        public CimMethodResult ValidateMembersAndModeOnNewTeam(CimInstance[] Adapters, string TeamMode)
+        {
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("NewAdapters", Adapters, CimType.ReferenceArray, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("NewTeamMode", TeamMode, CimFlags.In));
+            return InvokeMethod("IANet_TeamOfAdapters", "ValidateNewTeamMembersEx", Params, -1);
+        }
+
+        public CimMethodResult ValidateNewTeamName(string TeamName)
+        {
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("TeamName", TeamName, CimFlags.In));
+            return InvokeMethod("IANet_TeamOfAdapters", "ValidateTeamName", Params, -1);
+        }
+
+        public CimMethodResult ValidateTeamProfile(CimInstance[] Adapters, uint Profile)
+        {
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("Adapters", Adapters, CimType.ReferenceArray, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("PerformanceProfile", Profile, CimFlags.In));
+            return InvokeMethod(CommonCode.First(Adapters), "ValidateSettingOnNewTeamEx", Params, -1);
+        }
+
+        public CimInstance CreateTeam(CimInstance[] Adapters, string TeamMode, string TeamName, uint Profile)
+        {
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("Adapters", Adapters, CimType.ReferenceArray, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("TeamMode", TeamMode, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("TeamName", TeamName, CimFlags.In));
+            if (Profile != 0)
+            {
+                Params.Add(CimMethodParameter.Create("PerformanceProfile", Profile, CimFlags.In));
+            }
+            CimMethodResult Result = InvokeMethod("IANet_TeamOfAdapters", "CreateTeam2Ex", Params, -1);
+            return GetUpdatedObject((CimInstance)Result.OutParameters["TeamPath"].Value);
+        }
+
+        public CimMethodResult ValidateRemoveTeam(CimInstance Team)
+        {
+            return InvokeMethod(Team, "ValidateRemoveTeam", null, -1);
+        }
+
+        public void RemoveTeam(CimInstance Team)
+        {
+            // The team goes with its logical adapter
+            string where = WQLWhereFormat(new string[] { "DeviceID" }, new string[] { Team.CimInstanceProperties["Name"].Value.ToString() }, new string[] { "=" }, null);
+            RemoveObject(CommonCode.First(WQLSelectQuery("IANet_LogicalEthernetAdapter", where, -1)));
+        }
+
+        public CimInstance[] GetTeamSettings(CimInstance Team, string RegistryKeyword, string DisplayName)
+        {
+            string TeamId = Team.CimInstanceProperties["Name"].Value.ToString();
+            string where;
+            if (RegistryKeyword != null)
+            {
+                where = WQLWhereFormat(new string[] { "ParentId", "RegistryKeyword", "ExposeLevel" }, new string[] { TeamId, RegistryKeyword, "3" }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+            }
+            else if (DisplayName != null)
+            {
+                where = WQLWhereFormat(new string[] { "ParentId", "DisplayName", "ExposeLevel" }, new string[] { TeamId, DisplayName, "3" }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+            }
+            else
+            {
+                where = WQLWhereFormat(new string[] { "ParentId", "ExposeLevel" }, new string[] { TeamId, "3" }, new string[] { "=", "!=" }, new string[] { "AND" });
+            }
+            return WQLSelectQuery("IANet_TeamSetting", where, -1);
+        }
+
+        public CimMethodResult ValidateTeamSetting(CimInstance Setting, bool bCurrentValue, bool bSetOnNoError)
+        {
+            // The new value is already on the setting; SetValuesOnNoError 0 only validates it
+            string szValue = CommonCode.ValidateClass(Setting, "IANet_TeamSettingMultiString") ? "CurrentValues" : "CurrentValue";
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("CurrentValue", Setting.CimInstanceProperties[szValue].Value, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("DisplayValue", Setting.CimInstanceProperties["DisplayValue"].Value, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("SetValuesOnNoError", (uint)(bSetOnNoError ? 2 : 0), CimFlags.In));
+            return InvokeMethod(Setting, "ValidateAndSetSetting", Params);
+        }
+
+        public CimMethodResult ValidateAddTeamMembers(CimInstance Team, CimInstance[] Adapters)
+        {
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("Adapters", Adapters, CimType.ReferenceArray, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("TeamMode", Team.CimInstanceProperties["TeamMode"].Value, CimFlags.In));
+            return InvokeMethod(Team, "ValidateAddAdaptersEx", Params);
+        }
+
+        public CimInstance CreateTeamMember(CimInstance Team, CimInstance Adapter)
+        {
+            CimInstance Member = GetClassDefObj("IANet_TeamedMemberAdapter");
+            Member.CimInstanceProperties["GroupComponent"].Value = Team;
+            Member.CimInstanceProperties["PartComponent"].Value = Adapter;
+            CreateObject(Member);
+            return GetUpdatedObject(Team);
+        }
+
+        public CimInstance RemoveTeamMember(CimInstance Adapter)
+        {
+            CimInstance[] References = ReferencesQuery(Adapter, "IANet_TeamedMemberAdapter");
+            if (References.Length != 1)
+            {
+                return null;
+            }
+            CimInstance Removal = CommonCode.First(References);
+            RemoveObject(Removal);
+            return GetUpdatedObject((CimInstance)Removal.CimInstanceProperties["GroupComponent"].Value);
+        }
+
+        public CimMethodResult ValidateNewTeamMode(CimInstance Team, string TeamMode)
+        {
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("TeamMode", TeamMode, CimFlags.In));
+            return InvokeMethod(Team, "ValidateTeamModeEx", Params);
+        }
+
+        public CimMethodResult ValidateTeamPrimaries(CimInstance Team, CimInstance Primary, CimInstance Secondary)
+        {
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("PrimaryAdapter", Primary, CimType.Reference, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("SecondaryAdapter", Secondary, CimType.Reference, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("SetValuesOnNoError", (UInt32)0, CimFlags.In));
+            return InvokeMethod(Team, "ValidateAndSetAdapterPriority", Params);
+        }
+
+        public void SetTeamPrimaries(CimInstance Team, CimInstance Primary, CimInstance Secondary)
+        {
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            Params.Add(CimMethodParameter.Create("PrimaryAdapter", Primary, CimType.Reference, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("SecondaryAdapter", Secondary, CimType.Reference, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("SetValuesOnNoError", (UInt32)2, CimFlags.In));
+            InvokeMethod(Team, "ValidateAndSetAdapterPriority", Params);
+        }
+
+        public CimMethodResult ValidateRemovePriority(CimInstance Team, bool bRemovePrimary, bool bRemoveSecondary)
+        {
+            // Validate the priorities the team keeps: null for each one removed, the current adapter for each one kept
+            CimMethodParametersCollection Params = new CimMethodParametersCollection();
+            foreach (string Priority in new string[] { "PrimaryAdapter", "SecondaryAdapter" })
+            {
+                object Current = Team.CimInstanceProperties[Priority].Value;
+                CimInstance Kept = null;
+                if (Current != null && !(Priority == "PrimaryAdapter" ? bRemovePrimary : bRemoveSecondary))
+                {
+                    string where = WQLWhereFormat(new string[] { "Name" }, new string[] { Current.ToString() }, new string[] { "=" }, null);
+                    Kept = CommonCode.First(WQLSelectQuery("IANet_PhysicalEthernetAdapter", where, -1));
+                }
+                Params.Add(CimMethodParameter.Create(Priority, Kept, CimType.Reference, CimFlags.In));
+            }
+            Params.Add(CimMethodParameter.Create("SetValuesOnNoError", (UInt32)0, CimFlags.In));
+            return InvokeMethod(Team, "ValidateAndSetAdapterPriority", Params);
+        }
+
+        public void RemovePriority(CimInstance Adapter)
+        {
+            // AdapterFunction 0: no preferred priority
+            CimInstance Member = CommonCode.First(ReferencesQuery(Adapter, "IANet_TeamedMemberAdapter"));
+            Member.CimInstanceProperties["AdapterFunction"].Value = (UInt32)0;
+            SetObject(Member);
+        }
         #endregion
 
         #region Parent

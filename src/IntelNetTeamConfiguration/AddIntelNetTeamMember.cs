@@ -8,7 +8,7 @@ using Microsoft.Management.Infrastructure;
 namespace Intel.PowerShell.Network.Team
 {
     [Cmdlet(VerbsCommon.Add, "IntelNetTeamMember", DefaultParameterSetName = "AdapterName", SupportsShouldProcess = false, ConfirmImpact = ConfirmImpact.None)]
-    public class AddIntelNetTeamMember : PSCmdlet
+    internal class AddIntelNetTeamMember : PSCmdlet
     {
         private List<CimInstance> AdapterList = new List<CimInstance>();
         private CimInstance TeamDevice = null;

@@ -7,7 +7,7 @@ using Microsoft.Management.Infrastructure;
 namespace Intel.PowerShell.Network.Team
 {
     [Cmdlet(VerbsCommon.Remove, "IntelNetTeamMember", DefaultParameterSetName = "AdapterName", SupportsShouldProcess = false, ConfirmImpact = ConfirmImpact.None)]
-    public class RemoveIntelNetTeamMember : PSCmdlet
+    internal class RemoveIntelNetTeamMember : PSCmdlet
     {
         private List<CimInstance> AdapterList = new List<CimInstance>();
         private List<CimInstance> ModifiedTeamList = new List<CimInstance>();

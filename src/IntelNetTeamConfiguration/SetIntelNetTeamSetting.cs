@@ -8,7 +8,7 @@ using Microsoft.Management.Infrastructure;
 namespace Intel.PowerShell.Network.Team
 {
     [Cmdlet(VerbsCommon.Set, "IntelNetTeamSetting", DefaultParameterSetName = "NameAndPass", SupportsShouldProcess = false, ConfirmImpact = ConfirmImpact.None)]
-    public class SetIntelNetTeamSetting : PSCmdlet
+    internal class SetIntelNetTeamSetting : PSCmdlet
     {
         private object oNewSettingValue = null;
         private string szCurrentSetting = null;

@@ -96,6 +96,16 @@ namespace Microsoft.Management.Infrastructure
                 CimInstanceProperties.Add(CimProperty.Create(p.Name, null, p.CimType, p.Flags));
         }
 
+        /// <summary>A copy of another instance (same class, same property values).</summary>
+        public CimInstance(CimInstance cimInstanceToClone)
+        {
+            if (cimInstanceToClone == null) throw new ArgumentNullException(nameof(cimInstanceToClone));
+            CimClass = cimInstanceToClone.CimClass;
+            CimSystemProperties = cimInstanceToClone.CimSystemProperties;
+            foreach (CimProperty p in cimInstanceToClone.CimInstanceProperties)
+                CimInstanceProperties.Add(CimProperty.Create(p.Name, p.Value, p.CimType, p.Flags));
+        }
+
         /// <summary>A class-less instance the client builds itself (e.g. only key properties, to re-read it).</summary>
         public CimInstance(string className, string namespaceName)
         {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Management;
 using System.Management.Automation;
-using System.Runtime.Remoting;
 
 using Microsoft.Management.Infrastructure;
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Management.Automation;
 using Microsoft.Management.Infrastructure;
-using Intel.Network.TaskFramework;
-using Intel.Network.TaskFramework.WMI;
 
 namespace Intel.Network.Team
 {

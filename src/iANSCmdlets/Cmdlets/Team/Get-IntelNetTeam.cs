@@ -6,7 +6,7 @@ using Microsoft.Management.Infrastructure;
 
 namespace Intel.PowerShell.Network.Team {
     [Cmdlet(VerbsCommon.Get, "IntelNetTeam", DefaultParameterSetName="NameAndPass", SupportsShouldProcess=false,ConfirmImpact=ConfirmImpact.None)]
-    public class GetIntelNetTeam: PSCmdlet {
+    internal class GetIntelNetTeam: PSCmdlet {
         private CimInstance Input_Adapters = null;
         private string[] szInput_TeamName = null;
         private IntelNetWMIQuery IntelNetQueryObject = null;

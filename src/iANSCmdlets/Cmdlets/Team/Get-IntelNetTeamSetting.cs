@@ -7,7 +7,7 @@ using Microsoft.Management.Infrastructure;
 
 namespace Intel.PowerShell.Network.Team {
     [Cmdlet(VerbsCommon.Get, "IntelNetTeamSetting", DefaultParameterSetName = "NameAndPass", SupportsShouldProcess = false, ConfirmImpact = ConfirmImpact.None)]
-    public class GetIntelNetTeamSetting : PSCmdlet {
+    internal class GetIntelNetTeamSetting : PSCmdlet {
         private CimInstance[] Input_Piped_Teams;
 
         private IntelNetWMIQuery IntelNetQueryObject = null;

@@ -8,7 +8,7 @@ using Microsoft.Management.Infrastructure;
 
 namespace Intel.PowerShell.Network.Team {
     [Cmdlet(VerbsCommon.New, "IntelNetTeam", DefaultParameterSetName = "MemberName", SupportsShouldProcess = false, ConfirmImpact = ConfirmImpact.None)]
-    public class NewIntelNetTeam : PSCmdlet {
+    internal class NewIntelNetTeam : PSCmdlet {
 
         private CimMethodResult ValidationMethodResult = null;
         private CimInstance NewTeam = null;

@@ -7,7 +7,7 @@ using Microsoft.Management.Infrastructure;
 
 namespace Intel.PowerShell.Network.Team {
     [Cmdlet(VerbsCommon.Remove, "IntelNetTeam", DefaultParameterSetName = "TeamName", SupportsShouldProcess = false, ConfirmImpact = ConfirmImpact.None)]
-    public class RemoveIntelNetTeam : PSCmdlet {
+    internal class RemoveIntelNetTeam : PSCmdlet {
         private CimInstance[] Input_Piped_Teams;
 
         private List<CimInstance> TeamList = new List<CimInstance>();

@@ -12,7 +12,7 @@ namespace Intel.PowerShell.Network.Team
             DefaultParameterSetName = "NameAndPass", 
             SupportsShouldProcess = false, 
             ConfirmImpact = ConfirmImpact.None)]
-    public class SetIntelNetTeam : PSCmdlet
+    internal class SetIntelNetTeam : PSCmdlet
     {
         #region CMDLET Parameter
 
