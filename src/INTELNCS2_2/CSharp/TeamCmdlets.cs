@@ -573,7 +573,7 @@ namespace Intel.Network.Team
                     if (!CommonCode.ValidateSuperClass(SettingInstance, "IANet_TeamSetting"))
                     {
                         WriteError(new ErrorRecord(
-                            new Exception(string.Format(OutputMessages.FailedToSetSetting, SettingInstance.CimInstanceProperties["TeamName"].Value, SettingInstance.CimInstanceProperties["Name"].Value)),
+                            new Exception(string.Format(OutputMessages.FailedToSetSetting, SettingInstance.CimInstanceProperties["Caption"].Value, SettingInstance.CimInstanceProperties["Name"].Value)),
                             OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, Input_Piped_Settings));
                     }
                     else
