@@ -2,7 +2,7 @@ using Xunit;
 
 namespace IntelNetCmdlets.Tests
 {
-    // Get/Add/Remove/Set-IntelNetVLAN, Get/Set-IntelNetVLANJumboPacket on adapter parents.
+    // Get/Add/Remove/Set-IntelNetVLAN, Get/Set-IntelNetVLANJumboPacket on adapter and team parents.
     // The machine has one VLAN (100, on Ethernet 3); the tests add theirs on Ethernet 1 and remove them again.
     public class VlanTests
     {
@@ -30,6 +30,28 @@ namespace IntelNetCmdlets.Tests
                     Assert.Equal(new[] { "10", "20", "30" }, ps.Values(Mine, "VLANNumber"));
                 }
                 finally { RemoveMine(ps); }
+            }
+        }
+
+        [Fact]
+        public void VlansOnATeamAreMadeThroughItsVlanServiceAndGoWithTheTeam()
+        {
+            using (PowerShellHost ps = new PowerShellHost())
+            {
+                try
+                {
+                    ps.Run("New-IntelNetTeam -TeamMemberNames 'Ethernet 1','Ethernet 2' -TeamMode AdapterFaultTolerance -TeamName VT");
+                    Assert.Equal(new[] { "VLAN10", "VLAN20" }, ps.Values("Add-IntelNetVLAN -ParentName VT -VLANID 10,20", "VLANName"));
+                    Assert.Equal(new[] { "eleven" }, ps.Values("Set-IntelNetVLAN -ParentName VT -VLANID 10 -NewVLANID 11 -NewVLANName eleven", "VLANName"));
+                    Assert.Equal(new[] { "9014" }, ps.Values("Set-IntelNetVLANJumboPacket -ParentName VT -VLANID 11 -DisplayValue '9014 Bytes'", "CurrentValue"));
+                    ps.Run("Remove-IntelNetVLAN -ParentName VT -VLANID 11");
+                    Assert.Equal(new[] { "20" }, ps.Values("Get-IntelNetVLAN -ParentName VT", "VLANNumber"));
+                    Assert.Empty(ps.Errors);
+
+                    ps.Run("Remove-IntelNetTeam -TeamName VT");
+                    Assert.Equal(new[] { "100" }, ps.Values("Get-IntelNetVLAN", "VLANNumber"));
+                }
+                finally { ps.Run("Remove-IntelNetTeam -TeamName VT"); }
             }
         }
 
