@@ -1,5 +1,6 @@
 // Part of the stand-in for the Intel WMI provider: FCoE. Virtual ports of an FCoE HBA (IANet_FCoEHBA
-// CreateVirtualPort / DeleteVirtualPort) and the FCoE settings (IANet_FCoESetting ValidateAndSetSetting / SetDefault).
+// CreateVirtualPort / DeleteVirtualPort) and the FCoE settings (IANet_FCoESetting ValidateAndSetSetting; their
+// SetDefault and Put are those of every setting, in Settings.cs).
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -80,20 +81,6 @@ namespace HostStubs.Provider.Methods
                                                              : SettingRules.FromDisplay(s, call.In("DisplayValue"));
             SettingRules.Report(call, s, v);
             if (v.Error == null && Convert.ToUInt32(call.In("SetValuesOnNoError") ?? 0u) != 0) SettingRules.Store(s, v);
-        }
-
-        [WmiMethod("IANet_FCoESetting", "SetDefault")]
-        private static void SetDefault(MethodCall call)
-        {
-            StoredInstance s = call.Target;
-            if (SettingRules.DefaultOf(s) == null)
-            {
-                call.Message(MethodCall.Stop, SettingRules.NoDefault, $"The setting '{s.Text("DisplayName")}' has no default value.");
-                return;
-            }
-            SettingValue v = SettingRules.FromCurrent(s, SettingRules.DefaultOf(s));
-            SettingRules.Report(call, s, v);
-            if (v.Error == null) SettingRules.Store(s, v);
         }
     }
 }

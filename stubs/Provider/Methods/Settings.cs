@@ -1,6 +1,6 @@
 // Part of the stand-in for the Intel WMI provider: adapter settings (IANet_AdapterSetting and its Enum, Int,
-// String and MultiString subclasses): validating a new value, storing it, resetting to the default.
-// SettingRules works on any setting-like class, so team or VLAN settings can reuse it from their own handler file.
+// String and MultiString subclasses): validating a new value, storing it, resetting to the default. SetDefault and
+// Put serve every setting class (adapter, team, VLAN, FCoE); SettingRules serves their own validation methods.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -164,7 +164,7 @@ namespace HostStubs.Provider.Methods
             SettingRules.Report(call, s, SettingRules.FromDisplay(s, call.In("DisplayValue")));
         }
 
-        [WmiMethod("IANet_AdapterSetting", "SetDefault")]
+        [WmiMethod("IANet_Setting", "SetDefault")]
         private static void SetDefault(MethodCall call)
         {
             StoredInstance s = call.Target;
@@ -179,9 +179,9 @@ namespace HostStubs.Provider.Methods
             if (v.Error == null) SettingRules.Store(s, v);
         }
 
-        /// <summary>Put of a setting: the changed value (registry or display form) is checked and stored, the other
-        /// form derived from it; other properties are the provider's and stay as they are.</summary>
-        [WmiIntrinsic("IANet_AdapterSetting", Intrinsic.Modify)]
+        /// <summary>Put of a setting (adapter, team, VLAN or FCoE): the changed value (registry or display form) is
+        /// checked and stored, the other form derived from it; other properties are the provider's and stay as they are.</summary>
+        [WmiIntrinsic("IANet_Setting", Intrinsic.Modify)]
         private static void Modify(IntrinsicCall call)
         {
             SettingValue v = SettingRules.ClientChange(call.Stored, call.Client);

@@ -264,22 +264,5 @@ namespace HostStubs.Provider.Methods
             SettingRules.Report(call, call.Target, v);
             if (v.Error == null && Convert.ToUInt32(call.In("SetValuesOnNoError") ?? 0u) != 0) SettingRules.Store(call.Target, v);
         }
-
-        [WmiMethod("IANet_TeamSetting", "SetDefault")]
-        private static void SetDefault(MethodCall call)
-        {
-            SettingValue v = SettingRules.FromCurrent(call.Target, SettingRules.DefaultOf(call.Target));
-            SettingRules.Report(call, call.Target, v);
-            if (v.Error == null) SettingRules.Store(call.Target, v);
-        }
-
-        [WmiIntrinsic("IANet_TeamSetting", Intrinsic.Modify)]
-        private static void ModifySetting(IntrinsicCall call)
-        {
-            SettingValue v = SettingRules.ClientChange(call.Stored, call.Client);
-            if (v == null) return;
-            if (v.Error != null) throw new CimException(v.Error);
-            SettingRules.Store(call.Stored, v);
-        }
     }
 }

@@ -161,23 +161,5 @@ namespace HostStubs.Provider.Methods
             StoredInstance s = Setting(call);
             if (s != null) SettingRules.Report(call, s, SettingRules.FromDisplay(s, call.In("DisplayValue")));
         }
-
-        [WmiMethod("IANet_VLANSettingEnum", "SetDefault")]
-        private static void SetDefault(MethodCall call)
-        {
-            SettingValue v = SettingRules.FromCurrent(call.Target, SettingRules.DefaultOf(call.Target));
-            SettingRules.Report(call, call.Target, v);
-            if (v.Error == null) SettingRules.Store(call.Target, v);
-        }
-
-        /// <summary>Put of a VLAN setting: the changed value is checked and stored, the other form derived from it.</summary>
-        [WmiIntrinsic("IANet_VLANSettingEnum", Intrinsic.Modify)]
-        private static void ModifySetting(IntrinsicCall call)
-        {
-            SettingValue v = SettingRules.ClientChange(call.Stored, call.Client);
-            if (v == null) return;
-            if (v.Error != null) throw new CimException(v.Error);
-            SettingRules.Store(call.Stored, v);
-        }
     }
 }
