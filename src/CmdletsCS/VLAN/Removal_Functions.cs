@@ -83,7 +83,9 @@ namespace Intel.Network.VLAN
             if ((moInput_Parent != null) || (szInput_ParentName != null))
             {
                 if (ParentList.Count != 0)
+                {
                     RemoveVlanArray = IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs);
+                }
             }
 
             else

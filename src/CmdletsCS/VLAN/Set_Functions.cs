@@ -221,7 +221,9 @@ namespace Intel.Network.VLAN
                 List<CimInstance>VlanList = new List<CimInstance>();
 
                 if (ParentList.Count != 0)
+                {
                     VlanList = IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs);
+                }
 
                 foreach(CimInstance Vlan in VlanList)
                 {
