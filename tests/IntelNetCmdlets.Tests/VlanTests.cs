@@ -173,6 +173,7 @@ namespace IntelNetCmdlets.Tests
                     Assert.Equal(new[] { "The Parent object is not valid for this cmdlet." }, ps.Errors);
                     ps.Run("Remove-IntelNetVLAN -ParentName 'NoSuchParent' -VLANID 100");
                     Assert.Equal(new[] { "The Parent object is not valid for this cmdlet." }, ps.Errors);
+                    Assert.Empty(ps.Values("Get-IntelNetVLANJumboPacket -ParentName 'NoSuchParent'", "CurrentValue"));
 
                     Assert.Equal(new[] { "100", "100" }, ps.Values("Get-IntelNetVLAN", "VLANNumber"));
                     Assert.Equal(new[] { "9014", "1514" }, ps.Values("Get-IntelNetVLANJumboPacket", "CurrentValue"));

@@ -121,7 +121,10 @@ namespace Intel.Network.VLAN
 
             if((szInput_ParentName != null) ||((moInput_Parent != null)))
             {
-                VlanList = IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs);
+                if(ParentList.Count != 0)
+                {
+                    VlanList = IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs);
+                }
             }
             else if(Input_Piped_Vlans != null)
             {
