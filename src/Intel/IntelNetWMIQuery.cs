@@ -306,8 +306,13 @@ namespace Intel.Network
         public void RemoveTeam(CimInstance Team)
         {
             // The team goes with its logical adapter
+            RemoveObject(GetTeamLogicalAdapter(Team));
+        }
+
+        private CimInstance GetTeamLogicalAdapter(CimInstance Team)
+        {
             string where = WQLWhereFormat(new string[] { "DeviceID" }, new string[] { Team.CimInstanceProperties["Name"].Value.ToString() }, new string[] { "=" }, null);
-            RemoveObject(CommonCode.First(WQLSelectQuery("IANet_LogicalEthernetAdapter", where, -1)));
+            return CommonCode.First(WQLSelectQuery("IANet_LogicalEthernetAdapter", where));
         }
 
         public CimInstance[] GetTeamSettings(CimInstance Team, string RegistryKeyword, string DisplayName)
@@ -378,39 +383,41 @@ namespace Intel.Network
 
         public CimMethodResult ValidateTeamPrimaries(CimInstance Team, CimInstance Primary, CimInstance Secondary)
         {
-            CimMethodParametersCollection Params = new CimMethodParametersCollection();
-            Params.Add(CimMethodParameter.Create("PrimaryAdapter", Primary, CimType.Reference, CimFlags.In));
-            Params.Add(CimMethodParameter.Create("SecondaryAdapter", Secondary, CimType.Reference, CimFlags.In));
-            Params.Add(CimMethodParameter.Create("SetValuesOnNoError", (UInt32)0, CimFlags.In));
-            return InvokeMethod(Team, "ValidateAndSetAdapterPriority", Params);
+            return SetAdapterPriority(Team, Primary, Secondary, 0);
         }
 
         public void SetTeamPrimaries(CimInstance Team, CimInstance Primary, CimInstance Secondary)
         {
-            CimMethodParametersCollection Params = new CimMethodParametersCollection();
-            Params.Add(CimMethodParameter.Create("PrimaryAdapter", Primary, CimType.Reference, CimFlags.In));
-            Params.Add(CimMethodParameter.Create("SecondaryAdapter", Secondary, CimType.Reference, CimFlags.In));
-            Params.Add(CimMethodParameter.Create("SetValuesOnNoError", (UInt32)2, CimFlags.In));
-            InvokeMethod(Team, "ValidateAndSetAdapterPriority", Params);
+            SetAdapterPriority(Team, Primary, Secondary, 2);
         }
 
         public CimMethodResult ValidateRemovePriority(CimInstance Team, bool bRemovePrimary, bool bRemoveSecondary)
         {
             // Validate the priorities the team keeps: null for each one removed, the current adapter for each one kept
+            return SetAdapterPriority(Team, bRemovePrimary ? null : GetPriorityAdapter(Team, "PrimaryAdapter"),
+                                      bRemoveSecondary ? null : GetPriorityAdapter(Team, "SecondaryAdapter"), 0);
+        }
+
+        /* SetValuesOnNoError 0 only validates, 2 sets the priorities. */
+        private CimMethodResult SetAdapterPriority(CimInstance Team, CimInstance Primary, CimInstance Secondary, UInt32 SetValuesOnNoError)
+        {
             CimMethodParametersCollection Params = new CimMethodParametersCollection();
-            foreach (string Priority in new string[] { "PrimaryAdapter", "SecondaryAdapter" })
-            {
-                object Current = Team.CimInstanceProperties[Priority].Value;
-                CimInstance Kept = null;
-                if (Current != null && !(Priority == "PrimaryAdapter" ? bRemovePrimary : bRemoveSecondary))
-                {
-                    string where = WQLWhereFormat(new string[] { "Name" }, new string[] { Current.ToString() }, new string[] { "=" }, null);
-                    Kept = CommonCode.First(WQLSelectQuery("IANet_PhysicalEthernetAdapter", where, -1));
-                }
-                Params.Add(CimMethodParameter.Create(Priority, Kept, CimType.Reference, CimFlags.In));
-            }
-            Params.Add(CimMethodParameter.Create("SetValuesOnNoError", (UInt32)0, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("PrimaryAdapter", Primary, CimType.Reference, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("SecondaryAdapter", Secondary, CimType.Reference, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("SetValuesOnNoError", SetValuesOnNoError, CimFlags.In));
             return InvokeMethod(Team, "ValidateAndSetAdapterPriority", Params);
+        }
+
+        /* The adapter the team's PrimaryAdapter or SecondaryAdapter names, null when there is none. */
+        private CimInstance GetPriorityAdapter(CimInstance Team, string Priority)
+        {
+            object Current = Team.CimInstanceProperties[Priority].Value;
+            if (Current == null)
+            {
+                return null;
+            }
+            string where = WQLWhereFormat(new string[] { "Name" }, new string[] { Current.ToString() }, new string[] { "=" }, null);
+            return CommonCode.First(WQLSelectQuery("IANet_PhysicalEthernetAdapter", where, -1));
         }
 
         public void RemovePriority(CimInstance Adapter)
@@ -431,13 +438,10 @@ namespace Intel.Network
             {
                 foreach (string ParentName in szParentNameArray)
                 {
-                    string where = WQLWhereFormat(new string[] { "Name", "OriginalDisplayName" }, new string[] { ParentName, ParentName }, new string[] { "like", "like" }, new string[] { "OR" });
-                    CimInstance[] Adapters = GetPresentAdapters(where, null);
+                    List<CimInstance> Adapters = GetAdapterObjects(true, null, new string[] { ParentName });
+                    List<CimInstance> Teams = GetTeamObjects(true, null, new string[] { ParentName });
 
-                    where = WQLWhereFormat(new string[] { "TeamName", "Team" }, new string[] { ParentName, ParentName }, new string[] { "like", "Like" }, new string[] { "OR" });
-                    CimInstance[] Teams = WQLSelectQuery("IANet_TeamofAdapters", where);
-
-                    if (!bLimitErrors && Adapters.Length == 0 && Teams.Length == 0)
+                    if (!bLimitErrors && Adapters.Count == 0 && Teams.Count == 0)
                     {
                         InvalidObjects.Add(ParentName);
                     }
@@ -469,8 +473,7 @@ namespace Intel.Network
 
             if (CommonCode.ValidateClass(Parent, "IANet_TeamOfAdapters"))
             {
-                string where = WQLWhereFormat(new string[] { "DeviceID" }, new string[] { Parent.CimInstanceProperties["Name"].Value.ToString() }, new string[] { "=" }, null);
-                VlanParent = CommonCode.First(WQLSelectQuery("IANet_LogicalEthernetAdapter", where));
+                VlanParent = GetTeamLogicalAdapter(Parent);
             }
             return CommonCode.First(AssociationQuery(VlanParent, "IANet_802dot1QVLANService"));
         }
