@@ -19,13 +19,9 @@ namespace Microsoft.Management.Infrastructure
     {
         None = 0,
         Property = 0x4,
-        Reference = 0x40,
         Key = 0x1000,
         In = 0x2000,
         Out = 0x4000,
-        Static = 0x10000,
-        ReadOnly = 0x200000,
-        NullValue = 0x20000000,
     }
 
     /// <summary>Thrown for failed operations (unknown class or instance, bad query, ...).</summary>

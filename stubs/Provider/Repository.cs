@@ -122,8 +122,6 @@ namespace HostStubs.Provider
 
         // ---------------------------------------------------------------- lookups
 
-        public bool HasNamespace(string ns) => classes.ContainsKey(NormalizeNamespace(ns));
-
         public StoredClass FindClass(string ns, string name)
         {
             if (name != null && classes.TryGetValue(NormalizeNamespace(ns), out var nsClasses) && nsClasses.TryGetValue(name, out StoredClass c))
@@ -133,9 +131,6 @@ namespace HostStubs.Provider
 
         public StoredClass GetClass(string ns, string name)
             => FindClass(ns, name) ?? throw new CimException($"Invalid class: {name} (namespace {ns})");
-
-        public IEnumerable<StoredClass> Classes(string ns)
-            => classes.TryGetValue(NormalizeNamespace(ns), out var c) ? c.Values : Enumerable.Empty<StoredClass>();
 
         /// <summary>All stored instances of a namespace, in data file order.</summary>
         public List<StoredInstance> All(string ns)

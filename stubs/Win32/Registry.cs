@@ -64,7 +64,6 @@ namespace Microsoft.Win32
         }
 
         public string[] GetSubKeyNames() { lock (RegistryTree.Sync) return node.Children.Select(c => c.Name).ToArray(); }
-        public string[] GetValueNames() { lock (RegistryTree.Sync) return node.Values.Keys.ToArray(); }
 
         public object GetValue(string name) => GetValue(name, null);
 

@@ -8,14 +8,6 @@ namespace System.Security.Principal
     public enum WindowsBuiltInRole
     {
         Administrator = 544,
-        User = 545,
-        Guest = 546,
-        PowerUser = 547,
-        AccountOperator = 548,
-        SystemOperator = 549,
-        PrintOperator = 550,
-        BackupOperator = 551,
-        Replicator = 552,
     }
 
     public class WindowsIdentity : IDisposable
@@ -48,8 +40,8 @@ namespace System.Security.Principal
 
         public WindowsIdentity Identity { get; }
 
-        /// <summary>Administrator: running as root. The other roles: any user is a User; nothing else applies.</summary>
+        /// <summary>Administrator: running as root.</summary>
         public bool IsInRole(WindowsBuiltInRole role)
-            => role == WindowsBuiltInRole.Administrator ? Identity.IsRoot : role == WindowsBuiltInRole.User;
+            => role == WindowsBuiltInRole.Administrator && Identity.IsRoot;
     }
 }
