@@ -1,6 +1,6 @@
 // Part of the stand-in for the Intel WMI provider: FCoE. Virtual ports of an FCoE HBA (IANet_FCoEHBA
-// CreateVirtualPort / DeleteVirtualPort) and the FCoE settings (IANet_FCoESetting ValidateAndSetSetting; their
-// SetDefault and Put are those of every setting, in Settings.cs).
+// CreateVirtualPort / DeleteVirtualPort); the FCoE settings' ValidateAndSetSetting, SetDefault and Put are those
+// of every setting, in Settings.cs.
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -69,18 +69,6 @@ namespace HostStubs.Provider.Methods
                 call.Message(MethodCall.Stop, NoSuchPort, $"The adapter has no FCoE virtual port {wwpn}.");
             else
                 call.Repo.Remove(port);
-        }
-
-        /// <summary>Checks the new value (registry form if given, else display form) and stores it unless the client
-        /// only asks for validation (SetValuesOnNoError 0) or the value is refused.</summary>
-        [WmiMethod("IANet_FCoESetting", "ValidateAndSetSetting")]
-        private static void ValidateAndSetSetting(MethodCall call)
-        {
-            StoredInstance s = call.Target;
-            SettingValue v = call.In("CurrentValue") != null ? SettingRules.FromCurrent(s, call.In("CurrentValue"))
-                                                             : SettingRules.FromDisplay(s, call.In("DisplayValue"));
-            SettingRules.Report(call, s, v);
-            if (v.Error == null && Convert.ToUInt32(call.In("SetValuesOnNoError") ?? 0u) != 0) SettingRules.Store(s, v);
         }
     }
 }

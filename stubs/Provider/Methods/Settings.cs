@@ -1,6 +1,7 @@
 // Part of the stand-in for the Intel WMI provider: adapter settings (IANet_AdapterSetting and its Enum, Int,
 // String and MultiString subclasses): validating a new value, storing it, resetting to the default. SetDefault and
-// Put serve every setting class (adapter, team, VLAN, FCoE); SettingRules serves their own validation methods.
+// Put serve every setting class (adapter, team, VLAN, FCoE), ValidateAndSetSetting the team and FCoE settings;
+// SettingRules serves their own validation methods.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -133,12 +134,12 @@ namespace HostStubs.Provider.Methods
                     $"The change to '{Label(s)}' takes effect after the computer restarts.\n\nRestart the computer to apply it.");
         }
 
-        /// <summary>The value the client changed in its copy (registry form first, else display form); null if none.</summary>
-        public static SettingValue ClientChange(StoredInstance s, CimInstance client)
+        /// <summary>The value that differs from the stored one (registry form first, else display form); null if none.</summary>
+        public static SettingValue Change(StoredInstance s, object current, object display)
         {
-            object cur = CimValues.Unwrap(client.CimInstanceProperties[CurrentProperty(s)]?.Value);
+            object cur = CimValues.Unwrap(current);
             if (cur != null && CimValues.Text(cur) != s.Text(CurrentProperty(s))) return FromCurrent(s, cur);
-            object shown = CimValues.Unwrap(client.CimInstanceProperties["DisplayValue"]?.Value);
+            object shown = CimValues.Unwrap(display);
             if (shown != null && CimValues.Text(shown) != s.Text("DisplayValue")) return FromDisplay(s, shown);
             return null;
         }
@@ -179,12 +180,24 @@ namespace HostStubs.Provider.Methods
             if (v.Error == null) SettingRules.Store(s, v);
         }
 
+        /// <summary>Team and FCoE settings: checks the new value (registry form first, else display form; none: the stored
+        /// value) and stores it unless the client only asks for validation (SetValuesOnNoError 0) or the value is refused.</summary>
+        [WmiMethod("IANet_Setting", "ValidateAndSetSetting")]
+        private static void ValidateAndSetSetting(MethodCall call)
+        {
+            StoredInstance s = call.Target;
+            SettingValue v = SettingRules.Change(s, call.In("CurrentValue"), call.In("DisplayValue")) ?? SettingRules.FromCurrent(s, s[SettingRules.CurrentProperty(s)]);
+            SettingRules.Report(call, s, v);
+            if (v.Error == null && Convert.ToUInt32(call.In("SetValuesOnNoError") ?? 0u) != 0) SettingRules.Store(s, v);
+        }
+
         /// <summary>Put of a setting (adapter, team, VLAN or FCoE): the changed value (registry or display form) is
         /// checked and stored, the other form derived from it; other properties are the provider's and stay as they are.</summary>
         [WmiIntrinsic("IANet_Setting", Intrinsic.Modify)]
         private static void Modify(IntrinsicCall call)
         {
-            SettingValue v = SettingRules.ClientChange(call.Stored, call.Client);
+            SettingValue v = SettingRules.Change(call.Stored, call.Client.CimInstanceProperties[SettingRules.CurrentProperty(call.Stored)]?.Value,
+                                                 call.Client.CimInstanceProperties["DisplayValue"]?.Value);
             if (v == null) return;
             if (v.Error != null) throw new CimException(v.Error);
             SettingRules.Store(call.Stored, v);

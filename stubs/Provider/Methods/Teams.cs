@@ -1,7 +1,7 @@
 // Part of the stand-in for the Intel WMI provider: ANS teams. IANet_TeamOfAdapters (checking and creating teams,
 // members, mode and adapter priorities), IANet_TeamedMemberAdapter (members added and removed), the team's
-// IANet_LogicalEthernetAdapter (deleting it removes the team and everything that belongs to it) and the team
-// settings (IANet_TeamSetting and its subclasses). Adapter priorities: AdapterFunction of a member is
+// IANet_LogicalEthernetAdapter (deleting it removes the team and everything that belongs to it); the team
+// settings are served in Settings.cs. Adapter priorities: AdapterFunction of a member is
 // 0 no preference, 1 primary, 2 secondary; the team's PrimaryAdapter / SecondaryAdapter hold those adapters' names.
 using System;
 using System.Collections.Generic;
@@ -243,26 +243,6 @@ namespace HostStubs.Provider.Methods
                     if (child.Text("Name") != "" && child.Text("Name") != parent) parents.Enqueue(child.Text("Name"));
                 }
             }
-        }
-
-        // ---------------------------------------------------------------- team settings
-
-        /// <summary>The proposed value: CurrentValue if it differs from the stored one, else DisplayValue, else the stored value.</summary>
-        private static SettingValue Proposed(MethodCall call, StoredInstance s)
-        {
-            object cur = CimValues.Unwrap(call.In("CurrentValue"));
-            if (cur != null && CimValues.Text(cur) != s.Text(SettingRules.CurrentProperty(s))) return SettingRules.FromCurrent(s, cur);
-            object shown = CimValues.Unwrap(call.In("DisplayValue"));
-            if (shown != null && CimValues.Text(shown) != s.Text("DisplayValue")) return SettingRules.FromDisplay(s, shown);
-            return SettingRules.FromCurrent(s, s[SettingRules.CurrentProperty(s)]);
-        }
-
-        [WmiMethod("IANet_TeamSetting", "ValidateAndSetSetting")]
-        private static void ValidateAndSetSetting(MethodCall call)
-        {
-            SettingValue v = Proposed(call, call.Target);
-            SettingRules.Report(call, call.Target, v);
-            if (v.Error == null && Convert.ToUInt32(call.In("SetValuesOnNoError") ?? 0u) != 0) SettingRules.Store(call.Target, v);
         }
     }
 }
