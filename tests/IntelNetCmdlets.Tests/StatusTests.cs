@@ -191,7 +191,7 @@ namespace IntelNetCmdlets.Tests
         }
 
         [Fact]
-        public void IdentifyRefusesSecondsOutOfRangeAndAdaptersWithoutIdentify()
+        public void IdentifyRefusesSecondsOutOfRangeUnknownNamesAndAdaptersWithoutIdentify()
         {
             using (PowerShellHost ps = new PowerShellHost())
             {
@@ -202,6 +202,9 @@ namespace IntelNetCmdlets.Tests
                 }
                 ps.Run("Get-IntelNetAdapter -Name 'Ethernet 2' | Test-IntelNetIdentifyAdapter -Seconds 1");
                 Assert.Equal(new[] { "The adapter does not support this test." }, ps.Errors);
+
+                ps.Run("Test-IntelNetIdentifyAdapter -Name 'NoSuchAdapter' -Seconds 1");
+                Assert.Equal(new[] { "No adapter matches the given name." }, ps.Errors);
             }
         }
 

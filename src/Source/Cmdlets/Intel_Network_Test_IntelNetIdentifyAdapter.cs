@@ -133,7 +133,7 @@ namespace Intel.Network.Adapter
 
             //Use our common code to create our CimInstance from our input
             Object ObjectIDForError = null;
-            ciAdapter = IntelNetQueryObject.GetAdapterObject(true, ObjectIDForError, szInput_Name, Input_Piped_Adapters);
+            ciAdapter = IntelNetQueryObject.GetAdapterObject(false, ObjectIDForError, szInput_Name, Input_Piped_Adapters);
 
             #region THirdParty Adapter Check
             //Next do we need to handle Non-Intel adapters?
@@ -194,6 +194,9 @@ namespace Intel.Network.Adapter
             {
                 EvalThirdParty.Remove(ciLoopAdapter);
             }
+
+            if (EvalThirdParty.Count == 0)
+                ciAdapter = null;
             #endregion
 
         }

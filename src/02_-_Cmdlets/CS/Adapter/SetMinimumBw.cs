@@ -312,6 +312,9 @@ namespace Intel.Network.Adapter
                 {
                     Adapters.Remove(iAdapter);
                 }
+
+                if (Adapters.Count == 0)
+                    ciAdapter = null;
             }
             #endregion
         }
