@@ -196,7 +196,7 @@ namespace Intel.PowerShell.Network.VLAN
             VlanList.Clear();
             ParentList = IntelNetQueryObject.GetParentObject(this, false, szInput_ParentName, moInput_Parent);
 
-            if (ParentList.Count != 0)
+            if (ParentList.Count != 0 || Input_Piped_Vlans != null)
             { 
                 if (szInput_ParentName != null || moInput_Parent != null)
                 {
