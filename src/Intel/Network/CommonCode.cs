@@ -157,8 +157,8 @@ namespace Intel.Network
 
             if (List != null)
             {
-                IEnumerator<T> newList = List.GetEnumerator();
-                if (newList.MoveNext() == false)
+                IEnumerator<T> enumerator = List.GetEnumerator();
+                if (enumerator.MoveNext() == false)
                 {
                     bIsEmpty = true;
                 }
@@ -250,15 +250,15 @@ namespace Intel.Network
             foreach (CimInstance CurMessage in oWarnings)
             {
                 string ErrorCode = CurMessage.CimInstanceProperties["ErrorCode"].Value.ToString();
-                if (ErrorCode.Equals(872415240.ToString()) ||
-                    ErrorCode.Equals(872415455.ToString()) ||
-                    ErrorCode.Equals(822083808.ToString()) ||
-                    ErrorCode.Equals(872415454.ToString()) ||
-                    ErrorCode.Equals(872415465.ToString()) ||
-                    ErrorCode.Equals(603980019.ToString()) ||
-                    ErrorCode.Equals(603980022.ToString()) ||
-                    ErrorCode.Equals(603980021.ToString()) ||
-                    ErrorCode.Equals(603980024.ToString()))
+                if (ErrorCode.Equals(Constants.DMIX_MESSAGE_REBOOT_GENERIC.ToString()) ||
+                    ErrorCode.Equals(Constants.DMIX_MESSAGE_REBOOT_SRIOV.ToString()) ||
+                    ErrorCode.Equals(Constants.DMIX_MESSAGE_TEAMING_IWARP_NOT_COMPATIBLE.ToString()) ||
+                    ErrorCode.Equals(Constants.DMIX_MESSAGE_PREFERRED_NUMA_NODE_SETTING.ToString()) ||
+                    ErrorCode.Equals(Constants.DMIX_MESSAGE_NETWORK_DIRECT_DISABLED.ToString()) ||
+                    ErrorCode.Equals(Constants.DMIX_MESSAGE_SETTING_DUPLICATE_ENTRY.ToString()) ||
+                    ErrorCode.Equals(Constants.DMIX_MESSAGE_RDMA_PERFORMANCE_WARN.ToString()) ||
+                    ErrorCode.Equals(Constants.DMIX_MESSAGE_MAXVF_UPDATED.ToString()) ||
+                    ErrorCode.Equals(Constants.DMIX_MESSAGE_SELECTIVE_SUSPEND_WARN.ToString()))
                 {
                     string CurMessageText = CurMessage.CimInstanceProperties["MessageText"].Value?.ToString();
 
@@ -269,9 +269,9 @@ namespace Intel.Network
 
                     // Cleanup warning so the question portion isn't included.
                     int IndexOfCutoff = CurMessageText.IndexOf("\n\n");
-                    if (ErrorCode.Equals(872415454.ToString()) ||
-                        ErrorCode.Equals(822083808.ToString()) ||
-                        ErrorCode.Equals(603980021.ToString()))
+                    if (ErrorCode.Equals(Constants.DMIX_MESSAGE_PREFERRED_NUMA_NODE_SETTING.ToString()) ||
+                        ErrorCode.Equals(Constants.DMIX_MESSAGE_TEAMING_IWARP_NOT_COMPATIBLE.ToString()) ||
+                        ErrorCode.Equals(Constants.DMIX_MESSAGE_MAXVF_UPDATED.ToString()))
                     {
                         // For these warnings the question starts with "Do" or "Would"
                         IndexOfCutoff = CurMessageText.IndexOf("Do") == -1 ? CurMessageText.IndexOf("Would") : CurMessageText.IndexOf("Do");
@@ -306,7 +306,7 @@ namespace Intel.Network
             foreach (CimInstance CurMessage in oWarnings)
             {
                 string ErrorCode = CurMessage.CimInstanceProperties["ErrorCode"].Value.ToString();
-                if (ErrorCode.Equals(872415409.ToString()))
+                if (ErrorCode.Equals(Constants.DMIX_MESSAGE_SETTING_UNCHANGED.ToString()))
                 {
                     settingUnchanged = true;
                 }
@@ -324,8 +324,7 @@ namespace Intel.Network
         public static bool IsDebuggingEnabled(String DebugName, int DebugValue)
         {
             TraceObj trace = new TraceObj();
-            bool bPrint = false;
-            return bPrint;
+            return false;
         }
 
         /// <summary>
@@ -722,9 +721,7 @@ namespace Intel.Network
         /// <returns></returns>
         private static bool IsServerOS()
         {
-            OSVersion CurrentOSVersion;
-            CurrentOSVersion = CommonCode.GetOSVersion();
-            switch (CurrentOSVersion)
+            switch (CommonCode.GetOSVersion())
             {
                 case OSVersion.Win2k8r2:
                 case OSVersion.Win2k12:
@@ -806,8 +803,8 @@ namespace Intel.Network
         {
             if (ciAdapter != null)
             {
-                List<ushort> ae = new List<ushort>((ushort[])ciAdapter.CimInstanceProperties["Capabilities"].Value);
-                return ae.Contains((ushort)iCapability);
+                List<ushort> capabilities = new List<ushort>((ushort[])ciAdapter.CimInstanceProperties["Capabilities"].Value);
+                return capabilities.Contains((ushort)iCapability);
             }
             else
                 return false;
@@ -844,7 +841,7 @@ namespace Intel.Network
                         methodParams.Add(CimMethodParameter.Create("Adapter", Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), CimFlags.In));
                         CimMethodResult GetAdapterStateResult = IntelNetQueryObject.InvokeMethod(NetService, "GetAdapterState", methodParams, -1);
                         long state = (long)GetAdapterStateResult.OutParameters["State"].Value;
-                        if (state == 3)
+                        if (state == Constants.NCS_ADAPTER_STATE_RECOVERY_MODE)
                         {
                             ErrorObjects.Add(Adapter);
                             AdapterList.Remove(Adapter);

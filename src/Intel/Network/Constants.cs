@@ -52,7 +52,7 @@ namespace Intel.Network
         public const string NCS2_MICROSOFT_ISCSI_PARAMETERS = "Parameters";
         public const string NCS2_MICROSOFT_ISCSI_CRASH_DUMP = "DumpMiniPort";
         public const string NCS2_MICROSOFT_ISCSI_DRIVER_DESC = "MatchingDeviceId";
-        public const string NCS2_MICROSOFT_ISCSI_DRIVER_DESC_VALUE = "root" + @"\" + @"iscsiprt";
+        public const string NCS2_MICROSOFT_ISCSI_DRIVER_DESC_VALUE = @"root\iscsiprt";
         public const string NCS2_ISCSI_CRASH_DUMP_DRIVER = "iSCSDump.sys";
 
         //DCB

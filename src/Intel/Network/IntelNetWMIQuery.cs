@@ -321,27 +321,27 @@ namespace Intel.Network
             string where;
             if (RegistryKeyword != null)
             {
-                where = WQLWhereFormat(new string[] { "ParentId", "RegistryKeyword", "ExposeLevel" }, new string[] { TeamId, RegistryKeyword, "3" }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                where = WQLWhereFormat(new string[] { "ParentId", "RegistryKeyword", "ExposeLevel" }, new string[] { TeamId, RegistryKeyword, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
             }
             else if (DisplayName != null)
             {
-                where = WQLWhereFormat(new string[] { "ParentId", "DisplayName", "ExposeLevel" }, new string[] { TeamId, DisplayName, "3" }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                where = WQLWhereFormat(new string[] { "ParentId", "DisplayName", "ExposeLevel" }, new string[] { TeamId, DisplayName, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
             }
             else
             {
-                where = WQLWhereFormat(new string[] { "ParentId", "ExposeLevel" }, new string[] { TeamId, "3" }, new string[] { "=", "!=" }, new string[] { "AND" });
+                where = WQLWhereFormat(new string[] { "ParentId", "ExposeLevel" }, new string[] { TeamId, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "!=" }, new string[] { "AND" });
             }
             return WQLSelectQuery("IANet_TeamSetting", where, -1);
         }
 
         public CimMethodResult ValidateTeamSetting(CimInstance Setting, bool bCurrentValue, bool bSetOnNoError)
         {
-            // The new value is already on the setting; SetValuesOnNoError 0 only validates it
-            string szValue = CommonCode.ValidateClass(Setting, "IANet_TeamSettingMultiString") ? "CurrentValues" : "CurrentValue";
+            // The new value is already on the setting; VALIDATE_ONLY only validates it
+            string szValueProperty = CommonCode.ValidateClass(Setting, "IANet_TeamSettingMultiString") ? "CurrentValues" : "CurrentValue";
             CimMethodParametersCollection Params = new CimMethodParametersCollection();
-            Params.Add(CimMethodParameter.Create("CurrentValue", Setting.CimInstanceProperties[szValue].Value, CimFlags.In));
+            Params.Add(CimMethodParameter.Create("CurrentValue", Setting.CimInstanceProperties[szValueProperty].Value, CimFlags.In));
             Params.Add(CimMethodParameter.Create("DisplayValue", Setting.CimInstanceProperties["DisplayValue"].Value, CimFlags.In));
-            Params.Add(CimMethodParameter.Create("SetValuesOnNoError", (uint)(bSetOnNoError ? 2 : 0), CimFlags.In));
+            Params.Add(CimMethodParameter.Create("SetValuesOnNoError", bSetOnNoError ? Constants.SET_IGNORE_WARNINGS : Constants.VALIDATE_ONLY, CimFlags.In));
             return InvokeMethod(Setting, "ValidateAndSetSetting", Params);
         }
 
@@ -383,22 +383,22 @@ namespace Intel.Network
 
         public CimMethodResult ValidateTeamPrimaries(CimInstance Team, CimInstance Primary, CimInstance Secondary)
         {
-            return SetAdapterPriority(Team, Primary, Secondary, 0);
+            return SetAdapterPriority(Team, Primary, Secondary, Constants.VALIDATE_ONLY);
         }
 
         public void SetTeamPrimaries(CimInstance Team, CimInstance Primary, CimInstance Secondary)
         {
-            SetAdapterPriority(Team, Primary, Secondary, 2);
+            SetAdapterPriority(Team, Primary, Secondary, Constants.SET_IGNORE_WARNINGS);
         }
 
         public CimMethodResult ValidateRemovePriority(CimInstance Team, bool bRemovePrimary, bool bRemoveSecondary)
         {
             // Validate the priorities the team keeps: null for each one removed, the current adapter for each one kept
             return SetAdapterPriority(Team, bRemovePrimary ? null : GetPriorityAdapter(Team, "PrimaryAdapter"),
-                                      bRemoveSecondary ? null : GetPriorityAdapter(Team, "SecondaryAdapter"), 0);
+                                      bRemoveSecondary ? null : GetPriorityAdapter(Team, "SecondaryAdapter"), Constants.VALIDATE_ONLY);
         }
 
-        /* SetValuesOnNoError 0 only validates, 2 sets the priorities. */
+        /* VALIDATE_ONLY only validates, SET_IGNORE_WARNINGS sets the priorities. */
         private CimMethodResult SetAdapterPriority(CimInstance Team, CimInstance Primary, CimInstance Secondary, UInt32 SetValuesOnNoError)
         {
             CimMethodParametersCollection Params = new CimMethodParametersCollection();
@@ -508,7 +508,7 @@ namespace Intel.Network
         public CimInstance[] GetVlanSettings(CimInstance Vlan)
         {
             string where = WQLWhereFormat(new string[] { "ParentId", "Caption", "ExposeLevel" },
-                                          new string[] { Vlan.CimInstanceProperties["Name"].Value.ToString(), "*JumboPacket", "3" },
+                                          new string[] { Vlan.CimInstanceProperties["Name"].Value.ToString(), "*JumboPacket", Constants.HIDDEN_SETTING.ToString() },
                                           new string[] { "=", "=", "!=" },
                                           new string[] { "AND", "AND" });
             return WQLSelectQuery("IANet_VLANSettingEnum", where);

@@ -64,12 +64,12 @@ namespace Intel.Network.Adapter
                 CimMethodParametersCollection inParams = null;
                 try
                 {
-                    CimInstance AdapterUsingNetCmdlets = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_NetService", null, -1));  // Grabbing the first service object - the method to retrieve partitions can be static, so using the first object we have works.
+                    CimInstance NetService = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_NetService", null, -1));  // Grabbing the first service object - the method to retrieve partitions can be static, so using the first object we have works.
 
                     inParams = new CimMethodParametersCollection();
                     inParams.Add(CimMethodParameter.Create("szDeviceID", CurrentPort.CimInstanceProperties["DeviceID"].Value, CimFlags.In)); // This will give us the port device GUID of the xfd object we want
 
-                    CimMethodResult AdapterBandwidthInfo = IntelNetQueryObject.InvokeMethod(AdapterUsingNetCmdlets, "GetPartitionsForPort", inParams, -1);
+                    CimMethodResult AdapterBandwidthInfo = IntelNetQueryObject.InvokeMethod(NetService, "GetPartitionsForPort", inParams, -1);
 
                     // now we have the map to which partition id's are on which ports, but we want the bandwidthnfo as well.
                     //
@@ -158,24 +158,23 @@ namespace Intel.Network.Adapter
             // Check some properties of the devices we have received in order to validate them for the current operation and report the ones that are invalid
             foreach (CimInstance CurrentPort in AdapterList)
             {
-                long AdapterState = 0;
-                AdapterState = CommonCode.GetAdapterStateBitmask(IntelNetQueryObject, CurrentPort);
+                long AdapterState = CommonCode.GetAdapterStateBitmask(IntelNetQueryObject, CurrentPort);
 
                 // check if adapter is in recovery mode
-                if ((AdapterState & 0x01) == 0x01)
+                if ((AdapterState & Constants.NCS_ADAPTER_STATE_RECOVERY_MODE_BIT) == Constants.NCS_ADAPTER_STATE_RECOVERY_MODE_BIT)
                 {
                     AdaptersInRecovery.Add(CurrentPort);
                     WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.DeviceInRecoveryMode, CurrentPort.CimInstanceProperties["Name"].Value.ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, CurrentPort));
                 }
                 else
                 {
-                    if ((AdapterState & 0x02) == 0x02)
+                    if ((AdapterState & Constants.NCS_ADAPTER_STATE_ROLLBACK_MODE_BIT) == Constants.NCS_ADAPTER_STATE_ROLLBACK_MODE_BIT)
                     {    // check if adapter is in rollback mode
                         WriteWarning(OutputMessages.DeviceInRollbackMode);
                     }
 
                     // check if adapter is in safe mode
-                    if ((AdapterState & 0x04) == 0x04)
+                    if ((AdapterState & Constants.NCS_ADAPTER_STATE_SAFE_MODE_BIT) == Constants.NCS_ADAPTER_STATE_SAFE_MODE_BIT)
                     {
                         AdaptersInSafeModeSystem.Add(CurrentPort);
                         WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.DeviceInSafeMode, CurrentPort.CimInstanceProperties["Name"].Value.ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, CurrentPort));
@@ -250,12 +249,12 @@ namespace Intel.Network.Adapter
                 CimMethodParametersCollection inParams = null;
                 try
                 {
-                    CimInstance AdapterUsingNetCmdlets = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_NetService", null, -1));  // Grabbing the first service object - the method to retrieve partitions can be static, so using the first object we have works.
+                    CimInstance NetService = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_NetService", null, -1));  // Grabbing the first service object - the method to retrieve partitions can be static, so using the first object we have works.
 
                     inParams = new CimMethodParametersCollection();
                     inParams.Add(CimMethodParameter.Create("szDeviceID", CurrentPort.CimInstanceProperties["DeviceID"].Value, CimFlags.In)); // This will give us the port device GUID of the xfd object we want
 
-                    CimMethodResult AdapterBandwidthInfo = IntelNetQueryObject.InvokeMethod(AdapterUsingNetCmdlets, "GetPartitionsForPort", inParams, -1);
+                    CimMethodResult AdapterBandwidthInfo = IntelNetQueryObject.InvokeMethod(NetService, "GetPartitionsForPort", inParams, -1);
 
                     // now we have the map to which partition id's are on which ports, but we want the bandwidthnfo as well.
                     //
@@ -281,9 +280,9 @@ namespace Intel.Network.Adapter
                     inParams.Dispose();
                     inParams = new CimMethodParametersCollection();                    
                     inParams.Add(CimMethodParameter.Create("partitions", AdapterPartitionList, CimType.InstanceArray, CimFlags.In));
-                    inParams.Add(CimMethodParameter.Create("SetValuesOnNoError", 2u, CimFlags.In));
+                    inParams.Add(CimMethodParameter.Create("SetValuesOnNoError", Constants.SET_IGNORE_WARNINGS, CimFlags.In));
 
-                    AdapterBandwidthInfo = IntelNetQueryObject.InvokeMethod(AdapterUsingNetCmdlets, "ValidateAndSetBandwidthsForPort", inParams, -1);
+                    AdapterBandwidthInfo = IntelNetQueryObject.InvokeMethod(NetService, "ValidateAndSetBandwidthsForPort", inParams, -1);
 
                     StopMessage = CommonCode.GetStopMessage(AdapterBandwidthInfo);
                     if (StopMessage != null)
@@ -297,7 +296,7 @@ namespace Intel.Network.Adapter
                     inParams = new CimMethodParametersCollection();
                     inParams.Add(CimMethodParameter.Create("szDeviceID", CurrentPort.CimInstanceProperties["DeviceID"].Value, CimFlags.In)); // This will give us the port device GUID of the xfd object we want
 
-                    AdapterBandwidthInfo = IntelNetQueryObject.InvokeMethod(AdapterUsingNetCmdlets, "GetPartitionsForPort", inParams, -1);
+                    AdapterBandwidthInfo = IntelNetQueryObject.InvokeMethod(NetService, "GetPartitionsForPort", inParams, -1);
                     AdapterPartitionList = (CimInstance[])(AdapterBandwidthInfo.OutParameters["Partitions"].Value);
 
                     foreach (CimInstance CurrentPartition in AdapterPartitionList)
@@ -347,10 +346,8 @@ namespace Intel.Network.Adapter
 
             foreach (CimInstance CurrentWarning in AdapterWarningMessages)
             {
-                object MessageText = CurrentWarning.CimInstanceProperties["MessageText"].Value;
-                cmdlet.WriteWarning(MessageText.ToString());
+                cmdlet.WriteWarning(CurrentWarning.CimInstanceProperties["MessageText"].Value.ToString());
             }
-            return;
         }
         protected string AppendAnyExtraMessages(CimInstance ciStopMessage)
         {
@@ -358,9 +355,9 @@ namespace Intel.Network.Adapter
             uint ErrorCode = (uint)ciStopMessage.CimInstanceProperties["ErrorCode"].Value;
             switch (ErrorCode)
             {
-                case 0x340000BF:
-                case 0x340000C3:
-                case 0x340000D2:
+                case Constants.SETTINGS_SPEED_DUPLEX_NPAR_MAX_RULES:
+                case Constants.SETTINGS_NPAR_MAX_BW_ADJUSTED:
+                case Constants.SETTINGS_SPEED_DUPLEX_NPAR_MIN_RULES:
                     szErrorDescription += " " + OutputMessages.SeeGetBwHelp;
                     break;
             }
@@ -396,24 +393,23 @@ namespace Intel.Network.Adapter
             // Check some properties of the devices we have received in order to validate them for the current operation and report the ones that are invalid
             foreach (CimInstance CurrentPort in AdapterList)
             {
-                long AdapterState = 0;
-                AdapterState = CommonCode.GetAdapterStateBitmask(IntelNetQueryObject, CurrentPort);
+                long AdapterState = CommonCode.GetAdapterStateBitmask(IntelNetQueryObject, CurrentPort);
 
                 // check if adapter is in recovery mode
-                if ((AdapterState & 0x01) == 0x01)
+                if ((AdapterState & Constants.NCS_ADAPTER_STATE_RECOVERY_MODE_BIT) == Constants.NCS_ADAPTER_STATE_RECOVERY_MODE_BIT)
                 {
                     AdaptersInRecovery.Add(CurrentPort);
                     WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.DeviceInRecoveryMode, CurrentPort.CimInstanceProperties["Name"].Value.ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, CurrentPort));
                 }
                 else
                 {
-                    if ((AdapterState & 0x02) == 0x02)
+                    if ((AdapterState & Constants.NCS_ADAPTER_STATE_ROLLBACK_MODE_BIT) == Constants.NCS_ADAPTER_STATE_ROLLBACK_MODE_BIT)
                     {    // check if adapter is in rollback mode
                         WriteWarning(OutputMessages.DeviceInRollbackMode);
                     }
 
                     // check if adapter is in safe mode
-                    if ((AdapterState & 0x04) == 0x04)
+                    if ((AdapterState & Constants.NCS_ADAPTER_STATE_SAFE_MODE_BIT) == Constants.NCS_ADAPTER_STATE_SAFE_MODE_BIT)
                     {
                         AdaptersInSafeModeSystem.Add(CurrentPort);
                         WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.DeviceInSafeMode, CurrentPort.CimInstanceProperties["Name"].Value.ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, CurrentPort));

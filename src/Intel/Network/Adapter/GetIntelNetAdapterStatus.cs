@@ -130,7 +130,7 @@ namespace Intel.Network.Adapter
 
         protected void FCoEStatus(CimInstance Adapter)
         {
-            if (!(CommonCode.IsCapabilityPresent(Adapter, 66)))
+            if (!(CommonCode.IsCapabilityPresent(Adapter, Constants.SUPPORTS_FCOE)))
             {
                 if (szInput_Name != null || Input_Adapter != null)
                 {
@@ -144,15 +144,13 @@ namespace Intel.Network.Adapter
                                                                      new string[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString() },
                                                                      new string[] { "=" }, null);
 
-            CimInstance[] items = IntelNetQueryObject.WQLSelectQuery("IANet_FCoEStatistics", WhereClause, -1);
-
-            WriteObject(items, true);
+            WriteObject(IntelNetQueryObject.WQLSelectQuery("IANet_FCoEStatistics", WhereClause, -1), true);
 
         }
 
         protected void DCBStatus(CimInstance Adapter)
         {
-            if (!(CommonCode.IsCapabilityPresent(Adapter, 65)))
+            if (!(CommonCode.IsCapabilityPresent(Adapter, Constants.SUPPORTS_DCB)))
             {
                 if (szInput_Name != null || Input_Adapter != null)
                 {
@@ -164,7 +162,7 @@ namespace Intel.Network.Adapter
 
 
             string WhereClause = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "GroupId" },
-                                                                     new string[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), "8" },
+                                                                     new string[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), Constants.DCB_GROUP_ID },
                                                                      new string[] { "=", "=" },
                                                                      new string[] { "AND" });
             CimInstance[] items = IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", WhereClause, -1);
@@ -185,9 +183,9 @@ namespace Intel.Network.Adapter
             {
                 string DisplayName = "";
 
-                UInt64 Warnings = IntelNetQueryObject.GetAdapterWarnings(Adapter, 128);
+                UInt64 Warnings = IntelNetQueryObject.GetAdapterWarnings(Adapter, Constants.NCS_WMI_FILTER_DCB_HARDENING);
 
-                if ((Warnings & 131072ul) == 131072ul)
+                if ((Warnings & Constants.ADAPTER_WARN_LLDP_AGENT_DISABLED) == Constants.ADAPTER_WARN_LLDP_AGENT_DISABLED)
                 {
                     DisplayName = Adapter.CimInstanceProperties["OriginalDisplayName"].Value.ToString();
                     string WarningMsg = DisplayName + OutputMessages.Colon + " " + OutputMessages.DCBWarnLLDPMsg;
@@ -195,7 +193,7 @@ namespace Intel.Network.Adapter
                     WriteWarning(WarningMsg);
                 }
 
-                if ((Warnings & 65536ul) == 65536ul)
+                if ((Warnings & Constants.ADAPTER_WARN_DCB_SPEED_INCOMPATIBLE) == Constants.ADAPTER_WARN_DCB_SPEED_INCOMPATIBLE)
                 {
                     DisplayName = Adapter.CimInstanceProperties["OriginalDisplayName"].Value.ToString();
                     string WarningMsg = DisplayName + OutputMessages.Colon + " " + OutputMessages.DCBWarnLinkSpeedMsg;
@@ -234,9 +232,7 @@ namespace Intel.Network.Adapter
                 return;
             }
 
-            String whereClause = null;
-
-            whereClause = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId" }, new string[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString() }, new string[] { "=" }, null);
+            String whereClause = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId" }, new string[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString() }, new string[] { "=" }, null);
             CimInstance[] AdapterSettings = IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", whereClause, -1);
 
             WriteObject(IntelNetQueryObject.GetVMQvPorts(AdapterSettings), true);
@@ -277,31 +273,31 @@ namespace Intel.Network.Adapter
             foreach (Object o in InvalidAdapterList)
             {
                 WriteError(new ErrorRecord(new Exception(OutputMessages.FailedToFindAdapter), OutputMessages.GenericQuailifiedErrorID,
-                                            ErrorCategory.InvalidOperation, (Object)o));
+                                            ErrorCategory.InvalidOperation, o));
             }
 
             foreach (CimInstance a in AdapterList)
             {
                 Int64 Mode = CommonCode.GetAdapterStateBitmask(IntelNetQueryObject, a);
 
-                if ((Mode & 1L) == 1L)
+                if ((Mode & Constants.NCS_ADAPTER_STATE_RECOVERY_MODE_BIT) == Constants.NCS_ADAPTER_STATE_RECOVERY_MODE_BIT)
                 {
                     RecoveryModeAdapterList.Add(a);
                     WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.DeviceInRecoveryMode, a.CimInstanceProperties["Name"].Value.ToString())), OutputMessages.GenericQuailifiedErrorID,
-                                            ErrorCategory.InvalidOperation, (Object)a));
+                                            ErrorCategory.InvalidOperation, a));
                 }
                 else
                 {
-                    if ((Mode & 2L) == 2L)
+                    if ((Mode & Constants.NCS_ADAPTER_STATE_ROLLBACK_MODE_BIT) == Constants.NCS_ADAPTER_STATE_ROLLBACK_MODE_BIT)
                     {
                         WriteWarning(OutputMessages.DeviceInRollbackMode);
                     }
 
-                    if ((Mode & 4L) == 4L)
+                    if ((Mode & Constants.NCS_ADAPTER_STATE_SAFE_MODE_BIT) == Constants.NCS_ADAPTER_STATE_SAFE_MODE_BIT)
                     {
                         SafeModeAdapterList.Add(a);
                         WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.DeviceInSafeMode, a.CimInstanceProperties["Name"].Value.ToString())), OutputMessages.GenericQuailifiedErrorID,
-                                            ErrorCategory.InvalidOperation, (Object)a));
+                                            ErrorCategory.InvalidOperation, a));
                     }
                 }
 

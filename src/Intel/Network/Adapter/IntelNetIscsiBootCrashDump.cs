@@ -101,7 +101,7 @@ namespace Intel.Network.Adapter
             }
             RegistryKey Class = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{4D36E97B-E325-11CE-BFC1-08002BE10318}", true);
             RegistryKey subKeyInit = null;
-            RegistryKey ParmsSubkey = null;
+            RegistryKey InitiatorDeviceKey = null;
             try
             {
                 subKeyInit = CommonCode.GetIscsiInitiatorKey(Class, true);
@@ -109,7 +109,7 @@ namespace Intel.Network.Adapter
                 {
                     if (bInput_Enable)
                     {
-                        ParmsSubkey = CommonCode.CheckISCSIInitiator(Class);
+                        InitiatorDeviceKey = CommonCode.CheckISCSIInitiator(Class);
                         subKeyInit.SetValue("DumpMiniPort", "iSCSDump.sys");
                     }
                     else if (bInput_Disable)
@@ -140,9 +140,9 @@ namespace Intel.Network.Adapter
                 {
                     subKeyInit.Dispose();
                 }
-                if (ParmsSubkey != null)
+                if (InitiatorDeviceKey != null)
                 {
-                    ParmsSubkey.Dispose();
+                    InitiatorDeviceKey.Dispose();
                 }
             }
         }

@@ -178,7 +178,7 @@ namespace Intel.Network.Adapter
                 cimParams.Dispose();
                 cimParams = new CimMethodParametersCollection();
                 cimParams.Add(CimMethodParameter.Create("partitions", Partitions, Microsoft.Management.Infrastructure.CimType.InstanceArray, CimFlags.In));
-                cimParams.Add(CimMethodParameter.Create("SetValuesOnNoError", 2u, CimFlags.In));
+                cimParams.Add(CimMethodParameter.Create("SetValuesOnNoError", Constants.SET_IGNORE_WARNINGS, CimFlags.In));
                 MethodResult = IntelNetQueryObject.InvokeMethod(LibraryInstance, "ValidateAndSetBandwidthsForPort", cimParams);
                 ciStopMessage = CommonCode.GetStopMessage(MethodResult);
                 if (ciStopMessage != null)
@@ -191,8 +191,7 @@ namespace Intel.Network.Adapter
                 cimParams.Add(CimMethodParameter.Create("szDeviceID", ciAdapter.CimInstanceProperties["DeviceID"].Value, CimFlags.In));
                 MethodResult = IntelNetQueryObject.InvokeMethod(LibraryInstance, "GetPartitionsForPort", cimParams);
 
-                object item = MethodResult.OutParameters["Partitions"].Value;
-                WriteObject(item, true);
+                WriteObject(MethodResult.OutParameters["Partitions"].Value, true);
                 #endregion
             }
             catch
@@ -233,18 +232,18 @@ namespace Intel.Network.Adapter
         #endregion
         protected string AppendAnyExtraMessages(CimInstance ciStopMessage)
         {
-            string CdlValue = ((ciStopMessage.CimInstanceProperties["MessageText"].Value)).ToString();
+            string szErrorDescription = ((ciStopMessage.CimInstanceProperties["MessageText"].Value)).ToString();
             uint uiCmdlErrorCode = ((uint)(ciStopMessage.CimInstanceProperties["ErrorCode"].Value));
 
             switch (uiCmdlErrorCode)
             {
-                case 0x340000BF:
-                case 0x340000C3:
-                case 0x340000D2:
-                    CdlValue = CdlValue + " " + OutputMessages.SeeGetBwHelp; // Suggest the appropriate command
+                case Constants.SETTINGS_SPEED_DUPLEX_NPAR_MAX_RULES:
+                case Constants.SETTINGS_NPAR_MAX_BW_ADJUSTED:
+                case Constants.SETTINGS_SPEED_DUPLEX_NPAR_MIN_RULES:
+                    szErrorDescription = szErrorDescription + " " + OutputMessages.SeeGetBwHelp; // Suggest the appropriate command
                     break;
             }
-            return CdlValue;
+            return szErrorDescription;
         }
 
         protected void CheckForConflictingParameters()
@@ -282,20 +281,19 @@ namespace Intel.Network.Adapter
                 {
                     //Validate the Library's Current State
                     //You can't do anything if in "Recovery", "Safe Mode" and operations to "Adapters" won't be allowed in "Rollback"
-                    long iStateBitMask = 0;
-                    iStateBitMask = CommonCode.GetAdapterStateBitmask(IntelNetQueryObject, iAdapter);
-                    if ((iStateBitMask & (1)) == 1)
+                    long iStateBitMask = CommonCode.GetAdapterStateBitmask(IntelNetQueryObject, iAdapter);
+                    if ((iStateBitMask & (Constants.NCS_ADAPTER_STATE_RECOVERY_MODE_BIT)) == Constants.NCS_ADAPTER_STATE_RECOVERY_MODE_BIT)
                     {
                         AdapterInRecoveryModeList.Add(iAdapter);
                         WriteError(new ErrorRecord(new Exception(string.Format(OutputMessages.DeviceInRecoveryMode, ((iAdapter.CimInstanceProperties["Name"].Value)).ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, iAdapter));
                     }
                     else
                     {
-                        if ((iStateBitMask & (2)) == 2)
+                        if ((iStateBitMask & (Constants.NCS_ADAPTER_STATE_ROLLBACK_MODE_BIT)) == Constants.NCS_ADAPTER_STATE_ROLLBACK_MODE_BIT)
                         {
                             WriteWarning(OutputMessages.DeviceInRollbackMode);
                         }
-                        if ((iStateBitMask & (4)) == 4)
+                        if ((iStateBitMask & (Constants.NCS_ADAPTER_STATE_SAFE_MODE_BIT)) == Constants.NCS_ADAPTER_STATE_SAFE_MODE_BIT)
                         {
                             AdapterInSafeModeList.Add(iAdapter);
                             WriteError(new ErrorRecord(new Exception(string.Format(OutputMessages.DeviceInSafeMode, ((iAdapter.CimInstanceProperties["Name"].Value)).ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, iAdapter));

@@ -121,20 +121,19 @@ namespace Intel.Network.Adapter
             {
                 //Validate the Library's Current State
                 //You can't do anything if in "Recovery", "Safe Mode" and operations to "Adapters" won't be allowed in "Rollback"
-                long iStateBitMask = 0;
-                iStateBitMask = CommonCode.GetAdapterStateBitmask(IntelNetQueryObject, iAdapter);
-                if ((iStateBitMask & (1)) == 1)
+                long iStateBitMask = CommonCode.GetAdapterStateBitmask(IntelNetQueryObject, iAdapter);
+                if ((iStateBitMask & (Constants.NCS_ADAPTER_STATE_RECOVERY_MODE_BIT)) == Constants.NCS_ADAPTER_STATE_RECOVERY_MODE_BIT)
                 {
                     AdapterInRecoveryModeList.Add(iAdapter);
                     WriteError(new ErrorRecord(new Exception(string.Format(OutputMessages.DeviceInRecoveryMode, ((iAdapter.CimInstanceProperties["Name"].Value)).ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, iAdapter));
                 }
                 else
                 {
-                    if ((iStateBitMask & (2)) == 2)
+                    if ((iStateBitMask & (Constants.NCS_ADAPTER_STATE_ROLLBACK_MODE_BIT)) == Constants.NCS_ADAPTER_STATE_ROLLBACK_MODE_BIT)
                     {
                         WriteWarning(OutputMessages.DeviceInRollbackMode);
                     }
-                    if ((iStateBitMask & (4)) == 4)
+                    if ((iStateBitMask & (Constants.NCS_ADAPTER_STATE_SAFE_MODE_BIT)) == Constants.NCS_ADAPTER_STATE_SAFE_MODE_BIT)
                     {
                         AdapterInSafeModeList.Add(iAdapter);
                         WriteError(new ErrorRecord(new Exception(string.Format(OutputMessages.DeviceInSafeMode, ((iAdapter.CimInstanceProperties["Name"].Value)).ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, iAdapter));

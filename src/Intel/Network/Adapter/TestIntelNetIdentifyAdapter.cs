@@ -98,7 +98,7 @@ namespace Intel.Network.Adapter
             if (iInput_Seconds > 120 || iInput_Seconds < 1)
                 throw new System.Exception(String.Format(OutputMessages.InvalidParamter, "Seconds", "integer"));
 
-            if (!CommonCode.IsCapabilityPresent(ciAdapter, 41))
+            if (!CommonCode.IsCapabilityPresent(ciAdapter, Constants.SUPPORTS_IDENTIFY_ADAPTER))
                 throw (new System.Exception(OutputMessages.UnsupportedTest));
 
             try
@@ -137,10 +137,10 @@ namespace Intel.Network.Adapter
 
             #region THirdParty Adapter Check
             //Next do we need to handle Non-Intel adapters?
-            List<CimInstance> EvalThirdParty = new List<CimInstance>();
-            EvalThirdParty.Add(ciAdapter);
-            EvalThirdParty = PowerShellCommonCode.RemoveAndGetThirdPartyAdapters(EvalThirdParty, ThirdPartyAdapterList);
-            if (EvalThirdParty.Count == 0)
+            List<CimInstance> Adapters = new List<CimInstance>();
+            Adapters.Add(ciAdapter);
+            Adapters = PowerShellCommonCode.RemoveAndGetThirdPartyAdapters(Adapters, ThirdPartyAdapterList);
+            if (Adapters.Count == 0)
             {
                 ciAdapter = null;
                 return;
@@ -158,13 +158,12 @@ namespace Intel.Network.Adapter
                 ThrowTerminatingError(new ErrorRecord(new Exception(OutputMessages.FailedToFindAdapter), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, ObjectIDForError));
             }
 
-            foreach (CimInstance ciLoopAdapter in EvalThirdParty)
+            foreach (CimInstance ciLoopAdapter in Adapters)
             {
-                Int64 AdapterBitmask = 0;
-                AdapterBitmask = CommonCode.GetAdapterStateBitmask(IntelNetQueryObject, ciLoopAdapter);
-                bool InRecover = (AdapterBitmask & ((Int64)1)) == 1;
-                bool InSafe = (AdapterBitmask & ((Int64)4)) == 4;
-                bool InRollback = (AdapterBitmask & ((Int64)2)) == 2;
+                Int64 AdapterBitmask = CommonCode.GetAdapterStateBitmask(IntelNetQueryObject, ciLoopAdapter);
+                bool InRecover = (AdapterBitmask & Constants.NCS_ADAPTER_STATE_RECOVERY_MODE_BIT) == Constants.NCS_ADAPTER_STATE_RECOVERY_MODE_BIT;
+                bool InSafe = (AdapterBitmask & Constants.NCS_ADAPTER_STATE_SAFE_MODE_BIT) == Constants.NCS_ADAPTER_STATE_SAFE_MODE_BIT;
+                bool InRollback = (AdapterBitmask & Constants.NCS_ADAPTER_STATE_ROLLBACK_MODE_BIT) == Constants.NCS_ADAPTER_STATE_ROLLBACK_MODE_BIT;
 
                 if (InRecover)
                 {
@@ -187,15 +186,15 @@ namespace Intel.Network.Adapter
 
             foreach (CimInstance ciLoopAdapter in ElementsInErrorSafe)
             {
-                EvalThirdParty.Remove(ciLoopAdapter);
+                Adapters.Remove(ciLoopAdapter);
             }
 
             foreach (CimInstance ciLoopAdapter in ElementsInErrorRecover)
             {
-                EvalThirdParty.Remove(ciLoopAdapter);
+                Adapters.Remove(ciLoopAdapter);
             }
 
-            if (EvalThirdParty.Count == 0)
+            if (Adapters.Count == 0)
                 ciAdapter = null;
             #endregion
 

@@ -135,32 +135,32 @@ namespace Intel.Network.Team
                 if (StopOrError != null)
                 { throw new Exception(""); }
 
-                int iProfile = 0;
-                uint iSetting = 0;
+                int iProfileFilter = 0;
+                uint iProfileId = 0;
 
                 //validate the profile filter value
                 if (szInput_ProfileName != null)
                 {
                     szInput_ProfileName = szInput_ProfileName.Replace("+", string.Empty);
-                    iProfile = Convert.ToInt32(Enum.Parse(typeof(perfProfileFilter), szInput_ProfileName, true));
+                    iProfileFilter = Convert.ToInt32(Enum.Parse(typeof(perfProfileFilter), szInput_ProfileName, true));
                 }
 
-                if (iProfile != 0)
+                if (iProfileFilter != 0)
                 {
-                    iSetting = CommonCode.GetProfileId(iProfile);
+                    iProfileId = CommonCode.GetProfileId(iProfileFilter);
                 }
 
                 // validate the profile
-                if (iSetting != 0)
+                if (iProfileId != 0)
                 {
-                    ValidateNewTeamMethodResult = IntelNetQueryObject.ValidateTeamProfile(FinalMembersAdapterObjectList.ToArray(), iSetting);
+                    ValidateNewTeamMethodResult = IntelNetQueryObject.ValidateTeamProfile(FinalMembersAdapterObjectList.ToArray(), iProfileId);
                     StopOrError = CommonCode.GetStopMessage(ValidateNewTeamMethodResult);
                     if (StopOrError != null)
                     { throw new Exception(StopOrError.CimInstanceProperties["MessageText"].Value.ToString()); }
                 }
 
                 //Create the team
-                NewTeam = IntelNetQueryObject.CreateTeam(FinalMembersAdapterObjectList.ToArray(), szInput_TeamMode, szInput_TeamName, iSetting);
+                NewTeam = IntelNetQueryObject.CreateTeam(FinalMembersAdapterObjectList.ToArray(), szInput_TeamMode, szInput_TeamName, iProfileId);
             }
 
             catch
@@ -188,10 +188,10 @@ namespace Intel.Network.Team
             // display warning after results have been returned
             if (ValidationMethodResult != null)
             {
-                String StrStopMessage = CommonCode.GetWarningMessage(ValidationMethodResult);
-                if (StrStopMessage != null)
+                String szWarning = CommonCode.GetWarningMessage(ValidationMethodResult);
+                if (szWarning != null)
                 {
-                    WriteWarning(StrStopMessage);
+                    WriteWarning(szWarning);
                 }
             }
 

@@ -69,11 +69,11 @@ namespace Intel.Network.Team
                 {
                     if (StopOrError != null)
                     {
-                        WriteError(new System.Management.Automation.ErrorRecord(new Exception(String.Format(StopOrError.CimInstanceProperties["MessageText"].Value.ToString(), new object[0])), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, TeamList));
+                        WriteError(new System.Management.Automation.ErrorRecord(new Exception(String.Format(StopOrError.CimInstanceProperties["MessageText"].Value.ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, TeamList));
                     }
                     else
                     {
-                        WriteError(new System.Management.Automation.ErrorRecord(new Exception(String.Format(OutputMessages.FailedToRemoveTeam, new object[0])), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, TeamList));
+                        WriteError(new System.Management.Automation.ErrorRecord(new Exception(String.Format(OutputMessages.FailedToRemoveTeam)), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidArgument, TeamList));
                     }
                 }
                 finally

@@ -237,15 +237,13 @@ namespace Intel.Network.Team
                             if (Input_RemoveSecondary)
                             {
                                 String szInstanceName = Team.CimInstanceProperties["SecondaryAdapter"].Value.ToString();
-                                Object Input_Wildcard = null;
-                                CimInstance Adapter = IntelNetQueryObject.GetAdapterObject(false, Input_Wildcard, szInstanceName, null);
+                                CimInstance Adapter = IntelNetQueryObject.GetAdapterObject(false, null, szInstanceName, null);
                                 IntelNetQueryObject.RemovePriority(Adapter);
                             }
                             if (Input_RemovePrimary) 
                             {
                                 String szInstanceName = Team.CimInstanceProperties["PrimaryAdapter"].Value.ToString();
-                                Object Input_Wildcard = null;
-                                CimInstance Adapter = IntelNetQueryObject.GetAdapterObject(false, Input_Wildcard, szInstanceName, null);
+                                CimInstance Adapter = IntelNetQueryObject.GetAdapterObject(false, null, szInstanceName, null);
                                 IntelNetQueryObject.RemovePriority(Adapter);
                             }
 

@@ -302,12 +302,12 @@ namespace Intel.Network.Team
             // Set the ArrayLists and associated variables
             SetCommonVariables();
 
-            foreach (CimInstance SettingInstance in AdapterList)
+            foreach (CimInstance AdapterInstance in AdapterList)
             {
 
                 try
                 {
-                    CimInstance ModifiedInstance = IntelNetQueryObject.RemoveTeamMember(SettingInstance);
+                    CimInstance ModifiedInstance = IntelNetQueryObject.RemoveTeamMember(AdapterInstance);
 
                     if (ModifiedInstance != null)
                     {
@@ -322,7 +322,7 @@ namespace Intel.Network.Team
                 catch
                 {
                     WriteError(new ErrorRecord(new Exception(OutputMessages.FailedToRemoveTeamMember)
-                                               , OutputMessages.FailedToRemoveTeamMember, ErrorCategory.InvalidOperation, SettingInstance));
+                                               , OutputMessages.FailedToRemoveTeamMember, ErrorCategory.InvalidOperation, AdapterInstance));
                 }
                 finally
                 {
@@ -535,7 +535,7 @@ namespace Intel.Network.Team
                         // In form Name = "A", AND Name = "B", AND ...
                         szWhere = IntelNetQueryObject.WQLWhereFormat(
                                                 new string[] { "ParentId", "RegistryKeyword", "ExposeLevel" },
-                                                new string[] { TeamInstance.CimInstanceProperties["Name"].Value.ToString(), szInput_RegistryKeyword, 3.ToString() },
+                                                new string[] { TeamInstance.CimInstanceProperties["Name"].Value.ToString(), szInput_RegistryKeyword, Constants.HIDDEN_SETTING.ToString() },
                                                 new string[] { "=", "=", "!=" },
                                                 new string[] { "AND", "AND" });
                     }
@@ -544,7 +544,7 @@ namespace Intel.Network.Team
                         // In form Name = "A", AND Name = "B", AND ...
                         szWhere = IntelNetQueryObject.WQLWhereFormat(
                                                 new string[] { "ParentId", "DisplayName", "ExposeLevel" },
-                                                new string[] { TeamInstance.CimInstanceProperties["Name"].Value.ToString(), szInput_DisplayName, 3.ToString() },
+                                                new string[] { TeamInstance.CimInstanceProperties["Name"].Value.ToString(), szInput_DisplayName, Constants.HIDDEN_SETTING.ToString() },
                                                 new string[] { "=", "=", "!=" },
                                                 new string[] { "AND", "AND" });
                     }
@@ -585,13 +585,6 @@ namespace Intel.Network.Team
             {
                 CimMethodResult InvokeResult = null;
                 CimInstance MessageInstance = null;
-                Type Object_Input_CurrentValue_Type = null;
-
-                if(oNewSettingValue != null)
-                {
-                    Object_Input_CurrentValue_Type = oNewSettingValue.GetType();
-                }
-
                 try
                 {
                     if (!bInput_Reset)

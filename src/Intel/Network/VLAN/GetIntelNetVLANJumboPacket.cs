@@ -80,8 +80,7 @@ namespace Intel.Network.VLAN
             SetCommonVariablesAndCheckForConflicts();
             foreach(CimInstance Vlan in VlanList)
             {
-                CimInstance Settings = CommonCode.First(IntelNetQueryObject.GetVlanSettings(Vlan));
-                WriteObject(Settings, true);
+                WriteObject(CommonCode.First(IntelNetQueryObject.GetVlanSettings(Vlan)), true);
             }
 
             bool InvokeOnFail = true;
@@ -147,7 +146,6 @@ namespace Intel.Network.VLAN
         private List<CimInstance> VlanList = new List<CimInstance>();
         private List<CimInstance> ParentList = new List<CimInstance>();
         private List<CimInstance> ThirdPartyAdapterList = new List<CimInstance>();
-        private List<CimInstance> VLANs_to_getsettings = new List<CimInstance>();
         private IntelNetWMIQuery IntelNetQueryObject = null;
         private string[] szInput_ParentName = null;
         private CimInstance[] moInput_Parent = null;

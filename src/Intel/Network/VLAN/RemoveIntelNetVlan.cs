@@ -103,10 +103,10 @@ namespace Intel.Network.VLAN
         }
         protected override void EndProcessing()
         {
-            List<string> tmplist = new List<string>();
+            List<string> VlanIDs = new List<string>();
             foreach (CimInstance Vlan in RemoveVlanArray)
             {
-                tmplist.Add(Vlan.CimInstanceProperties["VLANID"].Value.ToString());
+                VlanIDs.Add(Vlan.CimInstanceProperties["VLANID"].Value.ToString());
             }
             CimInstance StopMessage = null;
             bool ValidationFailed = false;
@@ -114,12 +114,11 @@ namespace Intel.Network.VLAN
             {
                 if (RemoveVlanArray.Count != 0)
                 {
-                    CimMethodResult Result = IntelNetQueryObject.ValidateRemoveVLANs(RemoveVlanArray[0], tmplist.ToArray());
+                    CimMethodResult Result = IntelNetQueryObject.ValidateRemoveVLANs(RemoveVlanArray[0], VlanIDs.ToArray());
                     StopMessage = CommonCode.GetStopMessage(Result);
                     if (StopMessage != null)
                     {
-                        String BadObject = StopMessage.CimInstanceProperties["MessageText"].Value.ToString();
-                        WriteError(new ErrorRecord(new Exception(BadObject), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, Input_Piped_Vlans));
+                        WriteError(new ErrorRecord(new Exception(StopMessage.CimInstanceProperties["MessageText"].Value.ToString()), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, Input_Piped_Vlans));
                         ValidationFailed = true;
                     }
                 }

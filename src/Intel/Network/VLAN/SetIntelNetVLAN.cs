@@ -120,8 +120,7 @@ namespace Intel.Network.VLAN
 
                     // set the object and retrieve the updated object
                     IntelNetQueryObject.SetObject(Vlan);
-                    CimInstance UpdatedVlanResult = IntelNetQueryObject.GetUpdatedObject(Vlan);
-                    ModifiedVlanList.Add(UpdatedVlanResult);
+                    ModifiedVlanList.Add(IntelNetQueryObject.GetUpdatedObject(Vlan));
 
                 }
                 catch

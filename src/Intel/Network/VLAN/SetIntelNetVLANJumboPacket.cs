@@ -113,7 +113,7 @@ namespace Intel.Network.VLAN
                 try
                 {
 
-                if (!(bool)bInput_Reset)
+                if (!bInput_Reset)
                 {
                     VlanSetting.CimInstanceProperties["DisplayValue"].Value = null;
                     VlanSetting.CimInstanceProperties["CurrentValue"].Value = null;
@@ -139,8 +139,7 @@ namespace Intel.Network.VLAN
                 {
                     if (StopMessage != null)
                     {
-                        String BadObject = StopMessage.CimInstanceProperties["MessageText"].Value.ToString();
-                        WriteError(new ErrorRecord(new Exception(BadObject), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, VlanSetting));
+                        WriteError(new ErrorRecord(new Exception(StopMessage.CimInstanceProperties["MessageText"].Value.ToString()), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, VlanSetting));
                     }
                     else
                     {
@@ -159,8 +158,7 @@ namespace Intel.Network.VLAN
         {
             foreach(CimInstance ModifiedSetting in ModifiedSettingList)
             {
-                CimInstance UpdatedObject = IntelNetQueryObject.GetUpdatedObject(ModifiedSetting);
-                WriteObject(UpdatedObject, true);
+                WriteObject(IntelNetQueryObject.GetUpdatedObject(ModifiedSetting), true);
             }
 
             bool InvokeOnFail = false;
@@ -175,7 +173,7 @@ namespace Intel.Network.VLAN
             }
             object ResetInput = true;
 
-            if (!(bool)bInput_Reset)
+            if (!bInput_Reset)
             {
                 ResetInput = null;
             }
@@ -228,12 +226,11 @@ namespace Intel.Network.VLAN
                 foreach(CimInstance Vlan in VlanList)
                 {
                     string Where = IntelNetQueryObject.WQLWhereFormat(new string[]{"ParentId", "Caption", "ExposeLevel"},
-                                                                             new string[]{Vlan.CimInstanceProperties["Name"].Value.ToString(), "*JumboPacket", 3.ToString()},
+                                                                             new string[]{Vlan.CimInstanceProperties["Name"].Value.ToString(), "*JumboPacket", Constants.HIDDEN_SETTING.ToString()},
                                                                              new string[]{"=", "=", "!="},
                                                                              new string[]{"AND", "AND"});
 
-                CimInstance Setting = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_VLANSettingEnum", Where));
-                    VlanJumboPacketList.Add(Setting);
+                    VlanJumboPacketList.Add(CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_VLANSettingEnum", Where)));
                 }
             }
             else

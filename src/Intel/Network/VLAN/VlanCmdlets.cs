@@ -90,14 +90,14 @@ namespace Intel.Network.VLAN
             foreach (Object o in InvalidParentList)
             {
                 WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.InvalidObject, "Parent")), OutputMessages.GenericQuailifiedErrorID,
-                                                 ErrorCategory.InvalidOperation, (Object)o));
+                                                 ErrorCategory.InvalidOperation, o));
             }
 
             CommonCode.CheckForRecoveryMode(IntelNetQueryObject, RecoveryModeParentList, ParentList);
 
             foreach (Object o in RecoveryModeParentList)
             {
-                WriteError(new ErrorRecord(new Exception(OutputMessages.DeviceInRecoveryMode), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, (Object)o));
+                WriteError(new ErrorRecord(new Exception(OutputMessages.DeviceInRecoveryMode), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, o));
             }
 
             if ((!(szInput_ParentName != null || Input_Parent != null)) || ParentList.Count != 0)
@@ -211,7 +211,7 @@ namespace Intel.Network.VLAN
 
             foreach (CimInstance parent in ParentList)
             {
-                CimInstance ConfirmationMessageObject = null;
+                CimInstance StopMessage = null;
 
                 try
                 {
@@ -223,9 +223,9 @@ namespace Intel.Network.VLAN
 
                     CimMethodResult retObj = IntelNetQueryObject.ValidateCreateVLAN(NewVLANObject, parent, StringVlanIDs, "AutoGenerateVlanNames");
 
-                    ConfirmationMessageObject = CommonCode.GetStopMessage(retObj);
+                    StopMessage = CommonCode.GetStopMessage(retObj);
 
-                    if (ConfirmationMessageObject != null)
+                    if (StopMessage != null)
                     {
                         throw new System.Exception("");
                     }
@@ -235,15 +235,15 @@ namespace Intel.Network.VLAN
                 }
                 catch
                 {
-                    if (ConfirmationMessageObject != null)
+                    if (StopMessage != null)
                     {
-                        WriteError(new ErrorRecord(new Exception(ConfirmationMessageObject.CimInstanceProperties["MessageText"].Value.ToString()), OutputMessages.GenericQuailifiedErrorID,
-                                                ErrorCategory.InvalidOperation, (Object)parent));
+                        WriteError(new ErrorRecord(new Exception(StopMessage.CimInstanceProperties["MessageText"].Value.ToString()), OutputMessages.GenericQuailifiedErrorID,
+                                                ErrorCategory.InvalidOperation, parent));
                     }
                     else
                     {
                         WriteError(new ErrorRecord(new Exception(OutputMessages.FailedToAddVlan), OutputMessages.GenericQuailifiedErrorID,
-                                                ErrorCategory.InvalidOperation, (Object)parent));
+                                                ErrorCategory.InvalidOperation, parent));
                     }
                 }
                 finally
@@ -279,14 +279,14 @@ namespace Intel.Network.VLAN
             foreach (Object o in InvalidParentList)
             {
                 WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.InvalidObject, "Parent")), OutputMessages.GenericQuailifiedErrorID,
-                                                 ErrorCategory.InvalidOperation, (Object)o));
+                                                 ErrorCategory.InvalidOperation, o));
             }
 
             CommonCode.CheckForRecoveryMode(IntelNetQueryObject, RecoveryModeParentList, ParentList);
 
             foreach (Object o in RecoveryModeParentList)
             {
-                WriteError(new ErrorRecord(new Exception(OutputMessages.DeviceInRecoveryMode), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, (Object)o));
+                WriteError(new ErrorRecord(new Exception(OutputMessages.DeviceInRecoveryMode), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, o));
             }
         }
     }
