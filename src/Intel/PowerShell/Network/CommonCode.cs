@@ -627,7 +627,7 @@ namespace Intel.PowerShell.Network
         #endregion
     }
 
-    // Values the provider returns, as Common/Constants.cs names them
+    // Values the provider returns, as Intel/Network/Constants.cs names them
     public enum ActionMessageType
     {
         Stop = 1                        // DMIX_MESSAGE_STOP

@@ -102,9 +102,7 @@ namespace Intel.PowerShell.Network
 
             CimClass EmptyClass = Session.GetClass(NameSpace, strClass, IntelNetLockObject.GetObjectGetOptions());
 
-            CimInstance InitObj = new CimInstance(EmptyClass);
-
-            return InitObj;
+            return new CimInstance(EmptyClass);
 
         }
 
@@ -308,16 +306,16 @@ namespace Intel.PowerShell.Network
             {
 
                 /* Validate the Array */
-                foreach (CimInstance NSObj in AdapterArray)
+                foreach (CimInstance AdapterObj in AdapterArray)
                 {
 
-                    if (!CommonCode.ValidateClass(NSObj, "IANet_PhysicalEthernetAdapter"))
+                    if (!CommonCode.ValidateClass(AdapterObj, "IANet_PhysicalEthernetAdapter"))
                     {
                         cmdletObj.WriteError(new ErrorRecord(new Exception(OutputMessages.FailedToFindAdapter), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidData, AdapterArray));
                         continue;
                     }
 
-                    Out.Add(Session.GetInstance(NameSpace, NSObj));
+                    Out.Add(Session.GetInstance(NameSpace, AdapterObj));
                 }
 
             }
@@ -384,9 +382,9 @@ namespace Intel.PowerShell.Network
 
             foreach (CimInstance Adapter in AdapterArray)
             {
-                UInt32 bIsPresent = (UInt32)Adapter.CimInstanceProperties["AdapterStatus"].Value & 4;
+                UInt32 uHwMissing = (UInt32)Adapter.CimInstanceProperties["AdapterStatus"].Value & Constants.HW_MISSING;
 
-                if (bIsPresent != 4)
+                if (uHwMissing != Constants.HW_MISSING)
                 {
                     realAdapterArray.Add(Adapter);
                 }
@@ -445,9 +443,9 @@ namespace Intel.PowerShell.Network
                 {
                     CimInstance firstResult = CommonCode.First(result);
 
-                    CimInstance cmToAdapter = GetUpdatedObject((CimInstance)firstResult.CimInstanceProperties["GroupComponent"].Value);
+                    CimInstance ciTeam = GetUpdatedObject((CimInstance)firstResult.CimInstanceProperties["GroupComponent"].Value);
 
-                    Out.Add(cmToAdapter);
+                    Out.Add(ciTeam);
                 }
 
             }
@@ -683,7 +681,7 @@ namespace Intel.PowerShell.Network
                                             );
             }
 
-            bool bComma = true;
+            bool bFirstKey = true;
             /* Build the key part of the path from the properties marked with the key qualifier. */
             foreach (CimPropertyDeclaration prop in Object.CimClass.CimClassProperties)
             {
@@ -691,10 +689,10 @@ namespace Intel.PowerShell.Network
                 {
                     if (qualifier.Name == "key")
                     {
-                        if (bComma)
+                        if (bFirstKey)
                         {
                             output.Append(".");
-                            bComma = false;
+                            bFirstKey = false;
                         }
                         else
                         {

@@ -133,10 +133,10 @@ namespace Intel.PowerShell.Network.Adapter
 					throw new Exception();
 				}
 
-				CimInstance[] cis = (CimInstance[])results.OutParameters["Partitions"].Value;
-				for (int i = 1; i <= cis.Length; i++)
+				CimInstance[] ciPartitions = (CimInstance[])results.OutParameters["Partitions"].Value;
+				for (int i = 1; i <= ciPartitions.Length; i++)
 				{
-					CimInstance ci = cis[i - 1];
+					CimInstance ciPartition = ciPartitions[i - 1];
 					Int32 iNewBw = 0;
 					switch (i)
 					{
@@ -149,13 +149,13 @@ namespace Intel.PowerShell.Network.Adapter
 						case 7: if (iInput_Partition7 != -1) { iNewBw = iInput_Partition7; } break;
 						case 8: if (iInput_Partition8 != -1) { iNewBw = iInput_Partition8; } break;
 					}
-					ci.CimInstanceProperties["MinBWPercent"].Value = iNewBw;
+					ciPartition.CimInstanceProperties["MinBWPercent"].Value = iNewBw;
 				}
 				inparm.Dispose();
 
 				inparm = new CimMethodParametersCollection();
-				inparm.Add(CimMethodParameter.Create("partitions", cis, CimType.InstanceArray, CimFlags.In));
-				inparm.Add(CimMethodParameter.Create("SetValuesOnNoError", (UInt32)2, CimFlags.In));
+				inparm.Add(CimMethodParameter.Create("partitions", ciPartitions, CimType.InstanceArray, CimFlags.In));
+				inparm.Add(CimMethodParameter.Create("SetValuesOnNoError", Constants.SET_IGNORE_WARNINGS, CimFlags.In));
 
 				results = IntelNetQueryObject.InvokeMethod(ciService, "ValidateAndSetBandwidthsForPort", inparm, -1);
 				ciStopMessage = CommonCode.GetStopMessage(results);
@@ -171,9 +171,7 @@ namespace Intel.PowerShell.Network.Adapter
 				inparm.Add(CimMethodParameter.Create("szDeviceID", ciAdapter.CimInstanceProperties["DeviceID"].Value, CimFlags.In));
 
 				results = IntelNetQueryObject.InvokeMethod(ciService, "GetPartitionsForPort", inparm, -1);
-				object Partitions = results.OutParameters["Partitions"].Value;
-
-				WriteObject(Partitions, true);
+				WriteObject(results.OutParameters["Partitions"].Value, true);
 			}
 			catch
 			{
@@ -194,10 +192,9 @@ namespace Intel.PowerShell.Network.Adapter
 		protected String AppendAnyExtraMessages(CimInstance ciStopMessage)
 		{
 			String szModifiedMessage = ciStopMessage.CimInstanceProperties["MessageText"].Value.ToString();
-			UInt32 ulReasonCode = (UInt32)ciStopMessage.CimInstanceProperties["ErrorCode"].Value;
-			switch (ulReasonCode)
+			switch ((UInt32)ciStopMessage.CimInstanceProperties["ErrorCode"].Value)
 			{
-				case 0x340000BF: case 0x340000C3: case 0x340000D2: szModifiedMessage += " " + OutputMessages.SeeGetBwHelp; break;
+				case Constants.SETTINGS_SPEED_DUPLEX_NPAR_MAX_RULES: case Constants.SETTINGS_NPAR_MAX_BW_ADJUSTED: case Constants.SETTINGS_SPEED_DUPLEX_NPAR_MIN_RULES: szModifiedMessage += " " + OutputMessages.SeeGetBwHelp; break;
 			}
 			return szModifiedMessage;
 		}
@@ -273,9 +270,9 @@ namespace Intel.PowerShell.Network.Adapter
 
 			foreach (CimInstance ciAdapter in AdapterList)
 			{
-				CimInstance[] cimInstance = IntelNetQueryObject.AssociationQuery(ciAdapter, "IANET_DIAGTEST");
+				CimInstance[] allTests = IntelNetQueryObject.AssociationQuery(ciAdapter, "IANET_DIAGTEST");
 				List<CimInstance> AvailTest = new List<CimInstance>();
-				foreach (CimInstance test in cimInstance)
+				foreach (CimInstance test in allTests)
 				{
 					if (test.CimInstanceProperties["TestCategoryId"].Value.ToString().Equals(iTest.ToString())
 						|| szInput_Test.Equals("All", StringComparison.OrdinalIgnoreCase))
@@ -304,8 +301,7 @@ namespace Intel.PowerShell.Network.Adapter
 						foreach (CimInstance result in Results)
 						{
 							//Remove carriage returns, not just new lines
-							String szTemp = (String)result.CimInstanceProperties["ExtendedResult"].Value;
-							result.CimInstanceProperties["ExtendedResult"].Value = szTemp.Replace("\\n", "");
+							result.CimInstanceProperties["ExtendedResult"].Value = ((String)result.CimInstanceProperties["ExtendedResult"].Value).Replace("\\n", "");
 						}
 						WriteObject(Results, true);
 					}
@@ -351,8 +347,7 @@ namespace Intel.PowerShell.Network.Adapter
 			bool iSCSIDumpState = false;
 			RegistryKey networkClassKey = null;
 			RegistryKey iSCSIKeyParams = null;
-			bool isISCSIDumpFileDriver = CommonCode.isTheiSCSIOS();
-			if (!isISCSIDumpFileDriver)
+			if (!CommonCode.isTheiSCSIOS())
 			{
 				throw new Exception(OutputMessages.FailedGetISCSICrashDump);
 			}
@@ -422,8 +417,7 @@ namespace Intel.PowerShell.Network.Adapter
 		protected override void ProcessRecord()
 		{
 			CheckForConflictingParameters();
-			bool isISCSIDumpFileDriver = CommonCode.isTheiSCSIOS();
-			if (!isISCSIDumpFileDriver)
+			if (!CommonCode.isTheiSCSIOS())
 			{
 				throw new Exception(OutputMessages.FailedGetISCSICrashDump);
 			}

@@ -155,10 +155,10 @@ namespace Intel.PowerShell.Network.Adapter
             }
 
             /* Get All FCoE Statistics and Status */
-            string[] teststring1 = new string[] { "DeviceID" };
-            string[] teststring2 = new string[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString() };
-            string[] teststring3 = new string[] { "=" };
-            string whereClause = IntelNetQueryObject.WQLWhereFormat(teststring1, teststring2, teststring3);
+            string[] whereProp = new string[] { "DeviceID" };
+            string[] whereValue = new string[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString() };
+            string[] whereOp = new string[] { "=" };
+            string whereClause = IntelNetQueryObject.WQLWhereFormat(whereProp, whereValue, whereOp);
 
             CimInstance[] FCoEStats = IntelNetQueryObject.WQLSelectQuery("IANet_FCoEStatistics", whereClause, -1);
 
@@ -182,17 +182,17 @@ namespace Intel.PowerShell.Network.Adapter
             }
 
             /* Get DCB settings */
-            string[] tstring11 = new string[] { "ParentId", 
+            string[] whereProp = new string[] { "ParentId", 
                                                 "GroupId" };
 
-            string[] tstring22 = new string[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), 
-                                                "8" };
+            string[] whereValue = new string[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), 
+                                                Constants.DCB_GROUP_ID };
 
-            string[] tstring33 = new string[] { "=", 
+            string[] whereOp = new string[] { "=", 
                                                 "=" };
 
-            string[] tstring44 = new string[] { "AND" };
-            string whereClause_Setting = IntelNetQueryObject.WQLWhereFormat(tstring11, tstring22, tstring33, tstring44);
+            string[] whereCombOp = new string[] { "AND" };
+            string whereClause_Setting = IntelNetQueryObject.WQLWhereFormat(whereProp, whereValue, whereOp, whereCombOp);
 
             CimInstance[] AdapterDcbSettings = IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", whereClause_Setting, -1);
             foreach (CimInstance AdapterDcbSetting in AdapterDcbSettings)
@@ -218,7 +218,7 @@ namespace Intel.PowerShell.Network.Adapter
             CimInstance VMQstate = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", IntelNetQueryObject.WQLWhereFormat(localWhereObject), -1));
 
             if ((VMQstate == null) ||
-                (VMQstate.CimInstanceProperties["CurrentValue"].Value.ToString() == "0"))
+                (VMQstate.CimInstanceProperties["CurrentValue"].Value.ToString() == Constants.ADAPTER_SETTING_VMQ_DISABLED_REGISTRY_VALUE.ToString()))
             {
 
                 if (szInput_Name != null || Input_Adapter != null)
@@ -232,8 +232,7 @@ namespace Intel.PowerShell.Network.Adapter
             //  will be an array of RegistryKeyword, and another array of CurrentValues.  This means the RegistryKeyword will point to a seperate
             //  array than the current value.  We need to match them back up so we can display the right data.
             //  This is the job of this section of code.
-            String whereClause = null;
-            whereClause = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId" }, new string[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString() }, new string[] { "=" });
+            String whereClause = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId" }, new string[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString() }, new string[] { "=" });
             CimInstance[] VirtualStats = IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", whereClause, -1);
 
             string[] vport_names_temp = new String[0];
@@ -300,7 +299,7 @@ namespace Intel.PowerShell.Network.Adapter
 
             CimInstance SR_IOVstate = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", IntelNetQueryObject.WQLWhereFormat(localWhereObject), -1));
             if ((SR_IOVstate == null) ||
-                (SR_IOVstate.CimInstanceProperties["CurrentValue"].Value.ToString() == "0"))
+                (SR_IOVstate.CimInstanceProperties["CurrentValue"].Value.ToString() == Constants.ADAPTER_SETTING_SRIOV_DISABLED_REGISTRY_VALUE.ToString()))
             {
                 return;
             }
@@ -310,41 +309,41 @@ namespace Intel.PowerShell.Network.Adapter
             //  will be an array of RegistryKeyword, and another array of CurrentValues.  This means the RegistryKeyword will point to a seperate
             //  array than the current value.  We need to match them back up so we can display the right data.
             //  This is the job of this section of code.
-            string[] vport_names_temp1 = new String[0];
+            string[] sriov_vport_names = new String[0];
             foreach (CimInstance VirtualStat in VirtualStats)
             {
                 if (VirtualStat.CimInstanceProperties["Caption"].Value.ToString().Equals("SRIOV_QueueID"))
                 {
-                    vport_names_temp1 = (string[])VirtualStat.CimInstanceProperties["CurrentValues"].Value;
+                    sriov_vport_names = (string[])VirtualStat.CimInstanceProperties["CurrentValues"].Value;
                 }
             }
-            String[] rx_packets1 = new String[0];
+            String[] sriov_rx_packets = new String[0];
             foreach (CimInstance VirtualStat in VirtualStats)
             {
                 if (VirtualStat.CimInstanceProperties["Caption"].Value.ToString().Equals("SRIOV_RxPackets"))
                 {
-                    rx_packets1 = (string[])VirtualStat.CimInstanceProperties["CurrentValues"].Value;
+                    sriov_rx_packets = (string[])VirtualStat.CimInstanceProperties["CurrentValues"].Value;
                 }
             }
-            string[] tx_packets1 = new String[0];
+            string[] sriov_tx_packets = new String[0];
             foreach (CimInstance VirtualStat in VirtualStats)
             {
                 if (VirtualStat.CimInstanceProperties["Caption"].Value.ToString().Equals("SRIOV_TxPackets"))
                 {
-                    tx_packets1 = (string[])VirtualStat.CimInstanceProperties["CurrentValues"].Value;
+                    sriov_tx_packets = (string[])VirtualStat.CimInstanceProperties["CurrentValues"].Value;
                 }
             }
 
-            if (vport_names_temp1 != null)
+            if (sriov_vport_names != null)
             {
                 //Go Through All of SR-IOV Queue ID (vport ids that start at 1.. if we are not in max sriov mode, we
                 //  will only get 0 and 1)
-                for (int i = 1; i < vport_names_temp1.Length; i++)
+                for (int i = 1; i < sriov_vport_names.Length; i++)
                 {
                     VirtualizationStats SRIOVStats = new VirtualizationStats();
 
                     SRIOVStats.AdapterName = Adapter.CimInstanceProperties["Name"].Value;
-                    SRIOVStats.VportID = vport_names_temp1[i];
+                    SRIOVStats.VportID = sriov_vport_names[i];
 
                     if (SRIOVStats.VportID.Equals("0"))
                         SRIOVStats.Type = OutputMessages.Default;
@@ -352,8 +351,8 @@ namespace Intel.PowerShell.Network.Adapter
                         SRIOVStats.Type = "SR-IOV";
 
                     SRIOVStats.CPUID = "VCPU";
-                    SRIOVStats.RxPackets = rx_packets1[i];
-                    SRIOVStats.TxPackets = tx_packets1[i];
+                    SRIOVStats.RxPackets = sriov_rx_packets[i];
+                    SRIOVStats.TxPackets = sriov_tx_packets[i];
 
                     WriteObject(SRIOVStats, true);
                 }
@@ -365,8 +364,7 @@ namespace Intel.PowerShell.Network.Adapter
         /// </summary>
         protected void CheckForConflictingParameters()
         {
-            bool MultipleInput = false;
-            if (!CommonCode.MutuallyExclusive(MultipleInput, szInput_Name, Input_Adapter))
+            if (!CommonCode.MutuallyExclusive(false, szInput_Name, Input_Adapter))
             {
                 throw new Exception(OutputMessages.InvalidParameterSet);
             }

@@ -72,7 +72,7 @@ namespace Intel.PowerShell.Network.Adapter
                     throw new Exception(String.Format(OutputMessages.InvalidParamter, "Seconds", "integer"));
                 }
 
-                if (CommonCode.IsCapabilityPresent(ciAdapter, 41) == false) // Check that NIC has Identify adapter capability present.
+                if (CommonCode.IsCapabilityPresent(ciAdapter, Constants.SUPPORTS_IDENTIFY_ADAPTER) == false) // Check that NIC has Identify adapter capability present.
                 {
                     throw new Exception(OutputMessages.UnsupportedTest);
                 }
@@ -96,7 +96,7 @@ namespace Intel.PowerShell.Network.Adapter
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
-                    WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.FailedToRunTest, ((string)ciAdapter.CimInstanceProperties["Name"].Value).ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, ciAdapter));
+                    WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.FailedToRunTest, ciAdapter.CimInstanceProperties["Name"].Value.ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, ciAdapter));
                 }
                 finally
                 {
@@ -172,19 +172,19 @@ namespace Intel.PowerShell.Network.Adapter
 
                 try
                 {
-                    //Get the local net microsoft CimInstance
-                    CimInstance ciLocalNetMicorsoft = CommonCode.First<CimInstance>(IntelNetQueryObject.WQLSelectQuery("IANet_NetService")); //Don't bind trough the feature since this is a device wide message.
+                    //Get the net service CimInstance
+                    CimInstance ciNetService = CommonCode.First<CimInstance>(IntelNetQueryObject.WQLSelectQuery("IANet_NetService")); //Don't bind trough the feature since this is a device wide message.
                     CimMethodParametersCollection mipInParams = new CimMethodParametersCollection();
                     mipInParams.Add(CimMethodParameter.Create("szDeviceID", ciAdapter.CimInstanceProperties["DeviceID"].Value, CimFlags.In));
-                    CimMethodResult cmrInParams = IntelNetQueryObject.InvokeMethod(ciLocalNetMicorsoft, "GetPartitionsForPort", mipInParams);
+                    CimMethodResult cmrResult = IntelNetQueryObject.InvokeMethod(ciNetService, "GetPartitionsForPort", mipInParams);
 
-                    ciStopMessage = CommonCode.GetStopMessage(cmrInParams);
+                    ciStopMessage = CommonCode.GetStopMessage(cmrResult);
                     if (ciStopMessage != null)
                     {
                         throw new Exception(""); // Jump to the default catch error method, and output the message.
                     }
 
-                    CimInstance[] Partitions = (CimInstance[])cmrInParams.OutParameters["Partitions"].Value;
+                    CimInstance[] Partitions = (CimInstance[])cmrResult.OutParameters["Partitions"].Value;
 
                     if (bInput_PartitionView)
                     {
@@ -201,7 +201,7 @@ namespace Intel.PowerShell.Network.Adapter
                     {
                         foreach (CimInstance Partition in Partitions)
                         {
-                            if (((string)Partition.CimInstanceProperties["DeviceGuid"].Value).ToString().Equals(((string)ciAdapter.CimInstanceProperties["DeviceID"].Value).ToString()))
+                            if (Partition.CimInstanceProperties["DeviceGuid"].Value.ToString().Equals(ciAdapter.CimInstanceProperties["DeviceID"].Value.ToString()))
                             {
                                 WriteObject(Partition, true);
                                 break;
@@ -213,11 +213,11 @@ namespace Intel.PowerShell.Network.Adapter
                 {
                     if (ciStopMessage != null)
                     {
-                        WriteError(new ErrorRecord(new Exception(((string)(ciStopMessage.CimInstanceProperties["MessageText"].Value)).ToString()), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, ciAdapter));
+                        WriteError(new ErrorRecord(new Exception(ciStopMessage.CimInstanceProperties["MessageText"].Value.ToString()), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, ciAdapter));
                     }
                     else
                     {
-                        WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.FailedToGetBW, ((string)ciAdapter.CimInstanceProperties["Name"].Value).ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, ciAdapter));
+                        WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.FailedToGetBW, ciAdapter.CimInstanceProperties["Name"].Value.ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, ciAdapter));
                     }
                 }
                 finally
@@ -294,26 +294,26 @@ namespace Intel.PowerShell.Network.Adapter
 
                 try
                 {
-                    //Get the local net microsoft CimInstance
-                    CimInstance ciLocalNetMicorsoft = CommonCode.First<CimInstance>(IntelNetQueryObject.WQLSelectQuery("IANet_NetService")); //Don't bind trough the feature since this is a device wide message.
+                    //Get the net service CimInstance
+                    CimInstance ciNetService = CommonCode.First<CimInstance>(IntelNetQueryObject.WQLSelectQuery("IANet_NetService")); //Don't bind trough the feature since this is a device wide message.
                     CimMethodParametersCollection mipInParams = new CimMethodParametersCollection();
                     mipInParams.Add(CimMethodParameter.Create("szDeviceID", ciAdapter.CimInstanceProperties["DeviceID"].Value, CimFlags.In));
-                    CimMethodResult cmrInParams = IntelNetQueryObject.InvokeMethod(ciLocalNetMicorsoft, "GetPartitionsForPort", mipInParams);
+                    CimMethodResult cmrResult = IntelNetQueryObject.InvokeMethod(ciNetService, "GetPartitionsForPort", mipInParams);
 
                     // Check the call to make sure there wasn't a stop error.
-                    ciStopMessage = CommonCode.GetStopMessage(cmrInParams);
+                    ciStopMessage = CommonCode.GetStopMessage(cmrResult);
                     if (ciStopMessage != null)
                     {
                         throw new Exception(""); // Jump to the default catch error method, and output the message.
                     }
 
                     //Get the list of partitions.
-                    CimInstance[] Partitions = (CimInstance[])cmrInParams.OutParameters["Partitions"].Value;
+                    CimInstance[] Partitions = (CimInstance[])cmrResult.OutParameters["Partitions"].Value;
 
                     //Edit the matching partition and then attempt to save it back. This may throw a stop error, but catch it down a little further.
                     foreach (CimInstance Partition in Partitions)
                     {
-                        if (((string)Partition.CimInstanceProperties["DeviceGuid"].Value).ToString().Equals(((string)ciAdapter.CimInstanceProperties["DeviceID"].Value).ToString()))
+                        if (Partition.CimInstanceProperties["DeviceGuid"].Value.ToString().Equals(ciAdapter.CimInstanceProperties["DeviceID"].Value.ToString()))
                         {
                             Partition.CimInstanceProperties["MaxBWPercent"].Value = iInput_MaxBwPercent;
                             break;
@@ -324,29 +324,29 @@ namespace Intel.PowerShell.Network.Adapter
                     mipInParams.Dispose();
                     mipInParams = new CimMethodParametersCollection();
                     mipInParams.Add(CimMethodParameter.Create("partitions", Partitions, CimType.InstanceArray, CimFlags.In));
-                    mipInParams.Add(CimMethodParameter.Create("SetValuesOnNoError", (UInt32)2, CimFlags.In));
-                    cmrInParams = IntelNetQueryObject.InvokeMethod(ciLocalNetMicorsoft, "ValidateAndSetBandwidthsForPort", mipInParams);
+                    mipInParams.Add(CimMethodParameter.Create("SetValuesOnNoError", Constants.SET_IGNORE_WARNINGS, CimFlags.In));
+                    cmrResult = IntelNetQueryObject.InvokeMethod(ciNetService, "ValidateAndSetBandwidthsForPort", mipInParams);
 
                     // Check the call to make sure there wasn't a stop error.
-                    ciStopMessage = CommonCode.GetStopMessage(cmrInParams);
+                    ciStopMessage = CommonCode.GetStopMessage(cmrResult);
                     if (ciStopMessage != null)
                     {
                         throw new Exception(""); // Jump to the default catch error method, and output the message.
                     }
 
                     // Get the informative message and forward it to the user.
-                    CommonCode.GetInformativeMessages(cmrInParams, this);
+                    CommonCode.GetInformativeMessages(cmrResult, this);
 
                     //Pull the partitions again to return the stored values
                     mipInParams.Dispose();
                     mipInParams = new CimMethodParametersCollection();
                     mipInParams.Add(CimMethodParameter.Create("szDeviceID", ciAdapter.CimInstanceProperties["DeviceID"].Value, CimFlags.In));
-                    cmrInParams = IntelNetQueryObject.InvokeMethod(ciLocalNetMicorsoft, "GetPartitionsForPort", mipInParams);
-                    Partitions = (CimInstance[])cmrInParams.OutParameters["Partitions"].Value;
+                    cmrResult = IntelNetQueryObject.InvokeMethod(ciNetService, "GetPartitionsForPort", mipInParams);
+                    Partitions = (CimInstance[])cmrResult.OutParameters["Partitions"].Value;
 
                     foreach (CimInstance Partition in Partitions)
                     {
-                        if (((string)Partition.CimInstanceProperties["DeviceGuid"].Value).ToString().Equals(((string)ciAdapter.CimInstanceProperties["DeviceID"].Value).ToString()))
+                        if (Partition.CimInstanceProperties["DeviceGuid"].Value.ToString().Equals(ciAdapter.CimInstanceProperties["DeviceID"].Value.ToString()))
                         {
                             WriteObject(Partition, true); //Return the data for the partition that was changed
                             break;
@@ -362,7 +362,7 @@ namespace Intel.PowerShell.Network.Adapter
                     }
                     else
                     {
-                    WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.FailedToSetBW, ((string)ciAdapter.CimInstanceProperties["Name"].Value).ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, iInput_MaxBwPercent));
+                    WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.FailedToSetBW, ciAdapter.CimInstanceProperties["Name"].Value.ToString())), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, iInput_MaxBwPercent));
                     }
                 }
                 finally
@@ -374,14 +374,14 @@ namespace Intel.PowerShell.Network.Adapter
 
         protected string AppendAnyExtraMessages(CimInstance ciStopMessage)
         {
-            string szMessageToReturn = ((string)(ciStopMessage.CimInstanceProperties["MessageText"].Value)).ToString();
+            string szMessageToReturn = ciStopMessage.CimInstanceProperties["MessageText"].Value.ToString();
 
             //Add any special message to the error from this cmdlets help file and append it to the end.
             switch((UInt32)ciStopMessage.CimInstanceProperties["ErrorCode"].Value)
             {
-                case 0x340000BF:
-                case 0x340000C3:
-                case 0x340000D2:
+                case Constants.SETTINGS_SPEED_DUPLEX_NPAR_MAX_RULES:
+                case Constants.SETTINGS_NPAR_MAX_BW_ADJUSTED:
+                case Constants.SETTINGS_SPEED_DUPLEX_NPAR_MIN_RULES:
                 {
                     szMessageToReturn += " " + OutputMessages.SeeGetBwHelp;
                     break;

@@ -136,24 +136,23 @@ namespace Intel.PowerShell.Network.Adapter
         protected override void ProcessRecord()
         {
             SetCommonVariablesAndCheckForConflicts();
-            string ExposeLevelMask = null;
+            string strWhereClause = null;
             foreach (ManagementObject ManagementObj in AdapterArrayList)
             {
-                ExposeLevelMask = null;
-                ExposeLevelMask = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "ExposeLevel" },
-                                          new string[] { ManagementObj.GetPropertyValue("DeviceID").ToString(), 3.ToString() },
+                strWhereClause = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "ExposeLevel" },
+                                          new string[] { ManagementObj.GetPropertyValue("DeviceID").ToString(), Constants.HIDDEN_SETTING.ToString() },
                                           new string[] { "=", "!=" },
                                           new string[] { "AND" });
                 szInput_ProfileName = szInput_ProfileName.Replace("+", string.Empty);
                 int profileNumber = Convert.ToInt32(Enum.Parse(typeof(perfProfileFilter), szInput_ProfileName, true));
-                ManagementObject[] adapterArray = IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", ExposeLevelMask, profileNumber);
+                ManagementObject[] settingArray = IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", strWhereClause, profileNumber);
 
-                if (adapterArray == null || adapterArray.Length == 0)
+                if (settingArray == null || settingArray.Length == 0)
                 {
                     InvalidAdapterArrayList.Add(ManagementObj);
                     continue;
                 }
-                WriteObject(adapterArray, true);
+                WriteObject(settingArray, true);
             }
 
             foreach (ManagementObject InvalidManagementObject in InvalidAdapterArrayList)
@@ -169,15 +168,15 @@ namespace Intel.PowerShell.Network.Adapter
         //Description  :    Check for conflicting parameters
         protected void CheckForConflictingParameters()
         {
-            bool switchStatus = false;
+            bool bReqValue = false;
 
-            if (!CommonCode.MutuallyExclusive(switchStatus, szInput_Name, moInput_Piped_Adapters))
+            if (!CommonCode.MutuallyExclusive(bReqValue, szInput_Name, moInput_Piped_Adapters))
             {
                 throw new Exception(OutputMessages.InvalidParameterSet);
             }
-            switchStatus = true;
+            bReqValue = true;
 
-            if (!CommonCode.MutuallyExclusive(switchStatus, szInput_ProfileName))
+            if (!CommonCode.MutuallyExclusive(bReqValue, szInput_ProfileName))
             {
                 throw new Exception(OutputMessages.InvalidParameterSet);
             }

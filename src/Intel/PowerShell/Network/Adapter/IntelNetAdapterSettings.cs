@@ -23,16 +23,16 @@ namespace Intel.PowerShell.Network.Adapter {
                 string strWQLWhereFormat = null;
                 if (szInput_RegistryKeyword != null)
                 {
-                    strWQLWhereFormat = IntelNetQueryObject.WQLWhereFormat(new String[] { "ParentId", "RegistryKeyword", "ExposeLevel" }, new String[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_RegistryKeyword, 3.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                    strWQLWhereFormat = IntelNetQueryObject.WQLWhereFormat(new String[] { "ParentId", "RegistryKeyword", "ExposeLevel" }, new String[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_RegistryKeyword, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                     
                 }
                 else if (szInput_DisplayName != null)
                 {
-                    strWQLWhereFormat = IntelNetQueryObject.WQLWhereFormat(new String[] { "ParentId", "DisplayName", "ExposeLevel" }, new String[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_DisplayName, 3.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                    strWQLWhereFormat = IntelNetQueryObject.WQLWhereFormat(new String[] { "ParentId", "DisplayName", "ExposeLevel" }, new String[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_DisplayName, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                 }
                 else
                 {
-                    strWQLWhereFormat = IntelNetQueryObject.WQLWhereFormat(new String[] { "ParentId", "ExposeLevel" }, new String[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), 3.ToString() }, new string[] { "=", "!=" }, new string[] { "AND" });
+                    strWQLWhereFormat = IntelNetQueryObject.WQLWhereFormat(new String[] { "ParentId", "ExposeLevel" }, new String[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "!=" }, new string[] { "AND" });
                 }
 
                 CimInstance[] CurrentSetting = IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", strWQLWhereFormat, -1);
@@ -126,11 +126,11 @@ namespace Intel.PowerShell.Network.Adapter {
                     IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", strWQLWhereFormat, -1);
                     if (szInput_RegistryKeyword != null)
                     {
-                        strWQLWhereFormat = IntelNetQueryObject.WQLWhereFormat(new String[] { "ParentId", "RegistryKeyword", "ExposeLevel" }, new String[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_RegistryKeyword, 3.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                        strWQLWhereFormat = IntelNetQueryObject.WQLWhereFormat(new String[] { "ParentId", "RegistryKeyword", "ExposeLevel" }, new String[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_RegistryKeyword, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                     }
                     else
                     {
-                        strWQLWhereFormat = IntelNetQueryObject.WQLWhereFormat(new String[] { "ParentId", "DisplayName", "ExposeLevel" }, new String[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_DisplayName, 3.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                        strWQLWhereFormat = IntelNetQueryObject.WQLWhereFormat(new String[] { "ParentId", "DisplayName", "ExposeLevel" }, new String[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), szInput_DisplayName, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                     }
                     CimInstance TempSetting = CommonCode.First<CimInstance>(IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", strWQLWhereFormat, -1));
                     if (TempSetting != null)
@@ -211,22 +211,21 @@ namespace Intel.PowerShell.Network.Adapter {
                             continue;
                         }
                         IntelNetQueryObject.SetObject(SettingToChange);
-                        string strTemp = CommonCode.GetWarningMessage(SetResult, this);
-                        if (!String.IsNullOrEmpty(strTemp) && ((String.IsNullOrEmpty(strRebootMessage)) || (strRebootMessage.IndexOf(strTemp) == -1)))
+                        string strWarning = CommonCode.GetWarningMessage(SetResult, this);
+                        if (!String.IsNullOrEmpty(strWarning) && ((String.IsNullOrEmpty(strRebootMessage)) || (strRebootMessage.IndexOf(strWarning) == -1)))
                         {
                             if (strRebootMessage == null)
                             {
                                 strRebootMessage = "";
                             }
-                            strRebootMessage += strTemp;
+                            strRebootMessage += strWarning;
                         }
                     }
                     else
                     {
-                        bool IsResetCommand = SettingToChange.CimInstanceProperties["DetailId"].Value.ToString().Equals(8.ToString());
-                        if (IsResetCommand)
+                        if (SettingToChange.CimInstanceProperties["DetailId"].Value.ToString().Equals(Constants.DMIX_DETAILID_NO_DEFAULT.ToString()))
                         {
-                            WriteError(new ErrorRecord(new Exception(String.Format(OutputMessages.ResetNotSupported)), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, szCurrentSetting));
+                            WriteError(new ErrorRecord(new Exception(OutputMessages.ResetNotSupported), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, szCurrentSetting));
                             continue;
                         }
                         IntelNetQueryObject.InvokeMethod(SettingToChange, "SetDefault", null, -1);
@@ -284,12 +283,12 @@ namespace Intel.PowerShell.Network.Adapter {
                 }
             }
             // Either we reset to the default value or we specify the new value
-            bool? tempBool = true;
+            bool? bResetOrNull = true;
             if (!bInput_Reset)
             {
-                tempBool = null;
+                bResetOrNull = null;
             }
-            if (!CommonCode.MutuallyExclusive(true, oInput_CurrentValue, oInput_DisplayValue, tempBool))
+            if (!CommonCode.MutuallyExclusive(true, oInput_CurrentValue, oInput_DisplayValue, bResetOrNull))
             {
                 throw new Exception(OutputMessages.InvalidParameterSet);
             }
@@ -408,7 +407,7 @@ namespace Intel.PowerShell.Network.Adapter {
             // Go get the settings for each adapter
             foreach (CimInstance Adapter in AdapterList)
             {
-                string strWQLWhereFormat = IntelNetQueryObject.WQLWhereFormat(new String[] { "ParentId", "ExposeLevel" }, new String[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), 3.ToString() }, new string[] { "=", "!=" }, new string[] { "AND" });
+                string strWQLWhereFormat = IntelNetQueryObject.WQLWhereFormat(new String[] { "ParentId", "ExposeLevel" }, new String[] { Adapter.CimInstanceProperties["DeviceID"].Value.ToString(), Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "!=" }, new string[] { "AND" });
                 szInput_ProfileName = szInput_ProfileName.Replace("+", string.Empty);
                 int ProfileFilter = Convert.ToInt32(System.Enum.Parse(typeof(perfProfileFilter), szInput_ProfileName, true));
                 CimInstance[] CurrentSetting = IntelNetQueryObject.WQLSelectQuery("IANet_AdapterSetting", strWQLWhereFormat, ProfileFilter);

@@ -90,7 +90,7 @@ namespace Intel.PowerShell.Network.DCB {
 
 		foreach (CimInstance moCurAdapter in AdapterList)
 		{
-			if (!CommonCode.IsCapabilityPresent(moCurAdapter, 66))
+			if (!CommonCode.IsCapabilityPresent(moCurAdapter, (Int32)CommonCode.IntelNetAdapterCapability.FCoE))
 			{
 				if (szInput_Name != null || Input_Adapter != null)
 					WriteError(new ErrorRecord(
@@ -137,8 +137,7 @@ namespace Intel.PowerShell.Network.DCB {
 					if(!moCurFabric.CimInstanceProperties["DeviceID"].Value.ToString().Equals(moCurAdapter.CimInstanceProperties["DeviceID"].Value.ToString(), StringComparison.OrdinalIgnoreCase))
 						continue;
 
-					CimInstance[] objs = new CimInstance[]{};
-					objs = CommonCode.GetObjectsByPropertyNameAndValue(fcoePortObjs.ToArray(), "FabricName", moCurFabric.CimInstanceProperties["FabricName"].Value.ToString());
+					CimInstance[] objs = CommonCode.GetObjectsByPropertyNameAndValue(fcoePortObjs.ToArray(), "FabricName", moCurFabric.CimInstanceProperties["FabricName"].Value.ToString());
 
 					List <CimInstance> result = new List<CimInstance>();
 

@@ -125,7 +125,7 @@ namespace Intel.PowerShell.Network.DCB
                 {
                     if (szInput_Name != null || Input_Adapter != null)
                     {
-                        base.WriteError(new ErrorRecord(new Exception(OutputMessages.FCoERequired), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, adapter));
+                        WriteError(new ErrorRecord(new Exception(OutputMessages.FCoERequired), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, adapter));
                     }
                     continue;
                 }
@@ -169,7 +169,7 @@ namespace Intel.PowerShell.Network.DCB
                 // and the only variables to pass now are the where format and the devices themselves
                 CimInstance[] retrievedFcoeSettings = IntelNetQueryObject.WQLSelectQuery("IANet_FCoESetting", WhereFormat);
 
-                base.WriteObject(retrievedFcoeSettings, true);
+                WriteObject(retrievedFcoeSettings, true);
             }
 
             IntelNetQueryObject.CleanUp();

@@ -193,10 +193,10 @@ namespace Intel.PowerShell.Network.DCB
                         // # associated with.
                         // ##################################################
                         List<CimInstance> PortTargetsList = new List<CimInstance>();
-                        foreach (CimInstance Port in QueryObjects)
+                        foreach (CimInstance target in QueryObjects)
                         {
-                            if (Port.CimInstanceProperties["Port"].Value.ToString().Equals(IntelNetQueryObject.GetObjectPath(Item, true), StringComparison.OrdinalIgnoreCase))
-                                PortTargetsList.Add(Port);
+                            if (target.CimInstanceProperties["Port"].Value.ToString().Equals(IntelNetQueryObject.GetObjectPath(Item, true), StringComparison.OrdinalIgnoreCase))
+                                PortTargetsList.Add(target);
                         }
                         // ##################################################
                         // # Remove any previous targets added form

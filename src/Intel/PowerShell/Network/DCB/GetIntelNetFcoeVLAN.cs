@@ -77,7 +77,7 @@ namespace Intel.PowerShell.Network.DCB {
 
 		foreach (CimInstance moCurAdapter in AdapterList)
 		{
-			if (!CommonCode.IsCapabilityPresent(moCurAdapter, 66))
+			if (!CommonCode.IsCapabilityPresent(moCurAdapter, (Int32)CommonCode.IntelNetAdapterCapability.FCoE))
 			{
 				if (szInput_Name != null || Input_Adapter != null)
 					WriteError(new ErrorRecord(
@@ -100,9 +100,7 @@ namespace Intel.PowerShell.Network.DCB {
 				whereObject.WhereValueArrayOp = "=";
 			}
 
-			CimInstance[] objs = IntelNetQueryObject.WQLSelectQuery("IANet_FCoEVlan", IntelNetQueryObject.WQLWhereFormat(whereObject));
-			
-			WriteObject(objs, true);
+			WriteObject(IntelNetQueryObject.WQLSelectQuery("IANet_FCoEVlan", IntelNetQueryObject.WQLWhereFormat(whereObject)), true);
 		}
 
 		IntelNetQueryObject.CleanUp();

@@ -128,10 +128,10 @@ public class SetIntelNetFcoeSetting: PSCmdlet {
 		if (szInput_Name != null)
 		{
 
-			/// This block gets the objects to work on from -Name param, as opposed to by direct piping
+			// This block gets the objects to work on from -Name param, as opposed to by direct piping
 			foreach (CimInstance moCurAdapter in moAdapterArray)
 			{
-				if (!CommonCode.IsCapabilityPresent(moCurAdapter, 66))
+				if (!CommonCode.IsCapabilityPresent(moCurAdapter, (Int32)CommonCode.IntelNetAdapterCapability.FCoE))
 				{
 					WriteError(new ErrorRecord(
 						new Exception(OutputMessages.FCoERequired),
@@ -146,14 +146,14 @@ public class SetIntelNetFcoeSetting: PSCmdlet {
 					szWhere = IntelNetQueryObject.WQLWhereFormat(
 						new string [] {"ParentID", "RegistryKeyword", "ExposeLevel"},
 						new string [] {moCurAdapter.CimInstanceProperties["DeviceID"].Value.ToString(),
-										szInput_RegistryKeyword, 3.ToString()},
+										szInput_RegistryKeyword, Constants.HIDDEN_SETTING.ToString()},
 						new string [] {"=", "=", "!="},
 						new string [] {"AND", "AND"});
 				else 
 					szWhere = IntelNetQueryObject.WQLWhereFormat(
 						new string [] {"ParentID", "DisplayName", "ExposeLevel"},
 						new string [] {moCurAdapter.CimInstanceProperties["DeviceID"].Value.ToString(),
-										szInput_DisplayName, 3.ToString()},
+										szInput_DisplayName, Constants.HIDDEN_SETTING.ToString()},
 						new string [] {"=", "=", "!="},
 						new string [] {"AND", "AND"});
 
@@ -186,7 +186,7 @@ public class SetIntelNetFcoeSetting: PSCmdlet {
 			}
 		}
 
-		/// This block configures the setting
+		// This block configures the setting
 		foreach (CimInstance setting in settings)
 		{
 			CimInstance moStopMessage = null;
@@ -201,13 +201,13 @@ public class SetIntelNetFcoeSetting: PSCmdlet {
 
 					setting.CimInstanceProperties[szProperty].Value = oNewSettingValue;
 
-					CimType CurrentValueTypeURI = setting.CimClass.CimClassMethods["ValidateAndSetSetting"].Parameters["CurrentValue"].CimType;
-					CimType DisplayValueTypeURI = setting.CimClass.CimClassMethods["ValidateAndSetSetting"].Parameters["DisplayValue"].CimType;
+					CimType CurrentValueType = setting.CimClass.CimClassMethods["ValidateAndSetSetting"].Parameters["CurrentValue"].CimType;
+					CimType DisplayValueType = setting.CimClass.CimClassMethods["ValidateAndSetSetting"].Parameters["DisplayValue"].CimType;
 
 					CimMethodParametersCollection inParams = new CimMethodParametersCollection();
-					inParams.Add(CimMethodParameter.Create("CurrentValue", oInput_RegistryValue, CurrentValueTypeURI, CimFlags.In));
-					inParams.Add(CimMethodParameter.Create("DisplayValue", oInput_DisplayValue, DisplayValueTypeURI, CimFlags.In));
-					inParams.Add(CimMethodParameter.Create("SetValuesOnNoError", 2u, CimFlags.In));
+					inParams.Add(CimMethodParameter.Create("CurrentValue", oInput_RegistryValue, CurrentValueType, CimFlags.In));
+					inParams.Add(CimMethodParameter.Create("DisplayValue", oInput_DisplayValue, DisplayValueType, CimFlags.In));
+					inParams.Add(CimMethodParameter.Create("SetValuesOnNoError", Constants.SET_IGNORE_WARNINGS, CimFlags.In));
 
 					CimMethodResult outMethodResults = IntelNetQueryObject.InvokeMethod(setting, "ValidateAndSetSetting", inParams);
 					moStopMessage = CommonCode.GetStopMessage(outMethodResults);
@@ -242,8 +242,7 @@ public class SetIntelNetFcoeSetting: PSCmdlet {
 	{
 		foreach(CimInstance cimObject in ModifiedSettingList)
 		{
-			CimInstance newSetting = IntelNetQueryObject.GetUpdatedObject(cimObject);
-			WriteObject(newSetting, true);
+			WriteObject(IntelNetQueryObject.GetUpdatedObject(cimObject), true);
 		}
 	}
 

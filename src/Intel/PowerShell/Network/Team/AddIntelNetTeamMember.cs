@@ -79,12 +79,12 @@ namespace Intel.PowerShell.Network.Team
             SetCommonVariablesAndCheckForConflicts();
 
             #region Get Team: Start
-            string szQuery = IntelNetQueryObject.WQLWhereFormat(new string[1] { "TeamName" }, new string[1] { szInput_TeamName }, new string[1] { "=" });
+            string szQuery = IntelNetQueryObject.WQLWhereFormat(new string[] { "TeamName" }, new string[] { szInput_TeamName }, new string[] { "=" });
             TeamDevice = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_TeamofAdapters", szQuery));
 
             if (TeamDevice == null)
             {
-                szQuery = IntelNetQueryObject.WQLWhereFormat(new string[1] { "Team" }, new string[1] { szInput_TeamName }, new string[1] { "=" });
+                szQuery = IntelNetQueryObject.WQLWhereFormat(new string[] { "Team" }, new string[] { szInput_TeamName }, new string[] { "=" });
                 TeamDevice = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_TeamofAdapters", szQuery));
 
                 if (TeamDevice == null)
@@ -97,7 +97,7 @@ namespace Intel.PowerShell.Network.Team
             #endregion
 
             #region main cmdlet code
-           CimInstance Exception = null;
+           CimInstance StopMessage = null;
             try
             {
                 CimInstance AdapterMemberClass = IntelNetQueryObject.GetClassDefObj("IANet_TeamedMemberAdapter");
@@ -105,9 +105,9 @@ namespace Intel.PowerShell.Network.Team
                 myParms.Add(CimMethodParameter.Create("Adapters", AdapterList.ToArray(), CimType.ReferenceArray, CimFlags.In));
                 myParms.Add(CimMethodParameter.Create("TeamMode", TeamDevice.CimInstanceProperties["TeamMode"].Value, CimFlags.In));
                 MethodResult = IntelNetQueryObject.InvokeMethod(TeamDevice, "ValidateAddAdaptersEx", myParms);
-                Exception = CommonCode.GetStopMessage(MethodResult);
+                StopMessage = CommonCode.GetStopMessage(MethodResult);
 
-                if (Exception != null)
+                if (StopMessage != null)
                 {
                     throw new Exception("");
                 }
@@ -124,10 +124,10 @@ namespace Intel.PowerShell.Network.Team
             }
             catch
             {
-                if (Exception != null)
+                if (StopMessage != null)
                 {
                      this.ThrowTerminatingError(new ErrorRecord(
-                        new Exception(Exception.CimInstanceProperties["MessageText"].Value.ToString()),
+                        new Exception(StopMessage.CimInstanceProperties["MessageText"].Value.ToString()),
                         OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, AdapterList));
                 }
                 else
@@ -171,16 +171,12 @@ namespace Intel.PowerShell.Network.Team
         //Checks for any parameter that must not appear together.
         protected void CheckForConflictingParameters()
         {
-            bool b;
-
-            b= CommonCode.MutuallyExclusive(true, new object[2] { szInput_AdapterName, Input_Piped_Adapter});
-            if(!b)
+            if(!CommonCode.MutuallyExclusive(true, szInput_AdapterName, Input_Piped_Adapter))
             {
                 throw  new Exception(OutputMessages.InvalidParameterSet);
             }
 
-            b= CommonCode.MutuallyExclusive(true, new object[1] { szInput_TeamName });
-            if (!b)
+            if (!CommonCode.MutuallyExclusive(true, szInput_TeamName))
             {
                 throw new Exception(OutputMessages.InvalidParameterSet);
             }

@@ -42,10 +42,7 @@ namespace Intel.PowerShell.Network.Team {
         }
 
         protected void CheckForConflictingParameters() {
-            Boolean CheckAll = false;
-            object[] InputObjs = { szInput_TeamName, Input_Adapters };
-
-            if (!CommonCode.MutuallyExclusive(CheckAll, InputObjs)) {
+            if (!CommonCode.MutuallyExclusive(false, szInput_TeamName, Input_Adapters)) {
                 throw new System.Exception(OutputMessages.InvalidParameterSet);
             }
         }

@@ -62,15 +62,15 @@ namespace Intel.PowerShell.Network.Team {
                 String szWhereCondition = null;
                 if (szInput_RegistryKeyword != null)
                 {
-                    szWhereCondition = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "RegistryKeyword", "ExposeLevel" }, new string[] { Team.CimInstanceProperties["Name"].Value.ToString(), szInput_RegistryKeyword, "3" }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                    szWhereCondition = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "RegistryKeyword", "ExposeLevel" }, new string[] { Team.CimInstanceProperties["Name"].Value.ToString(), szInput_RegistryKeyword, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                 }
                 else if (szInput_DisplayName != null)
                 {
-                    szWhereCondition = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "DisplayName", "ExposeLevel" }, new string[] { Team.CimInstanceProperties["Name"].Value.ToString(), szInput_DisplayName, "3" }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
+                    szWhereCondition = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "DisplayName", "ExposeLevel" }, new string[] { Team.CimInstanceProperties["Name"].Value.ToString(), szInput_DisplayName, Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                 }
                 else
                 {
-                    szWhereCondition = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "ExposeLevel" }, new string[] { Team.CimInstanceProperties["Name"].Value.ToString(), "3" }, new string[] { "=", "!=" }, new string[] { "AND" });
+                    szWhereCondition = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "ExposeLevel" }, new string[] { Team.CimInstanceProperties["Name"].Value.ToString(), Constants.HIDDEN_SETTING.ToString() }, new string[] { "=", "!=" }, new string[] { "AND" });
                 }
                 CimInstance[] SettingObjects = IntelNetQueryObject.WQLSelectQuery("IANet_TeamSetting", szWhereCondition, -1);
                 //Write Output
@@ -80,17 +80,11 @@ namespace Intel.PowerShell.Network.Team {
         }
 
         protected void CheckForConflictingParameters() {
-            Boolean CheckAll = false;
-            object[] InputObj = { szInput_TeamName, Input_Piped_Teams };
-            Boolean Valid = CommonCode.MutuallyExclusive(CheckAll, InputObj);
-            if (!Valid) {
+            if (!CommonCode.MutuallyExclusive(false, szInput_TeamName, Input_Piped_Teams)) {
                 throw new System.Exception(OutputMessages.InvalidParameterSet);
             }
 
-            CheckAll = false;
-            InputObj = new object[] { szInput_DisplayName, szInput_RegistryKeyword };
-            Valid = CommonCode.MutuallyExclusive(CheckAll, InputObj);
-            if (!Valid) {
+            if (!CommonCode.MutuallyExclusive(false, szInput_DisplayName, szInput_RegistryKeyword)) {
                 throw new System.Exception(OutputMessages.InvalidParameterSet);
             }
         }

@@ -92,10 +92,10 @@ namespace Intel.PowerShell.Network.Team {
 
                 if (((szInput_TeamMemberNames == null) || (TeamMembersList.Count == szInput_TeamMemberNames.Length)) && ((Input_TeamMembers == null) || (TeamMembersList.Count == Input_TeamMembers.Length)))
                 {
-                    CimMethodParametersCollection IsValidInput = new CimMethodParametersCollection();
-                    IsValidInput.Add(CimMethodParameter.Create("NewAdapters", TeamMembersList.ToArray(), CimType.ReferenceArray, CimFlags.In));
-                    IsValidInput.Add(CimMethodParameter.Create("NewTeamMode", szInput_TeamMode, CimFlags.In));
-                    ValidationMethodResult = IntelNetQueryObject.InvokeMethod("IANet_TeamOfAdapters", "ValidateNewTeamMembersEx", IsValidInput, -1);
+                    CimMethodParametersCollection InParams = new CimMethodParametersCollection();
+                    InParams.Add(CimMethodParameter.Create("NewAdapters", TeamMembersList.ToArray(), CimType.ReferenceArray, CimFlags.In));
+                    InParams.Add(CimMethodParameter.Create("NewTeamMode", szInput_TeamMode, CimFlags.In));
+                    ValidationMethodResult = IntelNetQueryObject.InvokeMethod("IANet_TeamOfAdapters", "ValidateNewTeamMembersEx", InParams, -1);
                     //Check for Stop Message before proceeding
                     StopMessage = CommonCode.GetStopMessage(ValidationMethodResult);
                     if (StopMessage != null)
@@ -104,10 +104,10 @@ namespace Intel.PowerShell.Network.Team {
                     }
 
                     //Check for TeamName collisions
-                    IsValidInput.Dispose();
-                    IsValidInput = new CimMethodParametersCollection();
-                    IsValidInput.Add(CimMethodParameter.Create("TeamName", szInput_TeamName, CimFlags.In));
-                    CimMethodResult NameValidationMethodResult = IntelNetQueryObject.InvokeMethod("IANet_TeamOfAdapters", "ValidateTeamName", IsValidInput, -1);
+                    InParams.Dispose();
+                    InParams = new CimMethodParametersCollection();
+                    InParams.Add(CimMethodParameter.Create("TeamName", szInput_TeamName, CimFlags.In));
+                    CimMethodResult NameValidationMethodResult = IntelNetQueryObject.InvokeMethod("IANet_TeamOfAdapters", "ValidateTeamName", InParams, -1);
                     StopMessage = CommonCode.GetStopMessage(NameValidationMethodResult);
                     if (StopMessage != null)
                     {
@@ -115,29 +115,29 @@ namespace Intel.PowerShell.Network.Team {
                     }
 
                     //Profile Logic
-                    int iPerfProfiltID = 0;
+                    int iPerfProfileFilter = 0;
                     int iNewTeamProfileID = 0;
 
                     if (szInput_ProfileName != null)
                     {
                         szInput_ProfileName = szInput_ProfileName.Replace("+", string.Empty);
-                        iPerfProfiltID = Convert.ToInt32(Enum.Parse(typeof(perfProfileFilter), szInput_ProfileName, true));
+                        iPerfProfileFilter = Convert.ToInt32(Enum.Parse(typeof(perfProfileFilter), szInput_ProfileName, true));
 
                     }
-                    if (iPerfProfiltID != 0)
+                    if (iPerfProfileFilter != 0)
                     {
-                        iNewTeamProfileID = CommonCode.GetProfileId(iPerfProfiltID);
+                        iNewTeamProfileID = CommonCode.GetProfileId(iPerfProfileFilter);
                     }
                     if (iNewTeamProfileID != 0)
                     {
                         //Get one Team Adapter Object for validation calls
                         CimInstance PhysicalAdapterDefObj = IntelNetQueryObject.GetClassDefObj("IANet_PhysicalEthernetAdapter");
-                        IsValidInput.Dispose();
-                        IsValidInput = new CimMethodParametersCollection();
-                        IsValidInput.Add(CimMethodParameter.Create("Adapters", TeamMembersList.ToArray(), CimType.ReferenceArray, CimFlags.In));
-                        IsValidInput.Add(CimMethodParameter.Create("PerformanceProfile", iNewTeamProfileID, CimFlags.In));
+                        InParams.Dispose();
+                        InParams = new CimMethodParametersCollection();
+                        InParams.Add(CimMethodParameter.Create("Adapters", TeamMembersList.ToArray(), CimType.ReferenceArray, CimFlags.In));
+                        InParams.Add(CimMethodParameter.Create("PerformanceProfile", iNewTeamProfileID, CimFlags.In));
                         CimInstance PhysicalAdapter = CommonCode.First(TeamMembersList);
-                        CimMethodResult PerfAdvValidationResult = IntelNetQueryObject.InvokeMethod(PhysicalAdapter, "ValidateSettingOnNewTeamEx", IsValidInput, -1);
+                        CimMethodResult PerfAdvValidationResult = IntelNetQueryObject.InvokeMethod(PhysicalAdapter, "ValidateSettingOnNewTeamEx", InParams, -1);
                         StopMessage = CommonCode.GetStopMessage(PerfAdvValidationResult);
                         if (StopMessage != null)
                         {
@@ -145,17 +145,17 @@ namespace Intel.PowerShell.Network.Team {
                         }
                     }
 
-                    IsValidInput.Dispose();
-                    IsValidInput = new CimMethodParametersCollection();
-                    IsValidInput.Add(CimMethodParameter.Create("Adapters", TeamMembersList.ToArray(), CimType.ReferenceArray, CimFlags.In));
-                    IsValidInput.Add(CimMethodParameter.Create("TeamMode", szInput_TeamMode, CimFlags.In));
-                    IsValidInput.Add(CimMethodParameter.Create("TeamName", szInput_TeamName, CimFlags.In));
+                    InParams.Dispose();
+                    InParams = new CimMethodParametersCollection();
+                    InParams.Add(CimMethodParameter.Create("Adapters", TeamMembersList.ToArray(), CimType.ReferenceArray, CimFlags.In));
+                    InParams.Add(CimMethodParameter.Create("TeamMode", szInput_TeamMode, CimFlags.In));
+                    InParams.Add(CimMethodParameter.Create("TeamName", szInput_TeamName, CimFlags.In));
                     if (iNewTeamProfileID != 0)
                     {
-                        IsValidInput.Add(CimMethodParameter.Create("PerformanceProfile", iNewTeamProfileID, CimFlags.In));
+                        InParams.Add(CimMethodParameter.Create("PerformanceProfile", iNewTeamProfileID, CimFlags.In));
                     }
                     //Create New Team
-                    CimMethodResult CreateTeamResult = IntelNetQueryObject.InvokeMethod("IANet_TeamOfAdapters", "CreateTeam2Ex", IsValidInput, -1);
+                    CimMethodResult CreateTeamResult = IntelNetQueryObject.InvokeMethod("IANet_TeamOfAdapters", "CreateTeam2Ex", InParams, -1);
 
                     NewTeam = IntelNetQueryObject.GetUpdatedObject((CimInstance)CreateTeamResult.OutParameters["TeamPath"].Value);
                 }

@@ -41,8 +41,8 @@ namespace Intel.PowerShell.Network.Team {
                 {
                     //Find the logical adapter of the team and remove it
                     String szWhereCondition = IntelNetQueryObject.WQLWhereFormat(new string[] { "DeviceID" }, new string[] { Team.CimInstanceProperties["Name"].Value.ToString() }, new string[] { "=" }, null);
-                    CimInstance NewTeam = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_LogicalEthernetAdapter", szWhereCondition, -1));
-                    IntelNetQueryObject.RemoveObject(NewTeam);
+                    CimInstance TeamAdapter = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_LogicalEthernetAdapter", szWhereCondition, -1));
+                    IntelNetQueryObject.RemoveObject(TeamAdapter);
                 }
                 catch
                 {

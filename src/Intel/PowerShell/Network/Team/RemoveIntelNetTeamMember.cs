@@ -102,9 +102,9 @@ namespace Intel.PowerShell.Network.Team
         protected override void
             EndProcessing()
         {
-            foreach (CimInstance DevCap in ModifiedTeamList)
+            foreach (CimInstance TeamInstance in ModifiedTeamList)
             {
-                WriteObject(DevCap, true);
+                WriteObject(TeamInstance, true);
             }
 
         } //EndProcessing Closing

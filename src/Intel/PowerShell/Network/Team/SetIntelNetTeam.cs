@@ -165,7 +165,7 @@ namespace Intel.PowerShell.Network.Team
                         CimMethodParametersCollection mopParams = new CimMethodParametersCollection();
                         mopParams.Add(CimMethodParameter.Create("PrimaryAdapter", Primary, CimType.Reference, CimFlags.In));
                         mopParams.Add(CimMethodParameter.Create("SecondaryAdapter", Secondary , CimType.Reference, CimFlags.In));
-                        mopParams.Add(CimMethodParameter.Create("SetValuesOnNoError", (UInt32)2, CimFlags.In));
+                        mopParams.Add(CimMethodParameter.Create("SetValuesOnNoError", Constants.SET_IGNORE_WARNINGS, CimFlags.In));
                         CimMethodResult mrResult = IntelNetQueryObject.InvokeMethod(moTeam, "ValidateAndSetAdapterPriority", mopParams);
                         moResult = CommonCode.GetStopMessage(mrResult);
                         if (moResult!=null)
@@ -212,20 +212,15 @@ namespace Intel.PowerShell.Network.Team
         #region Data Checking Routines
         protected void CheckForConflictingParameters()
         {
-            Boolean bItem = true;
-            bool bRetVal = CommonCode.MutuallyExclusive(bItem, Input_Piped_Team, szInput_TeamName);
-            if (!bRetVal)
+            if (!CommonCode.MutuallyExclusive(true, Input_Piped_Team, szInput_TeamName))
             {
                 throw new System.Exception(OutputMessages.InvalidParameterSet);
             }
-            bItem = false;
-            bRetVal = CommonCode.MutuallyExclusive(bItem, szInput_PrimaryName, Input_Primary);
-            if (!bRetVal)
+            if (!CommonCode.MutuallyExclusive(false, szInput_PrimaryName, Input_Primary))
             {
                 throw new System.Exception(OutputMessages.InvalidParameterSet);
             }
-            bRetVal = CommonCode.MutuallyExclusive(bItem, szInput_SecondaryName, Input_Secondary);
-            if (!bRetVal)
+            if (!CommonCode.MutuallyExclusive(false, szInput_SecondaryName, Input_Secondary))
             {
                 throw new System.Exception(OutputMessages.InvalidParameterSet);
             }

@@ -130,22 +130,22 @@ namespace Intel.PowerShell.Network.Team
                     string szQuery = null;
                     if (szInput_RegistryKeyword != null)
                     {
-                        szQuery = IntelNetQueryObject.WQLWhereFormat(new string[3] { "ParentId", "RegistryKeyword", "ExposeLevel" },
-                        new string[3] { Team.CimInstanceProperties["Name"].Value.ToString(), szInput_RegistryKeyword, 3.ToString() },
-                        new string[3] { "=", "=", "!=" }, new string[2] { "AND", "AND" });
+                        szQuery = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "RegistryKeyword", "ExposeLevel" },
+                        new string[] { Team.CimInstanceProperties["Name"].Value.ToString(), szInput_RegistryKeyword, Constants.HIDDEN_SETTING.ToString() },
+                        new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                     }
                     else
                     {
-                        szQuery = IntelNetQueryObject.WQLWhereFormat(new string[3] { "ParentId", "DisplayName", "ExposeLevel" },
-                        new string[3] { Team.CimInstanceProperties["Name"].Value.ToString(), szInput_DisplayName, 3.ToString() },
-                        new string[3] { "=", "=", "!=" }, new string[2] { "AND", "AND" });
+                        szQuery = IntelNetQueryObject.WQLWhereFormat(new string[] { "ParentId", "DisplayName", "ExposeLevel" },
+                        new string[] { Team.CimInstanceProperties["Name"].Value.ToString(), szInput_DisplayName, Constants.HIDDEN_SETTING.ToString() },
+                        new string[] { "=", "=", "!=" }, new string[] { "AND", "AND" });
                     }
 
                     CimInstance Setting = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_TeamSetting", szQuery));
 
                     if (Setting != null)
                     {
-                        SettingList.Add((CimInstance)Setting);
+                        SettingList.Add(Setting);
                     }
                     else
                     {
@@ -175,20 +175,20 @@ namespace Intel.PowerShell.Network.Team
 
             foreach (CimInstance Setting in SettingList)
             {
-               CimInstance Exception = null;
+               CimInstance StopMessage = null;
                 #region main cmdlet code
                 try
                 {
                     if (bInput_Reset != true)
                     {
-                        string szValue = "CurrentValue";
+                        string szValueProperty = "CurrentValue";
 
                         if (oInput_CurrentValue != null)
                         {
                             if (CommonCode.ValidateClass(Setting, "IANet_TeamSettingMultiString"))
                             {
                                 Setting.CimInstanceProperties["CurrentValues"].Value = oNewSettingValue;
-                                szValue = "CurrentValues";
+                                szValueProperty = "CurrentValues";
                             }
                             else
                             {
@@ -200,14 +200,14 @@ namespace Intel.PowerShell.Network.Team
                             Setting.CimInstanceProperties["DisplayValue"].Value = oNewSettingValue;
                         }
                         CimMethodParametersCollection myParms = new CimMethodParametersCollection();
-                        myParms.Add(CimMethodParameter.Create("CurrentValue", Setting.CimInstanceProperties[szValue].Value, CimFlags.In));
+                        myParms.Add(CimMethodParameter.Create("CurrentValue", Setting.CimInstanceProperties[szValueProperty].Value, CimFlags.In));
                         myParms.Add(CimMethodParameter.Create("DisplayValue", Setting.CimInstanceProperties["DisplayValue"].Value, CimFlags.In));
-                        myParms.Add(CimMethodParameter.Create("SetValuesOnNoError", (uint)2, CimFlags.In));
+                        myParms.Add(CimMethodParameter.Create("SetValuesOnNoError", Constants.SET_IGNORE_WARNINGS, CimFlags.In));
 
                         CimMethodResult MethodResult = IntelNetQueryObject.InvokeMethod(Setting, "ValidateAndSetSetting", myParms);
-                        Exception = CommonCode.GetStopMessage(MethodResult);
+                        StopMessage = CommonCode.GetStopMessage(MethodResult);
 
-                        if (Exception != null)
+                        if (StopMessage != null)
                         {
                             throw new Exception("");
                         }
@@ -221,10 +221,10 @@ namespace Intel.PowerShell.Network.Team
                 }
                 catch
                 {
-                    if (Exception != null)
+                    if (StopMessage != null)
                     {
                         this.WriteError(new ErrorRecord(
-                            new Exception(Exception.CimInstanceProperties["MessageText"].Value.ToString()),
+                            new Exception(StopMessage.CimInstanceProperties["MessageText"].Value.ToString()),
                             OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, szCurrentSetting));
                     }
                     else
@@ -265,18 +265,14 @@ namespace Intel.PowerShell.Network.Team
         //Checks for any parameter that must not appear together.
         protected void CheckForConflictingParameters()
         {
-            bool b;
- 
-            b = CommonCode.MutuallyExclusive(true, new object[2] {szInput_TeamName, Input_Piped_Settings});
-            if(!b )
+            if(!CommonCode.MutuallyExclusive(true, szInput_TeamName, Input_Piped_Settings))
             {
                 throw new Exception( OutputMessages.InvalidParameterSet );
             }
 
             if (szInput_TeamName != null)
             {
-                b = CommonCode.MutuallyExclusive(true, new object[2] { szInput_DisplayName, szInput_RegistryKeyword });
-                if(!b)
+                if(!CommonCode.MutuallyExclusive(true, szInput_DisplayName, szInput_RegistryKeyword))
                 {
                     throw new Exception( OutputMessages.InvalidParameterSet );
                 }
@@ -288,8 +284,7 @@ namespace Intel.PowerShell.Network.Team
                 Reset = null;
             }
 
-            b = CommonCode.MutuallyExclusive(true, new object[3] { oInput_CurrentValue, oInput_DisplayValue, Reset });
-            if(!b)
+            if(!CommonCode.MutuallyExclusive(true, oInput_CurrentValue, oInput_DisplayValue, Reset))
             {
                 throw new Exception( OutputMessages.InvalidParameterSet );
             }

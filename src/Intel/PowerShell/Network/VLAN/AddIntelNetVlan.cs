@@ -79,7 +79,7 @@ namespace Intel.PowerShell.Network.VLAN
             foreach (CimInstance moParent in ParentList)
             {
                 CimInstance moResult = null;
-                CimInstance moVlan = null;
+                CimInstance moAdapter = null;
                 CimInstance moService = null;
                 try
                 {
@@ -90,8 +90,8 @@ namespace Intel.PowerShell.Network.VLAN
                     if (CommonCode.ValidateClass(moParent, "IANet_TeamOfAdapters"))
                     {
                         string szWQL = IntelNetQueryObject.WQLWhereFormat(new string[] { "DeviceID" }, new string[] { moParent.CimInstanceProperties["Name"].Value.ToString() }, new[] { "=" });
-                        moVlan = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_LogicalEthernetAdapter", szWQL));
-                        CimInstance[] mosAssociatedServices = IntelNetQueryObject.AssociationQuery(moVlan, "IANet_802dot1QVLANService");
+                        moAdapter = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_LogicalEthernetAdapter", szWQL));
+                        CimInstance[] mosAssociatedServices = IntelNetQueryObject.AssociationQuery(moAdapter, "IANet_802dot1QVLANService");
                         moService = CommonCode.First(mosAssociatedServices);
                         if (mosAssociatedServices.Length == 0)
                         {//We need to cancel this entirely;
@@ -106,14 +106,14 @@ namespace Intel.PowerShell.Network.VLAN
                     }
                     else
                     { 
-                        moVlan = moParent;
-                        mrServiceResult = IntelNetQueryObject.InvokeMethod(moVlan, "ValidateCreateVLAN", mopServiceParams);
+                        moAdapter = moParent;
+                        mrServiceResult = IntelNetQueryObject.InvokeMethod(moAdapter, "ValidateCreateVLAN", mopServiceParams);
                         moResult = CommonCode.GetStopMessage(mrServiceResult);
                         if (moResult != null)
                         {//We need to cancel this entirely;
                             throw new System.Exception("");
                         }
-                        CimInstance[] mosAssociatedServices = IntelNetQueryObject.AssociationQuery(moVlan, "IANet_802dot1QVLANService");
+                        CimInstance[] mosAssociatedServices = IntelNetQueryObject.AssociationQuery(moAdapter, "IANet_802dot1QVLANService");
                         moService = CommonCode.First(mosAssociatedServices);
                         if (mosAssociatedServices.Length == 0)
                         {//We need to cancel this entirely;
@@ -134,11 +134,11 @@ namespace Intel.PowerShell.Network.VLAN
                 {
                     if (moResult != null)
                     {
-                        WriteError(new ErrorRecord(new System.Exception(moResult.CimInstanceProperties["MessageText"].Value.ToString()), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, moVlan));
+                        WriteError(new ErrorRecord(new System.Exception(moResult.CimInstanceProperties["MessageText"].Value.ToString()), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, moAdapter));
                     }
                     else
                     {
-                        WriteError(new ErrorRecord(new System.Exception(OutputMessages.FailedToAddVlan), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, moVlan));
+                        WriteError(new ErrorRecord(new System.Exception(OutputMessages.FailedToAddVlan), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, moAdapter));
                     }
                 }
                 finally

@@ -28,7 +28,7 @@ namespace Intel.PowerShell.Network.VLAN
         [ValidateNotNullOrEmpty()]
         public String[] ParentName
         {
-            set { szInput_ParentName = (String[])value; }
+            set { szInput_ParentName = value; }
             get { return szInput_ParentName; }
         }
         private String[] szInput_ParentName = null;
@@ -83,7 +83,7 @@ namespace Intel.PowerShell.Network.VLAN
                     new String[] {   
                                         Vlan_MI.CimInstanceProperties["Name"].Value.ToString(),
                                         "*JumboPacket",
-                                        "3"},
+                                        Constants.HIDDEN_SETTING.ToString()},
                     new String[] { 
                                         "=",
                                         "=",
@@ -92,17 +92,13 @@ namespace Intel.PowerShell.Network.VLAN
                                         "AND",
                                         "AND"});    
 
-                CimInstance VLANSetting_MI = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_VLANSettingEnum", WQLWhere));
-
-                WriteObject(VLANSetting_MI, true);                
+                WriteObject(CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_VLANSettingEnum", WQLWhere)), true);                
             }   
         }
 
         protected void CheckForConflictingParameters()
         {
-            bool should_be_passed = false;
-
-            if (!CommonCode.MutuallyExclusive(should_be_passed, new object[] { 
+            if (!CommonCode.MutuallyExclusive(false, new object[] { 
                                                                     szInput_ParentName,
                                                                     moInput_Parent,
                                                                     Input_Piped_Vlans }))
@@ -126,15 +122,15 @@ namespace Intel.PowerShell.Network.VLAN
             }
             else if (Input_Piped_Vlans != null) 
             {
-                foreach (CimInstance tmp in Input_Piped_Vlans)
+                foreach (CimInstance moVlan in Input_Piped_Vlans)
                 {
-                    if (!CommonCode.ValidateClass(tmp, "IANet_VLAN"))
+                    if (!CommonCode.ValidateClass(moVlan, "IANet_VLAN"))
                     {
                         WriteError(new ErrorRecord(new Exception(string.Format(OutputMessages.InvalidObject, "Vlan")), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.ObjectNotFound, Input_Piped_Vlans));
                     }
                     else
                     {
-                        VlanList.Add(tmp);
+                        VlanList.Add(moVlan);
                     }
                 }
             }

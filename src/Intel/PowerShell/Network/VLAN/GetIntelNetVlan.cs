@@ -76,8 +76,7 @@ namespace Intel.PowerShell.Network.VLAN
         #region Data Checking Routines
         protected void CheckForConflictingParameters()
         {
-            bool bRetVal = CommonCode.MutuallyExclusive(false, szInput_ParentName, Input_Parent);
-            if (!bRetVal)
+            if (!CommonCode.MutuallyExclusive(false, szInput_ParentName, Input_Parent))
             {
                 throw new System.Exception(OutputMessages.InvalidParameterSet);
             }

@@ -37,7 +37,7 @@ namespace Intel.PowerShell.Network.VLAN
         }
         
         //Internal Objects        
-        private ArrayList ParentArayList = new ArrayList();      
+        private ArrayList ParentArrayList = new ArrayList();      
         private ArrayList NewVlanArrayList = new ArrayList();      
         private IntelNetWMIQuery    IntelNetQueryObject = null;
 
@@ -73,12 +73,12 @@ namespace Intel.PowerShell.Network.VLAN
                 szVLANList += szInput_VLANIDs[i];
             }
 
-            foreach (ManagementObject moParentObject in ParentArayList)
+            foreach (ManagementObject moParentObject in ParentArrayList)
             {
                 // Obtain destination service
-                ManagementObject moService = null;
-                ManagementObject moQueryResult = null;
-                ManagementBaseObject BaseObjectIn = null;
+                ManagementObject moAdapter = null;
+                ManagementObject moVlanService = null;
+                ManagementBaseObject moStopMessage = null;
 
                 try
                 {
@@ -87,25 +87,25 @@ namespace Intel.PowerShell.Network.VLAN
                     {
                         // Get Logical Adapter
                         string szWhere = IntelNetQueryObject.WQLWhereFormat(new string[]{"DeviceID"}, new string[] {moParentObject.GetPropertyValue("Name").ToString()}, new string[] {"="}, null);
-                        moService = CommonCode.First(this.IntelNetQueryObject.WQLSelectQuery("IANet_LogicalEthernetAdapter", szWhere, -1));
+                        moAdapter = CommonCode.First(this.IntelNetQueryObject.WQLSelectQuery("IANet_LogicalEthernetAdapter", szWhere, -1));
 
                         // Get VLAN Service
-                        ManagementObjectCollection moVLANServices = IntelNetQueryObject.AssociationQuery(moService.Path.Path.ToString(),"ResultClass = IANet_802dot1QVLANService");
-                        moQueryResult = CommonCode.GetFirstItem(moVLANServices);
+                        ManagementObjectCollection moVLANServices = IntelNetQueryObject.AssociationQuery(moAdapter.Path.Path.ToString(),"ResultClass = IANet_802dot1QVLANService");
+                        moVlanService = CommonCode.GetFirstItem(moVLANServices);
                         if(moVLANServices.Count == 0)
                         {
                             throw new Exception();
                         }
 
                         // Perform the requirement check
-                        ManagementBaseObject InParam = moQueryResult.GetMethodParameters("ValidateCreateVLAN");
+                        ManagementBaseObject InParam = moVlanService.GetMethodParameters("ValidateCreateVLAN");
                         InParam.SetPropertyValue("VLANNumbers", szVLANList);
                         InParam.SetPropertyValue("Name", "AutoGenerateVlanNames");
-                        ManagementBaseObject retOjb = IntelNetQueryObject.InvokeMethod(moQueryResult,"ValidateCreateVLAN",InParam, -1);
+                        ManagementBaseObject retObj = IntelNetQueryObject.InvokeMethod(moVlanService,"ValidateCreateVLAN",InParam, -1);
 
                         // Get the output message
-                        BaseObjectIn = CommonCode.GetStopMessage(retOjb);
-                        if(BaseObjectIn != null)
+                        moStopMessage = CommonCode.GetStopMessage(retObj);
+                        if(moStopMessage != null)
                         {
                             throw new Exception();
                         }
@@ -113,24 +113,24 @@ namespace Intel.PowerShell.Network.VLAN
                     else
                     {
                         // Get VLAN Service
-                        moService = moParentObject;
+                        moAdapter = moParentObject;
 
                         // Perform the requirement check
-                        ManagementBaseObject InParam = moService.GetMethodParameters("ValidateCreateVLAN");
+                        ManagementBaseObject InParam = moAdapter.GetMethodParameters("ValidateCreateVLAN");
                         InParam.SetPropertyValue("VLANNumbers", szVLANList);
                         InParam.SetPropertyValue("Name", "AutoGenerateVlanNames");
-                        ManagementBaseObject retOjb = IntelNetQueryObject.InvokeMethod(moService, "ValidateCreateVLAN", InParam, -1);
+                        ManagementBaseObject retObj = IntelNetQueryObject.InvokeMethod(moAdapter, "ValidateCreateVLAN", InParam, -1);
                         
                         // Get the output message
-                        BaseObjectIn = CommonCode.GetStopMessage(retOjb);
-                        if(BaseObjectIn != null)
+                        moStopMessage = CommonCode.GetStopMessage(retObj);
+                        if(moStopMessage != null)
                         {
                             throw new Exception();
                         }
 
                         // Get VLAN Service
-                        ManagementObjectCollection moVLANServices = IntelNetQueryObject.AssociationQuery(moService.Path.Path.ToString(),"ResultClass = IANet_802dot1QVLANService");
-                        moQueryResult = CommonCode.GetFirstItem(moVLANServices);
+                        ManagementObjectCollection moVLANServices = IntelNetQueryObject.AssociationQuery(moAdapter.Path.Path.ToString(),"ResultClass = IANet_802dot1QVLANService");
+                        moVlanService = CommonCode.GetFirstItem(moVLANServices);
                         if(moVLANServices.Count == 0)
                         {
                             throw new Exception();
@@ -139,9 +139,9 @@ namespace Intel.PowerShell.Network.VLAN
 
                     // Create VLAN(s)
                     ManagementBaseObject BaseObjectOut = null;
-                    ManagementBaseObject InParam2 = moQueryResult.GetMethodParameters("CreateMultipleVLANs");
+                    ManagementBaseObject InParam2 = moVlanService.GetMethodParameters("CreateMultipleVLANs");
                     InParam2.SetPropertyValue("VLANNumbers", szVLANList);
-                    BaseObjectOut = IntelNetQueryObject.InvokeMethod(moQueryResult, "CreateMultipleVLANs", InParam2, -1);
+                    BaseObjectOut = IntelNetQueryObject.InvokeMethod(moVlanService, "CreateMultipleVLANs", InParam2, -1);
 
                     // Get new created VLAN path
                     string[] NewVLANpath = (string[])BaseObjectOut.GetPropertyValue("VLANpath");
@@ -156,13 +156,13 @@ namespace Intel.PowerShell.Network.VLAN
                 }
                 catch
                 {
-                    if(BaseObjectIn != null)
+                    if(moStopMessage != null)
                     {
-                        WriteError(new ErrorRecord(new Exception(BaseObjectIn.GetPropertyValue("MessageText").ToString()), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, moService));
+                        WriteError(new ErrorRecord(new Exception(moStopMessage.GetPropertyValue("MessageText").ToString()), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, moAdapter));
                     }
                     else
                     {
-                        WriteError(new ErrorRecord(new Exception(OutputMessages.FailedToAddVlan), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, moService));
+                        WriteError(new ErrorRecord(new Exception(OutputMessages.FailedToAddVlan), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, moAdapter));
                     }
                     
                 }
@@ -185,11 +185,11 @@ namespace Intel.PowerShell.Network.VLAN
         // Set common variables
         protected void SetCommonVariables()
         {
-                        ParentArayList.Clear();
+                        ParentArrayList.Clear();
              
 
             // Obtain destination object, either Port or Team Object
-            ParentArayList = IntelNetQueryObject.GetParentObject(this,false,szInput_ParentName,moInput_Parent);
+            ParentArrayList = IntelNetQueryObject.GetParentObject(this,false,szInput_ParentName,moInput_Parent);
                                                             
         }
 

@@ -98,7 +98,6 @@ namespace Intel.PowerShell.Network.VLAN
                     if (CommonCode.ValidateClass(moVlan, "IANet_VLAN"))
                     {
                         RemoveVlanArray.Add(moVlan);
-                        continue;
                     }
                     else
                     {

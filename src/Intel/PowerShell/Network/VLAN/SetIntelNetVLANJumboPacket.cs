@@ -27,7 +27,7 @@ namespace Intel.PowerShell.Network.VLAN
         [ValidateNotNullOrEmpty()]
         public String[] ParentName
         {
-            set { szInput_ParentName = (String[])value; }
+            set { szInput_ParentName = value; }
             get { return szInput_ParentName; }
         }
         private String[] szInput_ParentName = null;
@@ -60,7 +60,7 @@ namespace Intel.PowerShell.Network.VLAN
         [ValidateNotNullOrEmpty()]
         public String DisplayValue
         {
-            set { szInput_DisplayValue = (String)value; }
+            set { szInput_DisplayValue = value; }
             get { return szInput_DisplayValue; }
         }
         private String szInput_DisplayValue = null;
@@ -81,10 +81,10 @@ namespace Intel.PowerShell.Network.VLAN
             ValueFromPipeline = false)]
         public SwitchParameter Reset
         {
-            set { bInput_Reset = (SwitchParameter)value; }
+            set { bInput_Reset = value; }
             get { return bInput_Reset; }
         }
-        private SwitchParameter bInput_Reset = (SwitchParameter)false;
+        private SwitchParameter bInput_Reset = false;
 
         #endregion
 
@@ -111,7 +111,7 @@ namespace Intel.PowerShell.Network.VLAN
                 CimInstance Error_MI = null;
                 try
                 {
-                    if ((bool)bInput_Reset == false)
+                    if (bInput_Reset == false)
                     {
                         String WQLWhere = IntelNetQueryObject.WQLWhereFormat(
                                 new String[] {   "Name" },
@@ -119,7 +119,7 @@ namespace Intel.PowerShell.Network.VLAN
                                         VLANSetting.CimInstanceProperties["ParentID"].Value.ToString() },
                                 new String[] { "=" });
                         
-                        CimInstance tmp_MI = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_VLAN", WQLWhere));            
+                        CimInstance Vlan_MI = CommonCode.First(IntelNetQueryObject.WQLSelectQuery("IANet_VLAN", WQLWhere));            
                         CimMethodParametersCollection parameters = new CimMethodParametersCollection();
                         CimMethodResult result = null;
 
@@ -131,7 +131,7 @@ namespace Intel.PowerShell.Network.VLAN
                             long TmpValue = Convert.ToInt64(Input_CurrentValue);
                             parameters.Add(CimMethodParameter.Create("SettingName", "*JumboPacket", CimFlags.In));
                             parameters.Add(CimMethodParameter.Create("Value", TmpValue, CimFlags.In));
-                            result = IntelNetQueryObject.InvokeMethod(tmp_MI, "ValidateSetting", parameters);
+                            result = IntelNetQueryObject.InvokeMethod(Vlan_MI, "ValidateSetting", parameters);
                             
                             VLANSetting.CimInstanceProperties["CurrentValue"].Value = TmpValue;
                         }
@@ -139,7 +139,7 @@ namespace Intel.PowerShell.Network.VLAN
                         {
                             parameters.Add(CimMethodParameter.Create("SettingName", "*JumboPacket", CimFlags.In));
                             parameters.Add(CimMethodParameter.Create("DisplayValue", szInput_DisplayValue, CimFlags.In));
-                            result = IntelNetQueryObject.InvokeMethod(tmp_MI, "ValidateSettingEx", parameters);
+                            result = IntelNetQueryObject.InvokeMethod(Vlan_MI, "ValidateSettingEx", parameters);
                      
                             VLANSetting.CimInstanceProperties["DisplayValue"].Value = szInput_DisplayValue;
                         }
@@ -181,14 +181,13 @@ namespace Intel.PowerShell.Network.VLAN
         {
             foreach (CimInstance setting_mi in ModifiedSettingList)
             {
-                CimInstance updated_mi = IntelNetQueryObject.GetUpdatedObject(setting_mi);
-                WriteObject(updated_mi, true);
+                WriteObject(IntelNetQueryObject.GetUpdatedObject(setting_mi), true);
             }
         }
 
         protected void CheckForConflictingParameters()
         {      
-            Object validate = true;
+            Object bReset = true;
             if (!CommonCode.MutuallyExclusive(true, new object[] { 
                                                                     szInput_ParentName,
                                                                     moInput_Parent,
@@ -197,15 +196,15 @@ namespace Intel.PowerShell.Network.VLAN
                 throw new Exception(OutputMessages.InvalidParameterSet);
             }
 
-            if ((bool)bInput_Reset == false)
+            if (bInput_Reset == false)
             {
-                validate = null;
+                bReset = null;
             }
 
             if (!CommonCode.MutuallyExclusive(true, new object[] { 
                                                                     Input_CurrentValue,
                                                                     szInput_DisplayValue,
-                                                                    validate }))
+                                                                    bReset }))
             {
                 throw new Exception(OutputMessages.InvalidParameterSet);
             } 
@@ -221,8 +220,7 @@ namespace Intel.PowerShell.Network.VLAN
 
             if (szInput_ParentName != null || moInput_Parent != null)
             {
-                List<CimInstance> TmpVlanList = new List<CimInstance>();		   
-                TmpVlanList = IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs);         
+                List<CimInstance> TmpVlanList = IntelNetQueryObject.GetVlans(ParentList, szInput_VLANIDs);         
                 
 		        foreach (CimInstance tmpVlan_MI in TmpVlanList)
                 {
@@ -233,7 +231,7 @@ namespace Intel.PowerShell.Network.VLAN
                                     new String[] {   
                                                         tmpVlan_MI.CimInstanceProperties["Name"].Value.ToString(),
                                                         "*JumboPacket",
-                                                        "3"},
+                                                        Constants.HIDDEN_SETTING.ToString()},
                                     new String[] { 
                                                         "=",
                                                         "=",
@@ -248,15 +246,15 @@ namespace Intel.PowerShell.Network.VLAN
             }
             else
             {
-                foreach (CimInstance tmp in Input_Piped_VlanSettings)
+                foreach (CimInstance VlanSetting_MI in Input_Piped_VlanSettings)
                 {
-                    if (!CommonCode.ValidateClass(tmp, "IANet_VLANSettingEnum"))
+                    if (!CommonCode.ValidateClass(VlanSetting_MI, "IANet_VLANSettingEnum"))
                     { 
                         WriteError(new ErrorRecord(new Exception(string.Format(OutputMessages.InvalidObject, "Vlan")), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.ObjectNotFound, Input_Piped_VlanSettings));
                     }
                     else
                     {
-                        VlanJumboPacketList.Add(tmp);
+                        VlanJumboPacketList.Add(VlanSetting_MI);
                     }
                 }                
             } 

@@ -27,7 +27,7 @@ namespace Intel.PowerShell.Network.VLAN
         [ValidateNotNullOrEmpty()]
         public String[] ParentName
         {
-            set { szInput_ParentName = (String[])value; }
+            set { szInput_ParentName = value; }
             get { return szInput_ParentName; }
         }
         private String[] szInput_ParentName = null;
@@ -60,7 +60,7 @@ namespace Intel.PowerShell.Network.VLAN
         [ValidateNotNullOrEmpty()]
         public Object NewVLANID
         {
-            set { Input_NewVLANID = (Object)((object)value); }
+            set { Input_NewVLANID = value; }
             get { return Input_NewVLANID; }
         }
         private Object Input_NewVLANID = null;
@@ -71,7 +71,7 @@ namespace Intel.PowerShell.Network.VLAN
         [ValidateNotNullOrEmpty()]
         public String NewVLANName
         {
-            set { szInput_NewVlanName = (String)value; }
+            set { szInput_NewVlanName = value; }
             get { return szInput_NewVlanName; }
         }
         private String szInput_NewVlanName = null;
@@ -132,8 +132,7 @@ namespace Intel.PowerShell.Network.VLAN
                     }
 
                     IntelNetQueryObject.SetObject(cimInstanceVlan);
-                    CimInstance modified_mi = IntelNetQueryObject.GetUpdatedObject(cimInstanceVlan);
-                    ModifiedVlanList.Add(modified_mi);
+                    ModifiedVlanList.Add(IntelNetQueryObject.GetUpdatedObject(cimInstanceVlan));
                 }
                 catch
                 {
@@ -209,15 +208,15 @@ namespace Intel.PowerShell.Network.VLAN
                 }
                 else
                 {
-                    foreach (CimInstance tmp in Input_Piped_Vlans)
+                    foreach (CimInstance moVlan in Input_Piped_Vlans)
                     {
-                        if (!CommonCode.ValidateClass(tmp, "IANet_VLAN"))
+                        if (!CommonCode.ValidateClass(moVlan, "IANet_VLAN"))
                         {
                             WriteError(new ErrorRecord(new Exception(string.Format(OutputMessages.InvalidObject, "Vlan")), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.ObjectNotFound, Input_Piped_Vlans));
                         }
                         else
                         {
-                            VlanList.Add(tmp);
+                            VlanList.Add(moVlan);
                         }
                     }
                 }
