@@ -68,8 +68,8 @@ namespace IntelNetCmdlets.Tests
                 Assert.Equal(new[] { "5 6 7" }, ps.Values("Set-IntelNetAdapterSetting -Name " + X710 + " -RegistryKeyword 'PriorityVlanList' -RegistryValue @('5','6','7')", "CurrentValues"));
                 Assert.Equal(new[] { "5 6 7" }, ps.Values("Get-IntelNetAdapterSetting -Name " + X710 + " -RegistryKeyword 'PriorityVlanList'", "DisplayValue"));
 
-                string[] parents = ps.Values("Get-IntelNetAdapterSetting -Name '*X710*' -RegistryKeyword '*RSS' | Set-IntelNetAdapterSetting -DisplayValue 'Disabled'", "DisplayValue");
-                Assert.Equal(new[] { "Disabled", "Disabled" }, parents);
+                string[] displayValues = ps.Values("Get-IntelNetAdapterSetting -Name '*X710*' -RegistryKeyword '*RSS' | Set-IntelNetAdapterSetting -DisplayValue 'Disabled'", "DisplayValue");
+                Assert.Equal(new[] { "Disabled", "Disabled" }, displayValues);
                 Assert.Equal(new[] { "0", "0" }, ps.Values("Get-IntelNetAdapterSetting -Name '*X710*' -RegistryKeyword '*RSS'", "CurrentValue"));
                 ps.Run("Get-IntelNetAdapterSetting -Name '*X710*' -RegistryKeyword '*RSS' | Set-IntelNetAdapterSetting -Reset");
             }
@@ -98,8 +98,8 @@ namespace IntelNetCmdlets.Tests
         {
             using (PowerShellHost ps = new PowerShellHost())
             {
-                string[] parents = ps.Values("Get-IntelNetAdapterProfileSettings -Name '*X710*' -ProfileName StandardServer", "RegistryKeyword");
-                Assert.Equal(new[] { "*JumboPacket", "*RSS" }, parents);
+                string[] keywords = ps.Values("Get-IntelNetAdapterProfileSettings -Name '*X710*' -ProfileName StandardServer", "RegistryKeyword");
+                Assert.Equal(new[] { "*JumboPacket", "*RSS" }, keywords);
                 Assert.Equal(new[] { "The profile is not supported on adapter Intel(R) Ethernet Converged Network Adapter X710 #2." }, ps.Errors);
             }
         }

@@ -89,6 +89,7 @@ namespace IntelNetCmdlets.Tests
                 Assert.Empty(ps.Errors);
             }, "-TeamMemberNames 'Ethernet 1','Ethernet 3' -TeamMode AdapterFaultTolerance -TeamName T");
         }
+
         [Fact]
         public void SetTeamRefusesUsedNameStrangerAndPrioritiesTheModeOrOrderForbids()
         {
