@@ -504,11 +504,12 @@ namespace Intel.Network
             {
                 foreach (String keyName in parentKey.GetSubKeyNames())
                 {
-                    key = parentKey.OpenSubKey(keyName, bWritable);
+                    RegistryKey subKey = parentKey.OpenSubKey(keyName, bWritable);
 
-                    if (keyName.Equals("Parameters", StringComparison.OrdinalIgnoreCase)) { return key; }
+                    if (keyName.Equals("Parameters", StringComparison.OrdinalIgnoreCase)) { return subKey; }
 
-                    key = GetIscsiInitiatorKey(key, bWritable);
+                    key = GetIscsiInitiatorKey(subKey, bWritable);
+                    subKey.Close();
                     if (key != null) { return key; }
                 }
             }
@@ -523,11 +524,12 @@ namespace Intel.Network
             {
                 foreach (string keyName in parentKey.GetSubKeyNames())
                 {
-                    key = parentKey.OpenSubKey(keyName);
-                    Object registryValueObject = key.GetValue("MatchingDeviceId");
-                    if (registryValueObject != null && registryValueObject.ToString().Equals(@"root\iscsiprt", StringComparison.OrdinalIgnoreCase)) { return key; }
+                    RegistryKey subKey = parentKey.OpenSubKey(keyName);
+                    Object registryValueObject = subKey.GetValue("MatchingDeviceId");
+                    if (registryValueObject != null && registryValueObject.ToString().Equals(@"root\iscsiprt", StringComparison.OrdinalIgnoreCase)) { return subKey; }
 
-                    key = CheckISCSIInitiator(key);
+                    key = CheckISCSIInitiator(subKey);
+                    subKey.Close();
                     if (key != null) { return key; }
                 }
             }

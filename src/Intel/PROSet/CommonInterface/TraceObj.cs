@@ -40,7 +40,7 @@ namespace Intel.PROSet.CommonInterface
 		{
 			TimeSpan ts = DateTime.Now.Subtract(m_Start);
 			Write( m_switch.TraceInfo, " [" + m_Start.ToString("HH:mm:ss.fff") + "]  EXIT "+m_FunctionName+ "   " + 
-				"Execuction Time = " + ts.Milliseconds.ToString() + "ms");
+				"Execuction Time = " + ts.TotalMilliseconds.ToString() + "ms");
 		}
 
 		public void Error( string msg )
@@ -100,7 +100,7 @@ namespace Intel.PROSet.CommonInterface
 			sb.Append(")");
             sb.Append(msg);
 
-			Write(m_switch.TraceInfo, msg );
+			Write(m_switch.TraceInfo, sb );
 		}
 
 		public void Details( string msg )
@@ -112,7 +112,7 @@ namespace Intel.PROSet.CommonInterface
 			sb.Append(")");
 			sb.Append( msg );
 
-			Write(m_switch.TraceVerbose, msg );
+			Write(m_switch.TraceVerbose, sb );
 		}
 
 		private void Write( bool TraceSwitch, Object msg)

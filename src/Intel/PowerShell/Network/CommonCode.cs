@@ -223,7 +223,8 @@ namespace Intel.PowerShell.Network
                 foreach (CimInstance obj in WarningMessages)
                 {
                     Object messageText = obj.CimInstanceProperties["MessageText"].Value;
-                    cmdlet.WriteWarning(messageText.ToString());
+                    if (messageText != null)
+                        cmdlet.WriteWarning(messageText.ToString());
                 }
             }
         }
@@ -372,12 +373,13 @@ namespace Intel.PowerShell.Network
                 string[] Subkeys = parentKey.GetSubKeyNames();
                 foreach (string keyName in Subkeys)
                 {
-                    childKey = parentKey.OpenSubKey(keyName, bWritable);
+                    RegistryKey subKey = parentKey.OpenSubKey(keyName, bWritable);
                     if (keyName.Equals("Parameters", System.StringComparison.OrdinalIgnoreCase))
-                        return childKey;
+                        return subKey;
                     else
                     {
-                        childKey = GetIscsiInitiatorKey(childKey, bWritable);
+                        childKey = GetIscsiInitiatorKey(subKey, bWritable);
+                        subKey.Close();
                         if (childKey != null)
                             return childKey;
                     }
@@ -395,13 +397,14 @@ namespace Intel.PowerShell.Network
                 string[] Subkeys = parentKey.GetSubKeyNames();
                 foreach (string keyName in Subkeys)
                 {
-                    childKey = parentKey.OpenSubKey(keyName);
-                    Object id = childKey.GetValue("MatchingDeviceId");
+                    RegistryKey subKey = parentKey.OpenSubKey(keyName);
+                    Object id = subKey.GetValue("MatchingDeviceId");
                     if ((id != null) && id.ToString().Equals("root\\iscsiprt", StringComparison.OrdinalIgnoreCase))
-                        return childKey;
+                        return subKey;
                     else
                     {
-                        childKey = CheckISCSIInitiator(childKey);
+                        childKey = CheckISCSIInitiator(subKey);
+                        subKey.Close();
                         if (childKey != null)
                             return childKey;
                     }

@@ -435,6 +435,7 @@ namespace Intel.PowerShell.Network
                 if (!CommonCode.ValidateClass(MemeberAdapter, "IANet_PhysicalEthernetAdapter"))
                 {
                     cmdletObj.WriteError(new ErrorRecord(new Exception(string.Format(OutputMessages.InvalidObject, "MemberOfTheTeam")), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidData, MemeberAdapter));
+                    return Out;
                 }
 
                 CimInstance[] result =ReferencesQuery(MemeberAdapter, "IANet_TeamedMemberAdapter");
