@@ -171,6 +171,7 @@ namespace Intel.PowerShell.Network.Adapter
 				inparm.Add(CimMethodParameter.Create("szDeviceID", ciAdapter.CimInstanceProperties["DeviceID"].Value, CimFlags.In));
 
 				results = IntelNetQueryObject.InvokeMethod(ciService, "GetPartitionsForPort", inparm, -1);
+				inparm.Dispose();
 				WriteObject(results.OutParameters["Partitions"].Value, true);
 			}
 			catch

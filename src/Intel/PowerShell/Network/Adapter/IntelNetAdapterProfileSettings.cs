@@ -136,6 +136,7 @@ namespace Intel.PowerShell.Network.Adapter
         protected override void ProcessRecord()
         {
             SetCommonVariablesAndCheckForConflicts();
+            InvalidAdapterArrayList.Clear();
             string strWhereClause = null;
             foreach (ManagementObject ManagementObj in AdapterArrayList)
             {
