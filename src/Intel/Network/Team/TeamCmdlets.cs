@@ -114,7 +114,7 @@ namespace Intel.Network.Team
 
                 if (TeamDevice == null)
                 {
-                    WriteError(new ErrorRecord(new Exception(string.Format(OutputMessages.InvalidString, "TeamName"))
+                    ThrowTerminatingError(new ErrorRecord(new Exception(string.Format(OutputMessages.InvalidString, "TeamName"))
                         , OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, szInput_TeamName));
                 }
             }

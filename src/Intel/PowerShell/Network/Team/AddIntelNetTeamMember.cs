@@ -89,7 +89,7 @@ namespace Intel.PowerShell.Network.Team
 
                 if (TeamDevice == null)
                 {
-                    WriteError(new ErrorRecord(
+                    ThrowTerminatingError(new ErrorRecord(
                         new Exception(String.Format(OutputMessages.InvalidString, "TeamName")),
                         OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, szInput_TeamName));
                 }

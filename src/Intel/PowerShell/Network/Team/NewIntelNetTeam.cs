@@ -156,6 +156,7 @@ namespace Intel.PowerShell.Network.Team {
                     }
                     //Create New Team
                     CimMethodResult CreateTeamResult = IntelNetQueryObject.InvokeMethod("IANet_TeamOfAdapters", "CreateTeam2Ex", InParams, -1);
+                    InParams.Dispose();
 
                     NewTeam = IntelNetQueryObject.GetUpdatedObject((CimInstance)CreateTeamResult.OutParameters["TeamPath"].Value);
                 }
