@@ -239,7 +239,7 @@ namespace Intel.Network.VLAN
                 {
                     if (!CommonCode.ValidateClass(Setting, "IANet_VLANSettingEnum"))
                     {
-                        WriteError(new ErrorRecord( new Exception(String.Format(OutputMessages.InvalidObject, "Vlan")), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, Input_Piped_VlanSettings ));
+                        WriteError(new ErrorRecord( new Exception(String.Format(OutputMessages.InvalidObject, "Vlan")), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.InvalidOperation, Setting ));
                     }
                     else
                         VlanJumboPacketList.Add(Setting);

@@ -124,6 +124,7 @@ namespace Intel.PowerShell.Network.VLAN
                     mopServiceParams = new CimMethodParametersCollection();
                     mopServiceParams.Add(CimMethodParameter.Create("VLANNumbers", szVLANIDs, CimFlags.In));
                     CimMethodResult mrResult = IntelNetQueryObject.InvokeMethod(moService, "CreateMultipleVLANs", mopServiceParams);
+                    mopServiceParams.Dispose();
                     CimInstance[] moAllVlans = (CimInstance[])mrResult.OutParameters["VLANpath"].Value;
                     foreach (CimInstance moEachVlan in moAllVlans)
                     {

@@ -250,7 +250,7 @@ namespace Intel.PowerShell.Network.VLAN
                 {
                     if (!CommonCode.ValidateClass(VlanSetting_MI, "IANet_VLANSettingEnum"))
                     { 
-                        WriteError(new ErrorRecord(new Exception(string.Format(OutputMessages.InvalidObject, "Vlan")), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.ObjectNotFound, Input_Piped_VlanSettings));
+                        WriteError(new ErrorRecord(new Exception(string.Format(OutputMessages.InvalidObject, "Vlan")), OutputMessages.GenericQuailifiedErrorID, ErrorCategory.ObjectNotFound, VlanSetting_MI));
                     }
                     else
                     {
